@@ -229,7 +229,7 @@ namespace HowToFishMon
 
         private void Poof()
         {
-            Fx.Sound("Poof", transform.position, 0.5f, AudioDistance.Mid);
+            Fx.Sound("Poof", transform.position, 0.5f, AudioDistance.Medium);
             Fx.Vfx("WaterSplash", transform.position, Vector3.zero);
         }
 

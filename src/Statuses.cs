@@ -276,7 +276,7 @@ namespace HowToFishMon
                 // can be removed here.
                 if (!c || c.IsDead || c.IsDestroying || !Has(s)) { _foes.Remove(c); continue; }
 
-                bool boss = c.BossType != BossType.NotBoss;
+                bool boss = c.BossType != BossType.None;
                 // The tick is taken before the immortality check, so ticks due while a boss is
                 // immortal are used up, not saved for later.
                 float frac = DueDamage(s, boss);

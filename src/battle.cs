@@ -529,7 +529,7 @@ namespace HowToFishMon
                     default:           pay = day / 3; break;
                 }
                 pay = Mathf.Max(floor, pay);
-                FishMonController.GiveExp(mine, pay);
+                FishMonController.GiveExp(mine, pay, null);
 
                 FishMonController.ShowToast(string.Format("{0} gained {1} Exp. Points!",
                     mine.DisplayName, pay), new Color(0.7f, 0.85f, 1f), 4f);

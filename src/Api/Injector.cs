@@ -19,7 +19,7 @@ namespace HowToFishMon.Api
     {
         /// <summary>The FishNet spawnable collection used for custom species.</summary>
         private const ushort CollectionId = 42;
-        private const string MoreFishGuid = "example.howtofish.morefishapi";
+        private const string MoreFishGuid = "dazed.howtofish.morefishapi";
 
         /// <summary>
         /// This turns true at the first real attempt, even if that attempt failed or gave up. From
@@ -185,7 +185,7 @@ namespace HowToFishMon.Api
                 var creature = item.GetComponent<Creature>();
                 // Bosses, journal-excluded fish, fish without a NetworkObject and fish with no
                 // mesh can't be templates.
-                if (creature == null || creature.BossType != BossType.NotABoss) continue;
+                if (creature == null || creature.BossType != BossType.None) continue;
                 if (creature.ExcludeFromJournal) continue;
                 if (item.GetComponent<NetworkObject>() == null) continue;
                 if (item.GetComponentsInChildren<MeshFilter>(true).Length == 0

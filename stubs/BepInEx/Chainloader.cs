@@ -1,0 +1,95 @@
+// Stand-in for BepInEx's Chainloader (BepInEx.Bootstrap): loads plug-in assemblies and makes each [BepInPlugin]
+// class a component of one "BepInEx_Manager" GameObject, so its Awake runs. Written for this project.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace BepInEx.Bootstrap
+{
+    public static class Chainloader
+    {
+        static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
+        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+        public static List<BaseUnityPlugin> Plugins => PluginInfos.Values.Select(p => p.Instance).Where(p => p).ToList();
+        public static GameObject ManagerObject { get; private set; }
+
+        public static List<BaseUnityPlugin> LoadPlugin(string assemblyPath)
+        {
+            var full = Path.GetFullPath(assemblyPath);
+            var name = AssemblyName.GetAssemblyName(full).Name;
+            var asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name) ?? Assembly.LoadFrom(full);
+            return Load(asm, full);
+        }
+
+        public static List<BaseUnityPlugin> Load(Assembly assembly, string location = null)
+        {
+            location ??= assembly.Location;
+            var found = new List<PluginInfo>();
+            foreach (var t in SafeTypes(assembly))
+            {
+                if (t.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(t)) continue;
+                var meta = BaseUnityPlugin.MetadataOf(t);
+                if (meta == null) continue;
+                found.Add(new PluginInfo { Metadata = meta, TypeName = t.FullName, Location = location,
+                    Dependencies = t.GetCustomAttributes<BepInDependency>(true).ToList() });
+            }
+            var loaded = new List<BaseUnityPlugin>();
+            foreach (var info in Order(found))
+            {
+                var guid = info.Metadata.GUID;
+                if (PluginInfos.TryGetValue(guid, out var have) && have.Instance) { Log.LogWarning($"Skipping [{info}] because a plugin with GUID {guid} is already loaded."); continue; }
+                var missing = info.Dependencies.FirstOrDefault(d => (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0 && !PluginInfos.ContainsKey(d.DependencyGUID));
+                if (missing != null) { Log.LogError($"Could not load [{info}] because it has a missing dependency: {missing.DependencyGUID}"); continue; }
+                Log.LogInfo($"Loading [{info}]");
+                PluginInfos[guid] = info;
+                try
+                {
+                    if (!ManagerObject) { ManagerObject = new GameObject("BepInEx_Manager"); UnityEngine.Object.DontDestroyOnLoad(ManagerObject); }
+                    var plugin = (BaseUnityPlugin)ManagerObject.AddComponent(assembly.GetType(info.TypeName));
+                    info.Instance = plugin;
+                    loaded.Add(plugin);
+                }
+                catch (Exception e)
+                {
+                    PluginInfos.Remove(guid);
+                    Log.LogError($"Error loading [{info}] : {(e is TargetInvocationException && e.InnerException != null ? e.InnerException : e)}");
+                }
+            }
+            return loaded;
+        }
+
+        public static void Reset()
+        {
+            foreach (var p in PluginInfos.Values) p.Instance = null;
+            PluginInfos.Clear();
+            if (ManagerObject) UnityEngine.Object.DestroyImmediate(ManagerObject);
+            ManagerObject = null;
+        }
+
+        // Plug-ins that depend on another plug-in in the same set come after it.
+        static IEnumerable<PluginInfo> Order(List<PluginInfo> found)
+        {
+            var byGuid = found.GroupBy(p => p.Metadata.GUID).ToDictionary(g => g.Key, g => g.First());
+            var done = new HashSet<string>();
+            var result = new List<PluginInfo>();
+            void Visit(PluginInfo p, int depth)
+            {
+                if (depth > found.Count || !done.Add(p.Metadata.GUID)) return;
+                foreach (var d in p.Dependencies) if (byGuid.TryGetValue(d.DependencyGUID, out var dep)) Visit(dep, depth + 1);
+                result.Add(p);
+            }
+            foreach (var p in found.OrderBy(p => p.Metadata.GUID, StringComparer.Ordinal)) Visit(p, 0);
+            return result.Concat(found.Where(p => !result.Contains(p)));
+        }
+
+        static IEnumerable<Type> SafeTypes(Assembly a)
+        {
+            try { return a.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
+        }
+    }
+}
