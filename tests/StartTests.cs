@@ -18,4 +18,19 @@ public class StartTests
         Assert.Contains("Party (0/6)", TestWorld.Screen);
         Assert.Contains("No FishMon yet!", TestWorld.Screen);
     }
+
+    [Fact]
+    public void EscapeClosesAPanelWithoutPausingAndPausesWhenNothingIsOpen()
+    {
+        TestWorld.Fresh();
+        TestWorld.Key(KeyCode.F9);
+        Assert.True(FishMonController.UIOpen);
+        Assert.True(Player.LocalPlayer.BlockInputs);
+        TestWorld.Key(KeyCode.Escape);
+        Assert.False(FishMonController.UIOpen);
+        Assert.False(PauseManager.IsPaused);
+        TestWorld.Key(KeyCode.Escape);
+        Assert.True(PauseManager.IsPaused);
+        TestWorld.Key(KeyCode.Escape);
+    }
 }

@@ -57,12 +57,13 @@ public static partial class World
         Directory.CreateDirectory(o.Data);
         Paths.ConfigPath = Path.GetFullPath(o.Data);
         Application.persistentDataPath = Path.Combine(Paths.ConfigPath, "persistent");
-        Chainloader.LoadPlugin(o.PluginPath);
         BuildTables();
         BuildManagers();
         MoneyManager.Money = o.Money;
         Player.LocalPlayer = MakePlayer(o.Name, o.SteamId);
         StartNetwork();
+        // The game's own behaviours were there first, so each frame they run before the plug-in's.
+        Chainloader.LoadPlugin(o.PluginPath);
         Engine.Frame();
     }
 
