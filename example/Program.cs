@@ -44,6 +44,7 @@ while ((line = Console.ReadLine()) != null)
                 break;
             case "type": GUI.QueueText(new Vector2(F(w[1]), F(w[2])), string.Join(" ", w.Skip(3))); Engine.Frame(); break;
             case "slide": GUI.QueueSlider(new Vector2(F(w[1]), F(w[2])), F(w[3])); Engine.Frame(); break;
+            case "scroll": ok = GUI.QueueScroll(new Vector2(F(w[1]), F(w[2])), F(w[3])); Engine.Frame(); break;
             case "screen": Console.WriteLine(GUI.Dump()); break;
             case "hook": World.Hook(rest); Engine.Frame(); break;
             case "pickup": ok = World.Pickup(); Engine.Frame(); break;
@@ -61,6 +62,7 @@ while ((line = Console.ReadLine()) != null)
             case "island": World.Island(int.Parse(w[1])); break;
             case "world": World.HostWorld(rest); Engine.Frame(); break;
             case "status": Console.WriteLine(World.Status()); break;
+            case "journal": Console.WriteLine(World.Journal()); break;
             case "quit": World.Quit(); return 0;
             default: Console.WriteLine("unknown command: " + w[0]); break;
         }

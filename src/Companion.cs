@@ -1005,10 +1005,10 @@ namespace HowToFishMon
             // Real damage is capped at the HP left but is never below 1, even when RealHp is
             // already 0 or less.
             int real = Mathf.Min(Combat.ToRealDamage(hit.Damage, _boss), Mathf.Max(1, _boss.RealHp));
-            Combat.DealRealDamage(_boss, real, pos, dir);
             Plugin.Log.LogInfo(string.Format(
                 "{0} used {1} on {2}: {3} battle dmg -> {4} real dmg (x{5}), target HP before {6}/{7}",
                 Mon.DisplayName, _pendingMove.Name, _boss.Name, hit.Damage, real, hit.Eff, _boss.RealHp, _boss.RealMaxHp));
+            Combat.DealRealDamage(_boss, real, pos, dir);
 
             if (Plugin.AttackEffects.Value)
             {

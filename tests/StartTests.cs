@@ -10,8 +10,8 @@ public class StartTests
     public void PluginLoadsThroughTheChainloaderAndF6OpensTheParty()
     {
         TestWorld.Start();
-        Assert.Contains(TestWorld.Log, l => l.Contains("FishMon 1.3.1 loaded. 0 in party, 0 in box."));
-        Assert.DoesNotContain(TestWorld.Log, l => l.Contains("Couldn't apply"));
+        Assert.Contains(TestWorld.StartLog, l => l.Contains("FishMon 1.3.1 loaded. 0 in party, 0 in box."));
+        Assert.DoesNotContain(TestWorld.StartLog, l => l.Contains("Couldn't apply"));
         Assert.True(File.Exists(Path.Combine(TestWorld.Data, Plugin.Guid + ".cfg")));
         TestWorld.Fresh();
         TestWorld.Key(KeyCode.F6);

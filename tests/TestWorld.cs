@@ -14,6 +14,7 @@ using Xunit;
 public static class TestWorld
 {
     public static readonly List<string> Log = new List<string>();
+    public static List<string> StartLog { get; private set; }
     public static string Data { get; private set; }
     static bool _started;
 
@@ -22,8 +23,9 @@ public static class TestWorld
         if (_started) return;
         _started = true;
         Data = Path.Combine(Path.GetTempPath(), "fishmon-tests-" + Guid.NewGuid().ToString("N"));
-        Console.SetOut(new Tee(Console.Out));
+        Console.SetOut(new Tee());
         World.Start(new WorldOptions { Data = Data, PluginPath = typeof(Plugin).Assembly.Location, Money = 0 });
+        StartLog = Log.ToList();
     }
 
     // A fresh start for one test: no FishMon, no save, nothing in the world, menus closed, money as asked.
@@ -50,9 +52,7 @@ public static class TestWorld
 // Keeps every line printed (the plug-in's log, the world's answers) for the tests to read.
 class Tee : StringWriter
 {
-    readonly TextWriter _out;
     string _line = "";
-    public Tee(TextWriter o) { _out = o; }
     public override void Write(char c)
     {
         if (c == '\n') { lock (TestWorld.Log) TestWorld.Log.Add(_line); _line = ""; } else if (c != '\r') _line += c;

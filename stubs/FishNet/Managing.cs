@@ -108,9 +108,10 @@ namespace FishNet.Managing.Server
         public event Action<NetworkConnection> ClientConnected, ClientDisconnected;
         public event Action<NetworkConnection, string, byte[]> CustomReceived;
 
+        // A started server given a port later starts listening on it too.
         public bool StartConnection(int port = 0)
         {
-            if (Started) return true;
+            if (Started && (port <= 0 || _listener != null)) return true;
             if (port > 0)
             {
                 try { _listener = new TcpListener(IPAddress.Loopback, port); _listener.Start(); }

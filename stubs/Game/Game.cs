@@ -41,7 +41,7 @@ public partial class PlayerVitals : NetworkBehaviour
     public int MaxHealth = 100;
     public int Health { get; set; } = 100;
     public float HealthPercent => MaxHealth > 0 ? (float)Health / MaxHealth : 0f;
-    public void Heal(int amount) => Health = Mathf.Clamp(Health + amount, 0, MaxHealth);
+    public void Heal(int amount) { Health = Mathf.Clamp(Health + amount, 0, MaxHealth); Multiplayer.SendHeal(this, amount); }
     public void Damage(int amount) => Health = Mathf.Clamp(Health - amount, 0, MaxHealth);
 }
 
@@ -79,11 +79,12 @@ public partial class Item : NetworkBehaviour
     {
         if (AttachedRod) AttachedRod = null;
         Holder = player; LastHolder = player;
-        if (player) player.HeldItem = this;
+        if (player) { player.HeldItem = this; if (player.Inventory) player.Inventory.Add(this); }
     }
     public void Drop()
     {
         if (Holder && Holder.HeldItem == this) Holder.HeldItem = null;
+        if (Holder && Holder.Inventory) Holder.Inventory.Remove(this);
         Holder = null;
     }
     public void DestroyItem(byte a, byte b)
@@ -108,8 +109,7 @@ public partial class Creature : Item
 
     public Component Bird { get; set; }
     public BossType BossType { get => _bossType; set => _bossType = value; }
-    public int DefaultWorth => _worth0 > 0 ? _worth0 : TotalWorth;
-    internal int _worth0;
+    public int DefaultWorth => TotalWorth;
     public bool ExcludeFromJournal => _excludeFromJournal;
     public int Hp { get; set; } = -1;
     public bool IsDead { get; set; }
@@ -193,11 +193,11 @@ public partial class MoneyManager : NetworkBehaviour
     public static MoneyManager Instance { get; set; }
     public static int Money { get; set; }
     public static bool CanAfford(int cost, Currency c) => Money >= cost;
-    public static void AddMoney(int amount, Player p, Currency c = Currency.Money) => Money += amount;
-    public static void RemoveMoney(int amount, Player p, Currency c) => Money -= amount;
+    public static void AddMoney(int amount, Player p, Currency c = Currency.Money) => Multiplayer.Pay(amount);
+    public static void RemoveMoney(int amount, Player p, Currency c) => Multiplayer.Pay(-amount);
     [MethodImpl(MethodImplOptions.NoInlining)] public static void SellItem(Item item)
     {
-        if (!item) return;
+        if (!item || Multiplayer.SendSell(item)) return;
         AddMoney(item.TotalWorth, item.LastHolder, item.Currency);
         item.DestroyItem(0, 255);
     }
@@ -207,10 +207,11 @@ public partial class Server : NetworkBehaviour
 {
     public static Server Instance { get; set; }
     public Transform DynamicObjectsHolder { get; set; }
-    public void BuyBait(Player p, int a, int cost) => MoneyManager.RemoveMoney(cost, p, Currency.Money);
+    public void BuyBait(Player p, int a, int cost) { if (!Multiplayer.SendBuy(cost)) MoneyManager.RemoveMoney(cost, p, Currency.Money); }
     public void Spawn(GameObject go)
     {
         foreach (var it in go.GetComponentsInChildren<Item>(true)) ItemManager.Add(it);
+        Multiplayer.Share(go);
     }
 }
 
@@ -225,8 +226,8 @@ public partial class PlayerUI : MonoBehaviour
     static PlayerUI _instance;
     BossUI _bossUI = new BossUI();
     public static bool BossCanvasActive { get; set; }
-    public static readonly List<(Vector3 pos, int amount, bool kill)> DamageNumbers = new List<(Vector3, int, bool)>();
-    public static void AddDamageNumber(Vector3 p, int amount, bool kill) => DamageNumbers.Add((p, amount, kill));
+    public static readonly List<(Vector3 pos, int amount, bool kill, float at)> DamageNumbers = new List<(Vector3, int, bool, float)>();
+    public static void AddDamageNumber(Vector3 p, int amount, bool kill) => DamageNumbers.Add((p, amount, kill, Time.time));
     void Awake() => _instance = this;
 }
 
@@ -313,7 +314,7 @@ public partial class PlayerInventory : NetworkBehaviour
 {
     SavedPlayer _toLoadFrom;
     public readonly List<InventorySlot> Slots = new List<InventorySlot>();
-    [MethodImpl(MethodImplOptions.NoInlining)] public void LoadFromSave() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void LoadFromSave() => Restore();
 }
 
 public static partial class CreatureManager
@@ -360,14 +361,14 @@ public partial class InventorySlot : MonoBehaviour
 {
     [SerializeField] Renderer _renderer;
     public Item Item { get; private set; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void ApplySkin(Item item) { Item = item; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ApplySkin(Item item) { Item = item; Show(item); }
 }
 
 public partial class JournalSlot : MonoBehaviour
 {
     [SerializeField] Renderer _renderer;
     public Creature Creature { get; private set; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SetCreature(Creature creature) { Creature = creature; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetCreature(Creature creature) { Creature = creature; Show(creature); }
 }
 
 public partial class Creature
@@ -377,7 +378,7 @@ public partial class Creature
 
     public void LocalHit(Transform hitTransform, Vector3 point, Vector3 dir, Player hitter, int damage, bool headshot, Vector3 force)
     {
-        if (IsDead) return;
+        if (IsDead || Multiplayer.SendHit(this, point, dir, damage, force)) return;
         InitHp();
         Hp = Mathf.Max(0, Hp - damage);
         if (Hp <= 0) Kill();

@@ -3,6 +3,7 @@
 // example and the tests then drive frames and the player's actions through it. Written for this project.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -54,6 +55,7 @@ public static partial class World
     public static void Start(WorldOptions o)
     {
         Options = o;
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
         Directory.CreateDirectory(o.Data);
         Paths.ConfigPath = Path.GetFullPath(o.Data);
         Application.persistentDataPath = Path.Combine(Paths.ConfigPath, "persistent");
@@ -64,7 +66,9 @@ public static partial class World
         StartNetwork();
         // The game's own behaviours were there first, so each frame they run before the plug-in's.
         Chainloader.LoadPlugin(o.PluginPath);
+        LoadOtherPlugins();
         Engine.Frame();
+        Player.LocalPlayer.Inventory.Load(InventoryFile);
     }
 
     public static NetworkManager Network { get; private set; }
@@ -76,6 +80,7 @@ public static partial class World
         if (Options.Join > 0) Network.StartClient(Options.Join);
         else Network.StartHost(Options.Host);
         Network.Poll();
+        StartPeers();
         Player.LocalPlayer.Owner = Network.ClientManager.Connection;
     }
 
@@ -97,7 +102,8 @@ public static partial class World
         {
             var b = ScriptableObject.CreateInstance<BaitInfo>();
             b.name = name; b.BiteTime = bite; b.QuestBait = quest;
-            foreach (var f in fish) b.ItemWeights.Add(new ItemInfoWeight(Fishables[f], 10f));
+            // cheaper fish bite more often
+            foreach (var f in fish) b.ItemWeights.Add(new ItemInfoWeight(Fishables[f], 200f / Fishables[f].ItemToSpawn.TotalWorth));
             GameInfo.AddBait(b);
         }
         var rodGo = new GameObject("Fishing Rod");
@@ -125,7 +131,6 @@ public static partial class World
         };
         c.DisplayName = name;
         c.Set("_id", id); c.Set("_worth", worth); c.Set("_maxHp", hp); c.Set("_weight", kg);
-        c._worth0 = worth;
         c.BossType = kind == 'M' ? BossType.MiniBoss : kind == 'X' ? BossType.Boss : kind == 'Z' ? BossType.Boss_BP15 : BossType.None;
         if (kind == 'B') { c.Type = ItemType.Bird; c.Bird = c.transform; }
         go.AddComponent<NetworkObject>();
@@ -140,9 +145,7 @@ public static partial class World
         mesh.RecalculateNormals();
         model.AddComponent<MeshFilter>().sharedMesh = mesh;
         var r = model.AddComponent<MeshRenderer>();
-        var mat = new Material(Shader.Find("Fish")) { name = name + " material" };
-        mat.SetColor("_Color", Color.HSVToRGB(id * 0.13f % 1f, 0.6f, 0.8f));
-        r.sharedMaterial = mat;
+        r.sharedMaterial = FishMaterial(name, id);
         c.Get<List<Renderer>>("_renderers").Add(r);
         c.Set("_mesh", mesh);
         var shiny = new GameObject("Shiny"); shiny.transform.SetParent(go.transform, false); shiny.SetActive(false);
@@ -229,7 +232,7 @@ public static partial class World
         var it = OnRod() ?? ItemManager.Items.Values.Where(i => i && !i.Holder && !(i is FishingRod))
             .OrderBy(i => Vector3.Distance(i.transform.position, Player.LocalPlayer.transform.position)).FirstOrDefault();
         if (!it) return false;
-        Player.LocalPlayer.HeldItem?.Drop();
+        Player.LocalPlayer.Inventory.Stow();
         it.PickUp(Player.LocalPlayer);
         return true;
     }
@@ -248,7 +251,7 @@ public static partial class World
         return true;
     }
 
-    public static bool Kill(string name) { var c = Nearest(name); if (!c) return false; c.Kill(); return true; }
+    public static bool Kill(string name) { var c = Nearest(name); if (!c) return false; c.Kill(); SaveManager.Killed.Add(c.ID); return true; }
 
     public static void Hurt(int n) => Player.LocalPlayer.Vitals.Damage(n);
 
@@ -286,7 +289,9 @@ public static partial class World
         UnityEngine.Object.Destroy(CastBait.gameObject);
         CastBait = null;
         if (f == null || !(f.ItemToSpawn is Creature prefab)) return;
-        Spawn(prefab, at).InitializeBait(Rod);
+        var c = Spawn(prefab, at);
+        if (UnityEngine.Random.value < DripChance) c.SetDrip();
+        c.InitializeBait(Rod);
     }
 
     public static void Goto(float x, float z) { var t = Player.LocalPlayer.transform; t.position = new Vector3(x, t.position.y, z); }
@@ -305,6 +310,7 @@ public static partial class World
         foreach (var c in ItemManager.Items.Values.OfType<Creature>().Where(c => c))
             sb.AppendLine($"creature: {c.GetName()} HP {Mathf.Max(0, c.Hp)}/{c.MaxHp}{(c.IsDead ? " dead" : "")}{(c.BossType != BossType.None ? " boss" : "")} at {Vector3.Distance(c.transform.position, pos):0.0} m{(c.Holder ? " held" : c.AttachedRod ? " on the rod" : "")}");
         if (p.HeldItem) sb.AppendLine("holding: " + p.HeldItem.GetName());
+        if (p.Inventory.Describe() is var inv && inv.Length > 0) sb.AppendLine("inventory: " + inv);
         if (CastBait) sb.AppendLine($"bait: {_castInfo.name} under water {CastBait.TimeUnderWater:0.0} s");
         sb.AppendLine("paused: " + (PauseManager.IsPaused ? "yes" : "no") + ", cursor " + (Cursor.visible ? "free" : "locked") + ", game input " + (p.BlockInputs ? "blocked" : "free"));
         return sb.ToString().TrimEnd();

@@ -479,14 +479,19 @@ namespace UnityEngine
                 _later.Remove((at, act));
                 try { act(); } catch (Exception e) { Debug.LogException(e); }
             }
-            GUI.BeginFrame();
-            foreach (var m in Running())
+            // As in Unity, a frame with input runs OnGUI for the input event and again for the repaint, so
+            // what the input changed is drawn in the same frame.
+            for (int pass = GUI.HasInput ? 2 : 1; pass > 0; pass--)
             {
-                if (!m._started || Method(m.GetType(), "OnGUI") == null) continue;
-                GUI.BeginBehaviour();
-                Invoke(m, "OnGUI");
+                GUI.BeginFrame();
+                foreach (var m in Running())
+                {
+                    if (!m._started || Method(m.GetType(), "OnGUI") == null) continue;
+                    GUI.BeginBehaviour();
+                    Invoke(m, "OnGUI");
+                }
+                GUI.EndFrame();
             }
-            GUI.EndFrame();
             foreach (var d in _destroys.Where(d => d.at <= Time.time).ToList()) { _destroys.Remove(d); DestroyNow(d.obj); }
             Input.EndFrame();
         }

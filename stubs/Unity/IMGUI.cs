@@ -245,6 +245,8 @@ namespace UnityEngine
             return true;
         }
 
+        public static bool HasInput { get { lock (_lock) return _clicks.Count + _texts.Count + _slides.Count + _wheels.Count > 0; } }
+
         public static string Dump() => string.Join("\n", Controls.Where(c => c.Visible).Select(c => c.ToString()));
 
         // ---- frame hooks, called by UnityEngine.Engine

@@ -38,6 +38,8 @@ namespace UnityEngine
             ["Unlit/Texture"] = "_MainTex:Texture",
             ["Sprites/Default"] = "_MainTex:Texture,_Color:Color",
             ["Hidden/Internal-Colored"] = "_Color:Color",
+            // The game's fish shader: a palette texture (_Colors) its UVs pick colours from, skins and emission.
+            ["Fish"] = "_Colors:Texture,_BaseColor:Color,_Color_Offset:Vector,_Color_Offset_2:Vector,_Use_Skin:Float,_Rainbow_Skin:Float,_Emission:Float",
         };
         readonly List<(string name, ShaderPropertyType type)> props = new List<(string, ShaderPropertyType)>();
 
