@@ -191,15 +191,21 @@ public class AbilityTests
     public void LeftoversSitrusAndLumBerryWorkWhileOut()
     {
         var m = Out(Ability.None, HeldItem.Leftovers);
-        m.CurrentHp = m.MaxHp / 2; m.RegenCarry = 0f;
-        int heal = Mathf.RoundToInt(m.MaxHp / 16f), at = m.CurrentHp;
-        Engine.Run(5.1f);
-        Assert.InRange(m.CurrentHp - at, heal, heal + 1);
+        float regen = Plugin.RegenPercentPerMinute.Value;
+        Plugin.RegenPercentPerMinute.Value = 0f;
+        try
+        {
+            m.CurrentHp = m.MaxHp / 2;
+            int at = m.CurrentHp;
+            Engine.Run(5.1f);
+            Assert.Equal(at + Mathf.RoundToInt(m.MaxHp / 16f), m.CurrentHp);
+            m.Item = HeldItem.SitrusBerry;
+            m.CurrentHp = at = m.MaxHp / 2 - 1;
+            Engine.Frame();
+            Assert.Equal(at + Mathf.RoundToInt(m.MaxHp * 0.25f), m.CurrentHp);
+        }
+        finally { Plugin.RegenPercentPerMinute.Value = regen; }
 
-        m.Item = HeldItem.SitrusBerry;
-        m.CurrentHp = at = m.MaxHp / 2 - 1; m.RegenCarry = 0f;
-        Engine.Frame();
-        Assert.Equal(at + Mathf.RoundToInt(m.MaxHp * 0.25f), m.CurrentHp);
         Assert.Equal(HeldItem.None, m.Item);
         Assert.Contains("ate its Sitrus Berry!", TestWorld.Screen);
 

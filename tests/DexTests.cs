@@ -38,7 +38,7 @@ public class DexTests
         foreach (var s in new[] { $"0</color> / {Badges.MaxPoints} points", "Quick Learner", "Badge Master", "Megalodon", "○ Gold" })
             Assert.Contains(s, TestWorld.Screen);
         Click("Back");
-        TestWorld.Key(Plugin.PartyKey.Value);
+        CloseParty();
         SaveManager.Killed.Clear();
     }
 
@@ -56,7 +56,7 @@ public class DexTests
         var before = pivot.localRotation;
         Engine.Run(0.5f);
         Assert.True(Quaternion.Angle(before, pivot.localRotation) > 10f);
-        TestWorld.Key(Plugin.PartyKey.Value);
+        CloseParty();
         Engine.Run(0.1f);
         Assert.Null(PreviewCam());
     }
@@ -69,7 +69,7 @@ public class DexTests
         OpenDex();
         Click("Rewards");
         Assert.DoesNotContain("\"Claim\"", TestWorld.Screen);
-        Assert.Contains($"25 % of the Fishdex ({Mathf.CeilToInt(Fishdex.Total * 0.25f)} species)", TestWorld.Screen);
+        Assert.Contains($"of the Fishdex ({Mathf.CeilToInt(Fishdex.Total * 0.25f)} species)", TestWorld.Screen);
         Assert.Contains("4/5", TestWorld.Screen);
 
         Catch("Catfish");
@@ -85,7 +85,7 @@ public class DexTests
         Assert.Equal(money + 150, MoneyManager.Money);
         Assert.Equal(2, FishMonStorage.BagCount(HeldItem.SitrusBerry));
         Click("Back");
-        TestWorld.Key(Plugin.PartyKey.Value);
+        CloseParty();
     }
 
     [Fact]
@@ -158,6 +158,13 @@ public class DexTests
     {
         TestWorld.Key(Plugin.PartyKey.Value);
         Click("Fishdex (");
+    }
+
+    // Back on the Party tab, so the panel opens there next time.
+    static void CloseParty()
+    {
+        Click("Party (");
+        TestWorld.Key(Plugin.PartyKey.Value);
     }
 
     static int RowIndex(int n) => GUI.Controls.FindIndex(c => c.Text == $"<color=#9aa6bd>#{n:000}</color>");

@@ -54,6 +54,7 @@ public class SpeciesTests
         for (int i = 0; i < 20 && !TestWorld.Screen.Contains("\"Sparkfin\""); i++) { TestWorld.Click(">"); Engine.Frame(); }
         Assert.True(TestWorld.Click("Force it")); Engine.Frame();
         Assert.Contains("Armed", TestWorld.Screen);
+        GUI.QueueScroll(new Vector2(900, 500), -2000); Engine.Frame();
         TestWorld.Click("Close");
 
         Assert.True(World.Cast("Standard Lure"));
@@ -71,6 +72,8 @@ public class SpeciesTests
         var at = Regex.Match(TestWorld.Screen, @"Label \[([\d.]+),([\d.]+),[\d.]+,[\d.]+\] ""Sparkfin""");
         GUI.QueueClick(new Vector2(float.Parse(at.Groups[1].Value) + 5, float.Parse(at.Groups[2].Value) + 5)); Engine.Frame(); Engine.Frame();
         Assert.Contains("Found on:</color> Islands 2–4  ·  Standard Lure, Professional Lure", TestWorld.Screen);
+        GUI.QueueScroll(new Vector2(600, 500), -2000); Engine.Frame();
+        TestWorld.Click("Party (");
         TestWorld.Key(Plugin.PartyKey.Value);
     }
 
@@ -154,7 +157,10 @@ public class SpeciesTests
         Assert.Contains("[Error  :FishMon] Species 'test.nomesh': prefab 'Empty' has no MeshFilter, ignoring it.", log);
         Assert.Contains("[Warning:FishMon] Species 'TEST.QUIETFIN' is already registered, ignoring the duplicate.", log);
         Assert.Contains("[Warning:FishMon] Species 'test.quietfin': BaseStats needs 6 numbers (HP, Atk, Def, SpA, SpD, Spe), ignoring them.", log);
-        Assert.Matches(@"Added 15 custom species: .*test\.quietfin=\d+ on Perch", log);
+        Assert.Matches(@"Added 16 custom species: .*test\.cubefin=\d+ on Cod, test\.quietfin=\d+ on Perch", log);
+        // The mod's own model, fitted to the fish: a drip copy beside the template's, colliders sized to it.
+        Assert.Contains("[Info   :FishMon] Species 'test.cubefin': drip model added under 'Drip model'.", log);
+        Assert.Contains("[Info   :FishMon] Species 'test.cubefin': fitted 1 collider(s) to its model (2.00 x 2.00 x 2.00 m).", log);
         Assert.Contains("[Error  :FishMon] An OnBuilt listener threw, the others still ran: System.Exception: the first listener fails", log);
         Assert.Single(Regex.Matches(log, "the second listener ran, Quietfin is live"));
         Assert.Contains("[Error  :FishMon] Unity refused the asset bundle at ", log);
@@ -254,6 +260,9 @@ public class SpeciesTestMod : BaseUnityPlugin
         FishMonAPI.Register(new SpeciesDef { Key = "test.nomesh", Prefab = new GameObject("Empty") });
         FishMonAPI.Register(new SpeciesDef { Key = "test.quietfin", Name = "Quietfin", Template = "Perch", BaseStats = new[] { 1, 2, 3 }, AllowShiny = false });
         FishMonAPI.Register(new SpeciesDef { Key = "TEST.QUIETFIN" });
+        var cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        cube.GetComponent<Renderer>().sharedMaterial.mainTexture = Texture2D.whiteTexture;
+        FishMonAPI.Register(new SpeciesDef { Key = "test.cubefin", Name = "Cubefin", Prefab = cube, MeshScale = 2f });
         FishMonAPI.OnBuilt += () => throw new Exception("the first listener fails");
         FishMonAPI.OnBuilt += () => Logger.LogInfo("the second listener ran, Quietfin is live: " + FishMonAPI.Get("test.quietfin").Live);
         var bad = Path.Combine(Paths.ConfigPath, "not.bundle");

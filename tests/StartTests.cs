@@ -16,7 +16,9 @@ public class StartTests
         TestWorld.Fresh();
         TestWorld.Key(KeyCode.F6);
         Assert.Contains("Party (0/6)", TestWorld.Screen);
-        Assert.Contains("No FishMon yet!", TestWorld.Screen);
+        Assert.Contains("\"Box (0)\"", TestWorld.Screen);
+        TestWorld.Click("X");
+        Assert.False(FishMonController.UIOpen);
     }
 
     [Fact]

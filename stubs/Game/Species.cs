@@ -42,6 +42,18 @@ public static partial class World
         return mat;
     }
 
+    // A drip fish shows its model's copy under the shiny root, in a rainbow-skinned copy of its material.
+    static void DripModel(Creature c, GameObject model, GameObject shiny)
+    {
+        var drip = UnityEngine.Object.Instantiate(model, shiny.transform, false);
+        drip.name = "Drip model";
+        var r = drip.GetComponent<Renderer>();
+        r.sharedMaterial = new Material(r.sharedMaterial) { name = r.sharedMaterial.name + " drip" };
+        r.sharedMaterial.SetFloat("_Rainbow_Skin", 1f);
+        c.Get<System.Collections.Generic.List<Renderer>>("_renderers").Add(r);
+        c.Set("_dripMesh", drip.GetComponent<MeshFilter>().sharedMesh);
+    }
+
     // The journal: a slot for each creature in it, showing the creature's icon.
     public static string Journal()
     {

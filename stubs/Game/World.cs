@@ -148,9 +148,11 @@ public static partial class World
         r.sharedMaterial = FishMaterial(name, id);
         c.Get<List<Renderer>>("_renderers").Add(r);
         c.Set("_mesh", mesh);
-        var shiny = new GameObject("Shiny"); shiny.transform.SetParent(go.transform, false); shiny.SetActive(false);
         var plain = new GameObject("Plain"); plain.transform.SetParent(go.transform, false);
+        var shiny = new GameObject("Shiny"); shiny.transform.SetParent(go.transform, false); shiny.SetActive(false);
         c.Set("_enableOnShiny", shiny); c.Set("_disableOnShiny", plain);
+        model.transform.SetParent(plain.transform, false);
+        DripModel(c, model, shiny);
         var hand = new GameObject("In hand"); hand.transform.SetParent(go.transform, false);
         c.Set("_inHandHolder", hand); c.Set("_handModelRight", hand.transform); c.Set("_handModelLeft", hand.transform);
         return c;
