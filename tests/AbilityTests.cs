@@ -10,9 +10,9 @@ using static FightTests;
 public class AbilityTests
 {
     // A fresh world with one FishMon of that ability (and item) out.
-    static FishMon Out(Ability ability, HeldItem item = HeldItem.None, int money = 0)
+    static FishMon Out(Ability ability, HeldItem item = HeldItem.None)
     {
-        TestWorld.Fresh(money);
+        Fresh();
         var m = Mon("Cod", 20, ability, item);
         TestWorld.Key(Plugin.SummonKey.Value);
         return m;
@@ -61,7 +61,7 @@ public class AbilityTests
     [Fact]
     public void AnglerHagglerAndLuckyCharmTrigger()
     {
-        TestWorld.Fresh();
+        Fresh();
         World.Cast();
         Engine.Run(4.1f);
         Assert.Null(World.OnRod());
@@ -93,7 +93,7 @@ public class AbilityTests
     [Fact]
     public void ScholarLuckyEggAndMentorBoostExp()
     {
-        TestWorld.Fresh();
+        Fresh();
         var lead = Mon("Cod", 10);
         var scholar = Mon("Cod", 10, Ability.Scholar);
         var egg = Mon("Cod", 10, Ability.None, HeldItem.LuckyEgg);
@@ -118,7 +118,7 @@ public class AbilityTests
     [Fact]
     public void BerserkerThickScalesBurnAndTheBattleItemsChangeDamage()
     {
-        TestWorld.Fresh();
+        Fresh();
         FishMon F(Ability a = Ability.None, HeldItem i = HeldItem.None)
         {
             var m = Species.CreateFromCreature(World.Prefab("Cod"));
@@ -207,7 +207,7 @@ public class AbilityTests
         finally { Plugin.RegenPercentPerMinute.Value = regen; }
 
         Assert.Equal(HeldItem.None, m.Item);
-        Assert.Contains("ate its Sitrus Berry!", TestWorld.Screen);
+        Assert.Contains(TestWorld.Log, l => l.EndsWith(" used up its Sitrus Berry"));
 
         m.Item = HeldItem.LumBerry;
         m.Status.Cond = StatusCond.Sleep; m.Status.Until = Time.time + 10f;

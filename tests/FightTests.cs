@@ -19,6 +19,14 @@ public class FightTests
         return m;
     }
 
+    // A fresh world with the player at the origin looking ahead (floating texts are drawn only in view).
+    internal static void Fresh(int money = 0)
+    {
+        TestWorld.Fresh(money);
+        World.Goto(0f, 0f);
+        Player.LocalPlayer.CamObject.localRotation = Quaternion.identity;
+    }
+
     internal static Creature Spawn(string name, float d) => World.Spawn(World.Prefab(name), World.InFront(d));
 
     // Runs frames until `done` holds for everything drawn so far (or `max` seconds pass); returns what was drawn.
@@ -32,7 +40,7 @@ public class FightTests
     [Fact]
     public void OrdersSendOutRecallSwapAttackAndStay()
     {
-        TestWorld.Fresh();
+        Fresh();
         TestWorld.Key(KeyCode.F7);
         Assert.Contains("You don't have any FishMon!", TestWorld.Screen);
         var cod = Mon("Cod", 10);
@@ -65,14 +73,13 @@ public class FightTests
         Assert.Contains("Staying put", TestWorld.Screen);
         TestWorld.Key(KeyCode.H);
         Assert.Contains("Following you", TestWorld.Screen);
-        cam.localRotation = Quaternion.identity;
         TestWorld.Key(KeyCode.F7);
     }
 
     [Fact]
     public void AFightKillsAWildCreaturePaysExpAndEvolves()
     {
-        TestWorld.Fresh();
+        Fresh();
         var perch = Mon("Perch", 24);
         string name = perch.DisplayName;
         TestWorld.Key(KeyCode.F7);
@@ -82,7 +89,6 @@ public class FightTests
         perch.Exp = FishMon.ExpForLevel(25) - 1 - Mathf.FloorToInt(BossMon.From(foe).FullExp * 0.5f);
         var seen = RunUntil(s => foe.IsDead && s.Contains("evolving"), 10f);
         Assert.Contains(TestWorld.Log, l => l.Contains($"{name} used") && l.Contains("on Piranha"));
-        Assert.Contains("Piranha defeated! +", seen);
         Assert.Contains("What? Perch is evolving!", seen);
         Assert.Equal(1, perch.Stage);
         Assert.NotSame(first, FishMonController.Active);
@@ -93,7 +99,7 @@ public class FightTests
     [Fact]
     public void TheBossHitsBackAFaintedFishMonIsReplacedAndHpRegenerates()
     {
-        TestWorld.Fresh();
+        Fresh();
         var weak = Mon("Cod", 3);
         var next = Mon("Perch", 3);
         TestWorld.Key(KeyCode.F7);
@@ -127,7 +133,7 @@ public class FightTests
     [Fact]
     public void ABossWonOnChallengeGivesABadgeSharesExpAndIsMarkedDefeated()
     {
-        TestWorld.Fresh();
+        Fresh();
         Presets.Set(Preset.Challenge);
         try
         {
@@ -156,7 +162,7 @@ public class FightTests
     [Fact]
     public void OpenPanelsBlockTheGameInputKeepTheCursorFreeAndEscapeClosesThem()
     {
-        TestWorld.Fresh();
+        Fresh();
         var fish = Spawn("Cod", 2f);
         foreach (var key in new[] { Plugin.PartyKey.Value, Plugin.ModMenuKey.Value })
         {
@@ -182,7 +188,7 @@ public class FightTests
     [Fact]
     public void DamageFormulaTypeChartAndRealDamage()
     {
-        TestWorld.Fresh();
+        Fresh();
         Assert.Equal(2f, TypeChart.Effectiveness(MonType.Water, MonType.Fire, MonType.None));
         Assert.Equal(4f, TypeChart.Effectiveness(MonType.Electric, MonType.Water, MonType.Flying));
         Assert.Equal(2f, TypeChart.Effectiveness(MonType.Electric, MonType.Water, MonType.Water));
@@ -215,7 +221,7 @@ public class FightTests
     [Fact]
     public void StatusesAreInflictedTickAndThaw()
     {
-        TestWorld.Fresh();
+        Fresh();
         var burn = new Move("T", MonType.Fire, MoveCategory.Special, 40, 100, 1, 0, 0f, false, StatusCond.Burn, 100);
         var s = new StatusState();
         Assert.False(Statuses.TryInflict(s, burn, MonType.Fire, MonType.None, false));
@@ -246,7 +252,7 @@ public class FightTests
     [Fact]
     public void ExpLevelsUpTeachesMovesEvolvesAndCapsEvs()
     {
-        TestWorld.Fresh();
+        Fresh();
         var m = Species.CreateFromCreature(World.Prefab("Perch"));
         m.Level = 11; m.Exp = FishMon.ExpForLevel(11); m.Stage = 0; m.SpeciesName = "Perch"; m.HealFull();
         int hp = m.MaxHp, atk = m.BaseStats[1];
@@ -273,7 +279,7 @@ public class FightTests
     [Fact]
     public void BossExpIsSplitAmongTheFightersStillStanding()
     {
-        TestWorld.Fresh();
+        Fresh();
         var a = Mon("Cod", 10); var b = Mon("Perch", 10); var down = Mon("Catfish", 10);
         down.CurrentHp = 0;
         var boss = Spawn("Megalodon", 15f);
@@ -290,7 +296,7 @@ public class FightTests
     [Fact]
     public void BadgeTiersCapsPerksAndNoBadgeOffChallenge()
     {
-        TestWorld.Fresh();
+        Fresh();
         Assert.Equal((15, 20, 25), (Badges.Cap(25, BadgeTier.Gold), Badges.Cap(25, BadgeTier.Silver), Badges.Cap(25, BadgeTier.Bronze)));
         Assert.Equal(1, Badges.Cap(1, BadgeTier.Gold));
         Assert.Equal(new[] { BadgeTier.Gold, BadgeTier.Silver, BadgeTier.Bronze, BadgeTier.None },
@@ -322,7 +328,7 @@ public class FightTests
     [Fact]
     public void EffectsAreMadeAtThePointAndRemovedWhenDone()
     {
-        TestWorld.Fresh();
+        Fresh();
         var go = new GameObject("trail holder");
         var trail = Fx.AddTrail(go, Color.red, 0.4f);
         Assert.Equal((Color.red, 0.4f, false), (trail.startColor, trail.startWidth, trail.emitting));

@@ -1,6 +1,9 @@
+// Custom species (issue 7): the ocean species built at start, catching one, where they bite, their items' names,
+// drip and icons, a save from a missing species, the API's checks; then ids, checksum, bait weights.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -10,8 +13,6 @@ using HowToFishMon.Api;
 using UnityEngine;
 using Xunit;
 
-// Custom species (issue 7): the ocean species built at start, catching one, where they bite, their items' names,
-// drip and icons, a save from a missing species, the API's checks; then ids, checksum, bait weights.
 public class SpeciesTests
 {
     const string SparkfinKey = "fishmon.ocean.glimmerjel";
@@ -70,7 +71,7 @@ public class SpeciesTests
         TestWorld.Click("Fishdex");
         GUI.QueueScroll(new Vector2(600, 500), 2000); Engine.Frame();
         var at = Regex.Match(TestWorld.Screen, @"Label \[([\d.]+),([\d.]+),[\d.]+,[\d.]+\] ""Sparkfin""");
-        GUI.QueueClick(new Vector2(float.Parse(at.Groups[1].Value) + 5, float.Parse(at.Groups[2].Value) + 5)); Engine.Frame(); Engine.Frame();
+        GUI.QueueClick(new Vector2(float.Parse(at.Groups[1].Value, CultureInfo.InvariantCulture) + 5, float.Parse(at.Groups[2].Value, CultureInfo.InvariantCulture) + 5)); Engine.Frame(); Engine.Frame();
         Assert.Contains("Found on:</color> Islands 2–4  ·  Standard Lure, Professional Lure", TestWorld.Screen);
         GUI.QueueScroll(new Vector2(600, 500), -2000); Engine.Frame();
         TestWorld.Click("Party (");
