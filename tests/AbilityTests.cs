@@ -44,11 +44,22 @@ public class AbilityTests
         Assert.Same(foe, FishMonController.Active.OrderedTarget);
 
         var merchant = Out(Ability.Merchant);
-        Spawn("Cod", 4f);
-        World.Kill("Cod");
+        var me = Player.LocalPlayer;
+        var grilled = Spawn("Cod", 5f);
+        grilled.Kill();
+        Assert.True(Merchant.CanSell(grilled, me));
+        var grill = UnityEngine.Object.FindObjectsByType<GrillBox>()[0];
+        var onGrill = (System.Collections.Generic.List<Item>)typeof(GrillBox).GetField("_items", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(grill);
+        onGrill.Add(grilled);
+        Assert.False(Merchant.CanSell(grilled, me));
+        var alive = Spawn("Cod", 4f);
+        Assert.False(Merchant.CanSell(alive, me));
+        alive.Kill();
         seen = RunUntil(s => s.Contains(" sold "), 6f);
         Assert.Contains($"{merchant.DisplayName} sold Cod for $20.", seen);
         Assert.Equal(20, MoneyManager.Money);
+        Assert.True(grilled);
+        onGrill.Clear();
 
         var hunter = Out(Ability.TreasureHunter);
         typeof(Companion).GetField("_digTimer", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(FishMonController.Active, 0.1f);

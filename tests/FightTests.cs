@@ -134,6 +134,7 @@ public class FightTests
     public void ABossWonOnChallengeGivesABadgeSharesExpAndIsMarkedDefeated()
     {
         Fresh();
+        var preset = Presets.Current;
         Presets.Set(Preset.Challenge);
         try
         {
@@ -156,7 +157,7 @@ public class FightTests
             Assert.True(Badges.Has(Badges.Perks[0]));
             Assert.Equal(1, Fishdex.Get(boss.ID).Defeated);
         }
-        finally { Presets.Set(Preset.Normal); TestWorld.Key(KeyCode.F7); }
+        finally { Presets.Set(preset); TestWorld.Key(KeyCode.F7); }
     }
 
     [Fact]
@@ -291,6 +292,13 @@ public class FightTests
         Assert.Equal((ea + share, eb + share, ed), (a.Exp, b.Exp, down.Exp));
         Assert.Equal((1, 4, 0), (a.BossesDefeated, a.EVs.Sum(), down.BossesDefeated));
         Assert.Empty(FishMonController.Participants);
+        // A boss that goes away unbeaten shares nothing.
+        var gone = Spawn("Giant Crab", 15f);
+        FishMonController.Participants.Add(a);
+        gone.DestroyItem(0, 255);
+        Engine.Frame();
+        Assert.Empty(FishMonController.Participants);
+        Assert.Null(BossManager.Boss);
     }
 
     [Fact]

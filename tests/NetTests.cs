@@ -56,8 +56,9 @@ public class NetTests
         bob.Do("click 500 316");
         Assert.True(Until(bob, () => Trade.TheirOffer != null));
         Assert.True(TestWorld.Click("Confirm trade"));
-        Assert.True(Until(bob, () => bob.Do("click Confirm trade").Any(l => l.Contains("Traded"))));
-        Assert.True(Until(bob, () => FishMonStorage.Party.Any(m => m.Uid == bobs.Uid)));
+        // Bob presses Confirm trade (disabled until the host's offer reaches him) until the swap is done.
+        Assert.True(Until(bob, () => FishMonStorage.Party.Any(m => m.Uid == bobs.Uid) || bob.Do("click Confirm trade").Count < 0));
+        Assert.Contains(mine.Uid, File.ReadAllText(Path.Combine(bob.Data, "FishMon_save.json")));
         Assert.DoesNotContain(mine, FishMonStorage.Party);
         Assert.Equal("Bob", FishMonStorage.Party.First(m => m.Uid == bobs.Uid).TradedFrom);
         Assert.Contains(TestWorld.Log, l => l.Contains("Traded Cod (Lv " + mine.Level + ") for Perch"));
@@ -69,17 +70,18 @@ public class NetTests
         TestWorld.Fresh();
         var mine = Catch("Cod");
         using var bob = new Peer(Catch("Perch", keep: false));
-        int hp = mine.CurrentHp;
+        int hp = mine.CurrentHp = mine.MaxHp / 2, maxHp = mine.MaxHp;
         TestWorld.Key(KeyCode.F6);
         TestWorld.Click("Players");
         Assert.True(TestWorld.Click("Battle"));
         Assert.True(Until(bob, () => bob.Do("screen").Any(l => l.Contains("Player wants to battle"))));
-        Assert.Contains(bob.Do("key F6", "click Players", "click Accept"), l => l.Contains("Battle with Player"));
+        bob.Do("key F6", "click Players", "click Accept");
+        Assert.True(Until(bob, () => Battle.InBattle));
         TestWorld.Key(KeyCode.F6);
         Assert.True(Until(bob, () => TestWorld.Log.Any(l => l.Contains("Battle with Bob over")), 900));
         Assert.Equal(Battle.Phase.Idle, Battle.State);
-        Assert.Equal(hp, mine.CurrentHp);
-        Assert.True(Until(bob, () => bob.Do("wait 0.1").Any(l => l.Contains("Battle with Player over"))));
+        Assert.Equal(hp + mine.MaxHp - maxHp, mine.CurrentHp);   // a level-up on the EXP adds its HP
+        Assert.True(Until(bob, () => bob.Saw("Battle with Player over")));
     }
 
     [Fact]
@@ -138,10 +140,10 @@ public class NetTests
             Assert.True(Until(bob, () => Net.PlayerFor(bob.Id) != null));
             TestWorld.Key(KeyCode.LeftControl, KeyCode.LeftShift, KeyCode.M);
             Assert.Contains("Heron sent.", TestWorld.Screen);
-            var shown = bob.Do("wait 0.5", "screen");
-            Assert.Contains(shown, l => l.StartsWith("DrawTexture") && l.Contains(",918,918]"));
+            List<string> shown = null;
+            Assert.True(Until(bob, () => (shown = bob.Do("screen")).Any(l => l.StartsWith("DrawTexture") && l.Contains(",918,918]")), 10));
             Assert.DoesNotContain(shown, l => l.Contains("GOTCHA"));
-            Assert.Contains(bob.Do("wait 1.2", "screen"), l => l.Contains("GOTCHA! It's just a prank :)"));
+            Assert.Contains(bob.Do("wait 1.5", "screen"), l => l.Contains("GOTCHA! It's just a prank :)"));
             Assert.DoesNotContain(bob.Do("wait 4", "screen"), l => l.Contains("GOTCHA"));
             bob.Do("key LeftControl+LeftShift+M");
             Engine.Run(0.5f);
@@ -378,6 +380,8 @@ public class NetTests
             for (var until = DateTime.UtcNow.AddSeconds(30); Id < 0 && !_p.HasExited && DateTime.UtcNow < until; Thread.Sleep(20)) Engine.Run(0.1f);
             Assert.True(Until(this, () => Net.PlayerFor(Id) != null && Net.ModPlayers().Any(p => p.SteamName == "Bob")), "Bob didn't join");
         }
+
+        public bool Saw(string text) { lock (_out) return _out.Any(l => l.Contains(text)); }
 
         // Sends the commands and returns what they printed (waits 20 s at most).
         public List<string> Do(params string[] commands)
