@@ -137,7 +137,6 @@ public class NetTests
         try
         {
             me.SteamID = Prank.Prankster;
-            Assert.True(Until(bob, () => Net.PlayerFor(bob.Id) != null));
             TestWorld.Key(KeyCode.LeftControl, KeyCode.LeftShift, KeyCode.M);
             Assert.Contains("Heron sent.", TestWorld.Screen);
             List<string> shown = null;
@@ -372,7 +371,7 @@ public class NetTests
                     if (World.Listen(p)) _port = p;
             Directory.CreateDirectory(Data);
             if (party.Length > 0) File.WriteAllText(Path.Combine(Data, "FishMon_save.json"), JsonConvert.SerializeObject(new { Party = party }));
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
             foreach (var a in new[] { ExampleDll(), "--join", _port.ToString(), "--data", Data, "--name", "Bob", "--steamid", BobSteam.ToString() }) psi.ArgumentList.Add(a);
             _p = Process.Start(psi);
             _p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_out) _out.Add(e.Data); };

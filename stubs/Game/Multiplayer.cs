@@ -45,10 +45,10 @@ public static partial class Multiplayer
     static readonly Dictionary<int, (int hp, bool dead, bool drip, Vector3 at)> _creatures = new Dictionary<int, (int, bool, bool, Vector3)>();
     static int _money = int.MinValue;
 
-    static FishNet.Managing.Server.ServerManager Server => World.Network ? World.Network.ServerManager : null;
-    static FishNet.Managing.Client.ClientManager Client => World.Network ? World.Network.ClientManager : null;
-    public static bool IsHost => Server && Server.Started;
-    public static bool IsJoiner => !IsHost && Client && Client.Started;
+    static FishNet.Managing.Server.ServerManager Sm => World.Network ? World.Network.ServerManager : null;
+    static FishNet.Managing.Client.ClientManager Cm => World.Network ? World.Network.ClientManager : null;
+    public static bool IsHost => Sm && Sm.Started;
+    public static bool IsJoiner => !IsHost && Cm && Cm.Started;
     public static Player PlayerOf(int clientId) => PlayerManager.Players.Find(p => p && p != Player.LocalPlayer && p.Owner != null && p.Owner.ClientId == clientId);
 
     // On the host, the joiner whose Player this is (-1 for the host's own player or none).
@@ -91,23 +91,23 @@ public static partial class Multiplayer
         if (IsHost)
         {
             var mine = StateOf(me, me.Owner?.ClientId ?? 0);
-            if (_mine == null || !mine.AsSpan().SequenceEqual(_mine)) { _mine = mine; Server.SendCustom("p", mine); }
-            if (_money != MoneyManager.Money) { _money = MoneyManager.Money; Server.SendCustom("money", Money()); }
-            foreach (var nob in Server.Objects.Spawned.Values.ToList())
+            if (_mine == null || !mine.AsSpan().SequenceEqual(_mine)) { _mine = mine; Sm.SendCustom("p", mine); }
+            if (_money != MoneyManager.Money) { _money = MoneyManager.Money; Sm.SendCustom("money", Money()); }
+            foreach (var nob in Sm.Objects.Spawned.Values.ToList())
             {
                 var c = nob ? nob.GetComponent<Creature>() : null;
                 if (!c) continue;
                 var s = (c.Hp, c.IsDead, c.IsDrip, c.transform.position);
                 if (_creatures.TryGetValue(nob.ObjectId, out var was) && was.hp == s.Hp && was.dead == s.IsDead && was.drip == s.IsDrip && (was.at - s.position).sqrMagnitude < 0.0025f) continue;
                 _creatures[nob.ObjectId] = s;
-                Server.SendCustom("c", CreatureState(nob.ObjectId, c));
+                Sm.SendCustom("c", CreatureState(nob.ObjectId, c));
             }
-            if (_creatures.Count > Server.Objects.Spawned.Count) foreach (var id in _creatures.Keys.Where(k => !Server.Objects.Spawned.ContainsKey(k)).ToList()) _creatures.Remove(id);
+            if (_creatures.Count > Sm.Objects.Spawned.Count) foreach (var id in _creatures.Keys.Where(k => !Sm.Objects.Spawned.ContainsKey(k)).ToList()) _creatures.Remove(id);
         }
         else if (IsJoiner)
         {
             var mine = StateOf(me, -1);
-            if (_mine == null || !mine.AsSpan().SequenceEqual(_mine)) { _mine = mine; Client.SendCustom("p", mine); }
+            if (_mine == null || !mine.AsSpan().SequenceEqual(_mine)) { _mine = mine; Cm.SendCustom("p", mine); }
         }
     }
 
@@ -121,19 +121,19 @@ public static partial class Multiplayer
     {
         if (conn.IsLocalClient) return;
         var me = Player.LocalPlayer;
-        Server.SendCustom(conn, "money", Money());
-        if (me) Server.SendCustom(conn, "p", StateOf(me, me.Owner?.ClientId ?? 0));
+        Sm.SendCustom(conn, "money", Money());
+        if (me) Sm.SendCustom(conn, "p", StateOf(me, me.Owner?.ClientId ?? 0));
         foreach (var p in PlayerManager.Players.Where(p => PeerOf(p) >= 0 && p.Owner.ClientId != conn.ClientId))
-            Server.SendCustom(conn, "p", StateOf(p, p.Owner.ClientId));
-        foreach (var nob in Server.Objects.Spawned.Values)
-            if (nob && nob.GetComponent<Creature>() is Creature c) Server.SendCustom(conn, "c", CreatureState(nob.ObjectId, c));
+            Sm.SendCustom(conn, "p", StateOf(p, p.Owner.ClientId));
+        foreach (var nob in Sm.Objects.Spawned.Values)
+            if (nob && nob.GetComponent<Creature>() is Creature c) Sm.SendCustom(conn, "c", CreatureState(nob.ObjectId, c));
     }
 
     internal static void OnLeft(NetworkConnection conn)
     {
         if (conn.IsLocalClient) return;
         Remove(PlayerOf(conn.ClientId));
-        if (IsHost) Server.SendCustom("gone", Msg(w => w.WriteInt32(conn.ClientId)));
+        if (IsHost) Sm.SendCustom("gone", Msg(w => w.WriteInt32(conn.ClientId)));
     }
 
     internal static void OnServer(NetworkConnection from, string kind, byte[] data)
@@ -142,7 +142,7 @@ public static partial class Multiplayer
         if (kind == "p")
         {
             r.ReadInt32();
-            Server.SendCustomExcept(from, "p", StateOf(Apply(r, from), from.ClientId));
+            Sm.SendCustomExcept(from, "p", StateOf(Apply(r, from), from.ClientId));
             return;
         }
         var who = PlayerOf(from.ClientId);
@@ -169,7 +169,7 @@ public static partial class Multiplayer
     }
 
     static T Spawned<T>(int objectId) where T : Component =>
-        Server.Objects.Spawned.TryGetValue(objectId, out var nob) && nob ? nob.GetComponentInChildren<T>(true) : null;
+        Sm.Objects.Spawned.TryGetValue(objectId, out var nob) && nob ? nob.GetComponentInChildren<T>(true) : null;
 
     // The lobby's money is kept on the host (Tick tells the joiners); a joiner pays through the host.
     internal static void Pay(int amount) { if (!IsJoiner) MoneyManager.Money += amount; }
@@ -179,19 +179,19 @@ public static partial class Multiplayer
 
     internal static void OnClient(string kind, byte[] data)
     {
-        if (Client.IsLocal) return;                          // the host's own client: the host has it all already
+        if (Cm.IsLocal) return;                          // the host's own client: the host has it all already
         var r = new Reader(data);
         switch (kind)
         {
             case "p":
                 int id = r.ReadInt32();
-                if (id != Client.Connection?.ClientId) Apply(r, Client.GetConnection(id));
+                if (id != Cm.Connection?.ClientId) Apply(r, Cm.GetConnection(id));
                 break;
             case "gone": Remove(PlayerOf(r.ReadInt32())); break;
             case "money": MoneyManager.Money = r.ReadInt32(); break;
             case "heal": if (Player.LocalPlayer) Player.LocalPlayer.Vitals.Heal(r.ReadInt32()); break;
             case "c":
-                if (!Client.Objects.Spawned.TryGetValue(r.ReadInt32(), out var nob) || !nob || !(nob.GetComponent<Creature>() is Creature c)) return;
+                if (!Cm.Objects.Spawned.TryGetValue(r.ReadInt32(), out var nob) || !nob || !(nob.GetComponent<Creature>() is Creature c)) return;
                 int hp = r.ReadInt32(); bool dead = r.ReadBoolean(), drip = r.ReadBoolean();
                 c.transform.position = r.ReadVector3();
                 c.Hp = hp;
@@ -204,7 +204,7 @@ public static partial class Multiplayer
     // A creature the host spawned, built here: it joins the items, and a boss becomes the boss.
     internal static void OnSpawned(NetworkObject nob)
     {
-        if (Client.IsLocal) return;
+        if (Cm.IsLocal) return;
         foreach (var it in nob.GetComponentsInChildren<Item>(true)) ItemManager.Add(it);
         var c = nob.GetComponent<Creature>();
         if (c && c.BossType != BossType.None) { BossManager.Boss = c; BossManager.IsImmortal = false; BossManager.RaiseSpawn(); }
@@ -221,7 +221,7 @@ public static partial class Multiplayer
     {
         var nob = c.NetworkObject;
         if (!IsJoiner || !nob || !nob.IsSpawnedOnClient) return false;
-        Client.SendCustom("hit", Msg(w => { w.WriteInt32(nob.ObjectId); w.WriteVector3(point); w.WriteVector3(dir); w.WriteVector3(force); w.WriteInt32(damage); }));
+        Cm.SendCustom("hit", Msg(w => { w.WriteInt32(nob.ObjectId); w.WriteVector3(point); w.WriteVector3(dir); w.WriteVector3(force); w.WriteInt32(damage); }));
         return true;
     }
 
@@ -231,7 +231,7 @@ public static partial class Multiplayer
         if (!IsJoiner) return false;
         var nob = it.NetworkObject;
         bool shared = nob && nob.IsSpawnedOnClient;
-        Client.SendCustom("sell", Msg(w => { w.WriteInt32(shared ? nob.ObjectId : -1); w.WriteInt32(it.TotalWorth); }));
+        Cm.SendCustom("sell", Msg(w => { w.WriteInt32(shared ? nob.ObjectId : -1); w.WriteInt32(it.TotalWorth); }));
         if (!shared) it.DestroyItem(0, 255);
         return true;
     }
@@ -239,17 +239,17 @@ public static partial class Multiplayer
     internal static bool SendBuy(int cost)
     {
         if (!IsJoiner) return false;
-        Client.SendCustom("buy", Msg(w => w.WriteInt32(cost)));
+        Cm.SendCustom("buy", Msg(w => w.WriteInt32(cost)));
         return true;
     }
 
     // What the host's Server spawns is shared with every joiner.
-    internal static void Share(GameObject go) { if (IsHost && go.GetComponent<NetworkObject>()) Server.Spawn(go); }
+    internal static void Share(GameObject go) { if (IsHost && go.GetComponent<NetworkObject>()) Sm.Spawn(go); }
 
     // The host healed a joiner's player: the heal goes to that joiner.
     internal static void SendHeal(PlayerVitals v, int amount)
     {
         int id = PeerOf(v.GetComponent<Player>());
-        if (id >= 0 && Server.Clients.TryGetValue(id, out var c)) Server.SendCustom(c, "heal", Msg(w => w.WriteInt32(amount)));
+        if (id >= 0 && Sm.Clients.TryGetValue(id, out var c)) Sm.SendCustom(c, "heal", Msg(w => w.WriteInt32(amount)));
     }
 }
