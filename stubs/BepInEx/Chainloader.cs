@@ -14,7 +14,6 @@ namespace BepInEx.Bootstrap
     {
         static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        public static List<BaseUnityPlugin> Plugins => PluginInfos.Values.Select(p => p.Instance).Where(p => p).ToList();
         public static GameObject ManagerObject { get; private set; }
 
         public static List<BaseUnityPlugin> LoadPlugin(string assemblyPath)
@@ -22,19 +21,18 @@ namespace BepInEx.Bootstrap
             var full = Path.GetFullPath(assemblyPath);
             var name = AssemblyName.GetAssemblyName(full).Name;
             var asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name) ?? Assembly.LoadFrom(full);
-            return Load(asm, full);
+            return Load(asm);
         }
 
-        public static List<BaseUnityPlugin> Load(Assembly assembly, string location = null)
+        public static List<BaseUnityPlugin> Load(Assembly assembly)
         {
-            location ??= assembly.Location;
             var found = new List<PluginInfo>();
             foreach (var t in SafeTypes(assembly))
             {
                 if (t.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(t)) continue;
                 var meta = BaseUnityPlugin.MetadataOf(t);
                 if (meta == null) continue;
-                found.Add(new PluginInfo { Metadata = meta, TypeName = t.FullName, Location = location,
+                found.Add(new PluginInfo { Metadata = meta, TypeName = t.FullName,
                     Dependencies = t.GetCustomAttributes<BepInDependency>(true).ToList() });
             }
             var loaded = new List<BaseUnityPlugin>();
@@ -60,14 +58,6 @@ namespace BepInEx.Bootstrap
                 }
             }
             return loaded;
-        }
-
-        public static void Reset()
-        {
-            foreach (var p in PluginInfos.Values) p.Instance = null;
-            PluginInfos.Clear();
-            if (ManagerObject) UnityEngine.Object.DestroyImmediate(ManagerObject);
-            ManagerObject = null;
         }
 
         // Plug-ins that depend on another plug-in in the same set come after it.

@@ -16,26 +16,15 @@ namespace BepInEx.Configuration
         public string Section { get; }
         public string Key { get; }
         public bool Equals(ConfigDefinition o) => o is not null && Section == o.Section && Key == o.Key;
-        public override bool Equals(object o) => Equals(o as ConfigDefinition);
         public override int GetHashCode() => HashCode.Combine(Section, Key);
-        public static bool operator ==(ConfigDefinition a, ConfigDefinition b) => a?.Equals(b) ?? b is null;
-        public static bool operator !=(ConfigDefinition a, ConfigDefinition b) => !(a == b);
         public override string ToString() => Section + "." + Key;
     }
 
     public class ConfigDescription
     {
-        public ConfigDescription(string description, object acceptableValues = null, params object[] tags) { Description = description ?? ""; AcceptableValues = acceptableValues; Tags = tags ?? Array.Empty<object>(); }
+        public ConfigDescription(string description) { Description = description ?? ""; }
         public string Description { get; }
-        public object AcceptableValues { get; }
-        public object[] Tags { get; }
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
-    }
-
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-        public ConfigEntryBase ChangedSetting { get; }
     }
 
     // Values as BepInEx writes them: invariant numbers, true/false, enums by name, strings escaped.
@@ -114,7 +103,6 @@ namespace BepInEx.Configuration
             }
         }
         protected void OnSettingChanged() => ConfigFile.OnSettingChanged(this);
-        public override string ToString() => Definition + " = " + GetSerializedValue();
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -145,7 +133,6 @@ namespace BepInEx.Configuration
         readonly BepInPlugin _owner;
         bool _quiet;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -157,23 +144,8 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
-
-        public int Count => _entries.Count;
-        public ICollection<ConfigDefinition> Keys => _order.ToList();
-        public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
-        public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
-        public bool TryGetEntry<T>(ConfigDefinition key, out ConfigEntry<T> entry)
-        {
-            entry = _entries.TryGetValue(key, out var e) ? e as ConfigEntry<T> : null;
-            return entry != null;
-        }
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) => TryGetEntry(new ConfigDefinition(section, key), out entry);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) => Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
         public ConfigEntry<T> Bind<T>(ConfigDefinition definition, T defaultValue, ConfigDescription configDescription = null)
         {
             if (!TomlTypeConverter.CanConvert(typeof(T))) throw new ArgumentException($"Type {typeof(T)} is not supported by the config system.");
@@ -218,7 +190,6 @@ namespace BepInEx.Configuration
                     else OrphanedEntries[def] = value;
                 }
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()
@@ -254,7 +225,6 @@ namespace BepInEx.Configuration
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
             if (_quiet) return;
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
             if (SaveOnConfigSet) Save();
         }
 

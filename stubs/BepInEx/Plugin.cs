@@ -27,10 +27,8 @@ namespace BepInEx
     {
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) : this(DependencyGUID) { MinimumVersion = System.Version.TryParse(MinimumDependencyVersion, out var v) ? v : null; }
         public string DependencyGUID { get; }
         public DependencyFlags Flags { get; }
-        public Version MinimumVersion { get; }
     }
 
     public class PluginInfo
@@ -38,16 +36,13 @@ namespace BepInEx
         public BepInPlugin Metadata { get; internal set; }
         public IEnumerable<BepInDependency> Dependencies { get; internal set; } = Array.Empty<BepInDependency>();
         public string TypeName { get; internal set; }
-        public string Location { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         public override string ToString() => $"{Metadata?.Name} {Metadata?.Version}";
     }
 
     public static class Paths
     {
-        public static string BepInExRootPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
         public static string ConfigPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
-        public static string PluginPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "plugins");
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
@@ -55,14 +50,11 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = MetadataOf(GetType()) ?? throw new InvalidOperationException($"{GetType().FullName} has no [BepInPlugin] attribute.");
-            if (!Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info) || (info.Instance != null && info.Instance != this))
-                info = new PluginInfo { Metadata = meta, TypeName = GetType().FullName, Location = GetType().Assembly.Location };
-            info.Instance = this;
-            Info = info;
+            if (Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info) && (info.Instance == null || info.Instance == this))
+                info.Instance = this;
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
         }
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
         internal static BepInPlugin MetadataOf(Type t) => (BepInPlugin)Attribute.GetCustomAttribute(t, typeof(BepInPlugin), false);

@@ -39,9 +39,6 @@ namespace FishNet.Managing
             return c;
         }
         public bool IsServerStarted => ServerManager.Started;
-        public bool IsClientStarted => ClientManager.Started;
-        public bool IsHostStarted => IsServerStarted && IsClientStarted;
-        public bool IsOffline => !IsServerStarted && !IsClientStarted;
 
         void Awake() { if (!_instances.Contains(this)) _instances.Add(this); _ = ServerManager; _ = ClientManager; }
         void Update() => Poll();
@@ -55,7 +52,6 @@ namespace FishNet.Managing
             ClientManager.StartLocal();
             return true;
         }
-        public bool StartServer(int port) => ServerManager.StartConnection(port);
         // Joins a host on address:port; ClientManager.Started turns true once the host has welcomed this client.
         public bool StartClient(int port, string address = "127.0.0.1") => ClientManager.StartConnection(address, port);
         public void StopConnections() { if (_client) _client.StopConnection(); if (_server) _server.StopConnection(); }
@@ -102,7 +98,6 @@ namespace FishNet.Managing.Server
 
         public NetworkManager NetworkManager { get; internal set; }
         public bool Started { get; private set; }
-        public int Port { get; private set; }
         public ServerObjects Objects { get; } = new ServerObjects();
         public Dictionary<int, NetworkConnection> Clients { get; } = new Dictionary<int, NetworkConnection>();
         public event Action<NetworkConnection> ClientConnected, ClientDisconnected;
@@ -119,7 +114,7 @@ namespace FishNet.Managing.Server
                 var listener = _listener;
                 new Thread(() => AcceptLoop(listener)) { IsBackground = true, Name = "FishNet accept" }.Start();
             }
-            Port = port; Started = true;
+            Started = true;
             return true;
         }
 
@@ -134,8 +129,7 @@ namespace FishNet.Managing.Server
             if (_local != null && _localClient && _localClient.IsLocal) _localClient.StopConnection();
             var gone = Clients.Values.ToList();
             Clients.Clear(); _local = null;
-            foreach (var c in gone) { c.IsActive = false; ClientDisconnected?.Invoke(c); }
-            foreach (var nob in Objects.Spawned.Values.ToList()) Stopped(nob);
+            foreach (var c in gone) ClientDisconnected?.Invoke(c);
             Objects.Spawned.Clear();
         }
 
@@ -148,7 +142,7 @@ namespace FishNet.Managing.Server
                 try
                 {
                     var peer = new TcpPeer(tcp);
-                    peer.Connection = new NetworkConnection(Interlocked.Increment(ref _nextClientId) - 1) { NetworkManager = NetworkManager };
+                    peer.Connection = new NetworkConnection(Interlocked.Increment(ref _nextClientId) - 1);
                     NetworkManager.Post(() => Accept(peer));
                     peer.Start((p, frame) => NetworkManager.Post(() => { if (Clients.ContainsKey(p.Connection.ClientId)) Receive(p.Connection, frame); }),
                                p => NetworkManager.Post(() => Drop(p.Connection)));
@@ -174,7 +168,7 @@ namespace FishNet.Managing.Server
         internal NetworkConnection AddLocal(ClientManager client)
         {
             _localClient = client;
-            _local = new NetworkConnection(0, true) { NetworkManager = NetworkManager };
+            _local = new NetworkConnection(0, true);
             Clients[0] = _local;
             NetworkManager.Post(() => { if (Clients.TryGetValue(0, out var c) && c == _local) ClientConnected?.Invoke(c); });
             return _local;
@@ -183,7 +177,7 @@ namespace FishNet.Managing.Server
         internal void RemoveLocal()
         {
             if (_local == null || !Clients.Remove(0)) return;
-            var c = _local; _local = null; c.IsActive = false;
+            var c = _local; _local = null;
             ClientDisconnected?.Invoke(c);
         }
 
@@ -191,12 +185,8 @@ namespace FishNet.Managing.Server
         {
             _peers.Remove(conn.ClientId);
             if (!Clients.Remove(conn.ClientId)) return;
-            conn.IsActive = false;
             ClientDisconnected?.Invoke(conn);
         }
-
-        // Closes a joiner's connection (the host's own client is left alone).
-        public void Kick(NetworkConnection conn) { if (conn != null && _peers.TryGetValue(conn.ClientId, out var p)) { p.Close(); Drop(conn); } }
 
         internal void Receive(NetworkConnection from, byte[] frame)
         {
@@ -216,15 +206,9 @@ namespace FishNet.Managing.Server
 
         public void RegisterBroadcast<T>(Action<NetworkConnection, T, Channel> handler, bool requireAuthentication = true) where T : struct, IBroadcast =>
             BroadcastHandlers.For<T>(_handlers).List.Add((handler, (c, o, ch) => handler(c, (T)o, ch)));
-        public void UnregisterBroadcast<T>(Action<NetworkConnection, T, Channel> handler) where T : struct, IBroadcast =>
-            BroadcastHandlers.For<T>(_handlers).List.RemoveAll(e => Equals(e.key, handler));
 
-        public void Broadcast<T>(T message, bool requireAuthenticated = true, Channel channel = Channel.Reliable) where T : struct, IBroadcast =>
-            SendTo(Clients.Values.ToList(), Frames.OfBroadcast(message, channel));
         public void Broadcast<T>(NetworkConnection connection, T message, bool requireAuthenticated = true, Channel channel = Channel.Reliable) where T : struct, IBroadcast =>
             SendTo(new[] { connection }, Frames.OfBroadcast(message, channel));
-        public void Broadcast<T>(IEnumerable<NetworkConnection> connections, T message, bool requireAuthenticated = true, Channel channel = Channel.Reliable) where T : struct, IBroadcast =>
-            SendTo(connections, Frames.OfBroadcast(message, channel));
         public void BroadcastExcept<T>(NetworkConnection conn, T message, bool requireAuthenticated = true, Channel channel = Channel.Reliable) where T : struct, IBroadcast =>
             SendTo(Clients.Values.Where(c => !c.Equals(conn)).ToList(), Frames.OfBroadcast(message, channel));
 
@@ -254,7 +238,6 @@ namespace FishNet.Managing.Server
             nob.ObjectId = _nextObjectId++;
             nob.Owner = owner ?? nob.Owner;
             Objects.Spawned[nob.ObjectId] = nob;
-            foreach (var b in nob.Behaviours) { Call(b.OnStartNetwork); Call(b.OnStartServer); }
             if (_local != null && _localClient && _localClient.IsLocal) _localClient.AddSpawned(nob);
             var frame = SpawnFrame(nob);
             foreach (var p in _peers.Values.ToList()) p.Send(frame);
@@ -272,23 +255,11 @@ namespace FishNet.Managing.Server
             if (ReferenceEquals(nob, null) || !Objects.Spawned.TryGetValue(nob.ObjectId, out var have) || !ReferenceEquals(have, nob)) return;
             Objects.Spawned.Remove(nob.ObjectId);
             if (_local != null && _localClient && _localClient.IsLocal) _localClient.RemoveSpawned(nob.ObjectId, false);
-            Stopped(nob);
             var w = new Writer(); w.WriteUInt8Unpacked(Frames.Despawn); w.WriteInt32(nob.ObjectId);
             var frame = w.ToArray();
             foreach (var p in _peers.Values.ToList()) p.Send(frame);
             if (destroy && nob) Destroy(nob.gameObject);
         }
-        public void Despawn(GameObject go, bool destroy = true) { if (go) Despawn(go.GetComponent<NetworkObject>(), destroy); }
-
-        internal void SendOwnership(NetworkObject nob)
-        {
-            var w = new Writer(); w.WriteUInt8Unpacked(Frames.Owner); w.WriteInt32(nob.ObjectId); w.WriteInt32(nob.Owner?.ClientId ?? -1);
-            var frame = w.ToArray();
-            foreach (var p in _peers.Values.ToList()) p.Send(frame);
-        }
-
-        static void Stopped(NetworkObject nob) { if (nob) foreach (var b in nob.Behaviours) { Call(b.OnStopServer); Call(b.OnStopNetwork); } }
-        internal static void Call(Action a) { try { a(); } catch (Exception e) { Debug.LogException(e); } }
 
         static byte[] SpawnFrame(NetworkObject nob)
         {
@@ -322,9 +293,6 @@ namespace FishNet.Managing.Client
         public event Action Connected, Disconnected;
         public event Action<string, byte[]> CustomReceived;
         public event Action<NetworkObject> ObjectSpawned, ObjectDespawned;
-        // Builds a joiner's copy of an object the host spawned (name, collection id, prefab id); by default the
-        // prefab from the same collection, else a bare GameObject with a NetworkObject.
-        public Func<string, ushort, ushort, NetworkObject> Instantiator;
 
         internal void StartLocal()
         {
@@ -369,9 +337,8 @@ namespace FishNet.Managing.Client
             Started = false;
             var spawned = Objects.Spawned.Values.ToList();
             Objects.Spawned.Clear(); _known.Clear();
-            foreach (var nob in spawned) if (nob) { Stopped(nob, local); ObjectDespawned?.Invoke(nob); if (!local) Destroy(nob.gameObject); }
+            foreach (var nob in spawned) if (nob) { ObjectDespawned?.Invoke(nob); if (!local) Destroy(nob.gameObject); }
             if (local) { IsLocal = false; if (_server) _server.RemoveLocal(); }
-            if (Connection != null) Connection.IsActive = false;
             if (was) Disconnected?.Invoke();
         }
 
@@ -381,7 +348,7 @@ namespace FishNet.Managing.Client
             if (clientId < 0) return null;
             if (Connection != null && Connection.ClientId == clientId) return Connection;
             if (IsLocal && NetworkManager.ServerManager.Clients.TryGetValue(clientId, out var c)) return c;
-            if (!_known.TryGetValue(clientId, out c)) _known[clientId] = c = new NetworkConnection(clientId) { NetworkManager = NetworkManager };
+            if (!_known.TryGetValue(clientId, out c)) _known[clientId] = c = new NetworkConnection(clientId);
             return c;
         }
 
@@ -391,7 +358,7 @@ namespace FishNet.Managing.Client
             switch (r.ReadUInt8Unpacked())
             {
                 case Frames.Welcome:
-                    Connection = new NetworkConnection(r.ReadInt32(), true) { NetworkManager = NetworkManager };
+                    Connection = new NetworkConnection(r.ReadInt32(), true);
                     Started = true;
                     Connected?.Invoke();
                     break;
@@ -407,7 +374,7 @@ namespace FishNet.Managing.Client
                     int id = r.ReadInt32(); ushort col = r.ReadUInt16(), pre = r.ReadUInt16(); int owner = r.ReadInt32();
                     var objName = r.ReadStringAllocated(); var pos = r.ReadVector3();
                     if (Objects.Spawned.TryGetValue(id, out var old) && old) return;
-                    var nob = (Instantiator ?? Build)(objName, col, pre);
+                    var nob = Build(objName, col, pre);
                     if (!nob) return;
                     nob.transform.position = pos;
                     nob.ObjectId = id; nob.SpawnableCollectionId = col; nob.PrefabId = pre;
@@ -418,16 +385,11 @@ namespace FishNet.Managing.Client
                 case Frames.Despawn:
                     RemoveSpawned(r.ReadInt32(), true);
                     break;
-                case Frames.Owner:
-                    if (Objects.Spawned.TryGetValue(r.ReadInt32(), out var o) && o)
-                    {
-                        var prev = o.Owner; o.Owner = GetConnection(r.ReadInt32());
-                        foreach (var b in o.Behaviours) ServerManager.Call(() => b.OnOwnershipClient(prev));
-                    }
-                    break;
             }
         }
 
+        // A joiner's copy of an object the host spawned: the prefab from the same collection, else a bare GameObject
+        // with a NetworkObject.
         NetworkObject Build(string objName, ushort collectionId, ushort prefabId)
         {
             var prefab = NetworkManager.GetPrefab(collectionId, prefabId);
@@ -438,7 +400,6 @@ namespace FishNet.Managing.Client
         internal void AddSpawned(NetworkObject nob)
         {
             Objects.Spawned[nob.ObjectId] = nob;
-            foreach (var b in nob.Behaviours) { if (!IsLocal) ServerManager.Call(b.OnStartNetwork); ServerManager.Call(b.OnStartClient); }
             ObjectSpawned?.Invoke(nob);
         }
 
@@ -447,19 +408,14 @@ namespace FishNet.Managing.Client
             if (!Objects.Spawned.TryGetValue(objectId, out var nob)) return;
             Objects.Spawned.Remove(objectId);
             if (!nob) return;
-            Stopped(nob, IsLocal);
             ObjectDespawned?.Invoke(nob);
             if (destroy) Destroy(nob.gameObject);
         }
 
         internal void Forget(NetworkObject nob) { if (Objects.Spawned.TryGetValue(nob.ObjectId, out var n) && ReferenceEquals(n, nob)) Objects.Spawned.Remove(nob.ObjectId); }
 
-        static void Stopped(NetworkObject nob, bool local) { foreach (var b in nob.Behaviours) { ServerManager.Call(b.OnStopClient); if (!local) ServerManager.Call(b.OnStopNetwork); } }
-
         public void RegisterBroadcast<T>(Action<T, Channel> handler) where T : struct, IBroadcast =>
             BroadcastHandlers.For<T>(_handlers).List.Add((handler, (c, o, ch) => handler((T)o, ch)));
-        public void UnregisterBroadcast<T>(Action<T, Channel> handler) where T : struct, IBroadcast =>
-            BroadcastHandlers.For<T>(_handlers).List.RemoveAll(e => Equals(e.key, handler));
 
         public void Broadcast<T>(T message, Channel channel = Channel.Reliable) where T : struct, IBroadcast => Send(Frames.OfBroadcast(message, channel));
         // The game world's own replication: a named message with bytes, to the server.

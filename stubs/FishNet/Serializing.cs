@@ -27,10 +27,6 @@ namespace FishNet.Serializing
     {
         byte[] _buf = new byte[64];
         int _len;
-        public int Length => _len;
-        public void Reset() => _len = 0;
-        public byte[] GetBuffer() => _buf;
-        public ArraySegment<byte> GetArraySegment() => new ArraySegment<byte>(_buf, 0, _len);
         public byte[] ToArray() => _buf.AsSpan(0, _len).ToArray();
         Span<byte> Take(int n)
         {
@@ -65,13 +61,10 @@ namespace FishNet.Serializing
     public class Reader
     {
         readonly byte[] _buf;
-        readonly int _start, _end;
+        readonly int _end;
         int _pos;
         public Reader(byte[] data) : this(data, 0, data.Length) { }
-        public Reader(ArraySegment<byte> segment) : this(segment.Array, segment.Offset, segment.Count) { }
-        public Reader(byte[] data, int offset, int count) { _buf = data; _start = _pos = offset; _end = offset + count; }
-        public int Position { get => _pos - _start; set => _pos = _start + value; }
-        public int Length => _end - _start;
+        public Reader(byte[] data, int offset, int count) { _buf = data; _pos = offset; _end = offset + count; }
         public int Remaining => _end - _pos;
         ReadOnlySpan<byte> Take(int n)
         {
@@ -90,10 +83,7 @@ namespace FishNet.Serializing
         public float ReadSingle() => BinaryPrimitives.ReadSingleLittleEndian(Take(4));
         public double ReadDouble() => BinaryPrimitives.ReadDoubleLittleEndian(Take(8));
         public string ReadStringAllocated() { int n = ReadInt32(); return n < 0 ? null : Encoding.UTF8.GetString(Take(n)); }
-        public string ReadString() => ReadStringAllocated();
-        public byte[] ReadBytesAllocated(int count) => Take(count).ToArray();
         public byte[] ReadBytesAndSizeAllocated() { int n = ReadInt32(); return n < 0 ? null : Take(n).ToArray(); }
-        public byte[] ReadRemaining() => Take(Remaining).ToArray();
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
         public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
         public T Read<T>() => Serializer<T>.Read(this);

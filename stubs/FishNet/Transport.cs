@@ -12,11 +12,10 @@ using FishNet.Transporting;
 namespace FishNet.Managing
 {
     // Frame = kind byte + body. Broadcast: type name, channel, payload. Welcome: client id. Spawn: object id,
-    // collection id, prefab id, owner id, name, position. Despawn: object id. Owner: object id, owner id.
-    // Custom: kind string, data.
+    // collection id, prefab id, owner id, name, position. Despawn: object id. Custom: kind string, data.
     internal static class Frames
     {
-        public const byte Welcome = 1, Broadcast = 2, Spawn = 3, Despawn = 4, Custom = 5, Owner = 6;
+        public const byte Welcome = 1, Broadcast = 2, Spawn = 3, Despawn = 4, Custom = 5;
         public static byte[] OfBroadcast<T>(T message, Channel channel)
         {
             var w = new Writer();

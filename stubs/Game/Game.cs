@@ -173,7 +173,6 @@ public static partial class GameInfo
         if (prefab is Creature c && !_allCreatures.Contains(c)) _allCreatures.Add(c);
     }
     public static void AddBait(BaitInfo b) => _allBaits.Add(b);
-    public static void Clear() { _allItems.Clear(); _idToSpawnable.Clear(); _nameToSpawnable.Clear(); _allCreatures.Clear(); _allBaits.Clear(); }
 }
 
 public static partial class ItemManager

@@ -11,7 +11,6 @@ namespace UnityEngine
     public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
     public enum CursorLockMode { None, Locked, Confined }
-    public enum FindObjectsSortMode { None, InstanceID }
     [AttributeUsage(AttributeTargets.Field)] public class SerializeField : Attribute { }
 
     public partial class Object
@@ -23,8 +22,6 @@ namespace UnityEngine
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => _id;
         public override string ToString() => name + " (" + GetType().Name + ")";
-        public override bool Equals(object o) => ReferenceEquals(this, o);
-        public override int GetHashCode() => _id;
 
         static bool Dead(Object o) => ReferenceEquals(o, null) || o._destroyed;
         public static bool operator ==(Object a, Object b) => Dead(a) || Dead(b) ? Dead(a) && Dead(b) : ReferenceEquals(a, b);
@@ -37,13 +34,10 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object o) { }
 
         public static T[] FindObjectsByType<T>() where T : Object => Engine.Live<T>().ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindObjectsByType<T>();
-        public static T FindFirstObjectByType<T>() where T : Object => Engine.Live<T>().FirstOrDefault();
 
         public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null, null, true);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, null, null, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Clone(original, parent, null, null, worldPositionStays);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, null, position, rotation, true);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Clone(original, parent, position, rotation, true);
 
         static T Clone<T>(T original, Transform parent, Vector3? pos, Quaternion? rot, bool worldStays) where T : Object
@@ -147,11 +141,9 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public Transform transform => (Transform)_components[0];
-        public GameObject gameObject => this;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params Type[] components) : this(name, true) { foreach (var t in components) AddComponent(t); }
         internal GameObject(string name, bool withTransform)
         {
             this.name = name;
@@ -184,14 +176,8 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => transform.GetComponent<T>();
-        public Component GetComponent(Type t) => transform.GetComponent(t);
-        public T[] GetComponents<T>() => transform.GetComponents<T>();
-        public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -213,7 +199,6 @@ namespace UnityEngine
         GameObject _gameObject;
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?.transform;
-        public string tag => _gameObject.tag;
         internal virtual void Attach(GameObject g) { _gameObject = g; name = g.name; Engine.Objects.Add(this); }
         internal virtual void InitCopy(GameObject g, Component original)
         {
@@ -222,8 +207,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { foreach (var c in gameObject._components) if (c is T t && !c._destroyed) return t; return default; }
-        public Component GetComponent(Type type) { foreach (var c in gameObject._components) if (type.IsInstanceOfType(c) && !c._destroyed) return c; return null; }
-        public T[] GetComponents<T>() => gameObject._components.Where(c => !c._destroyed).OfType<T>().ToArray();
         public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Collect<T>(transform, includeInactive).FirstOrDefault();
@@ -250,7 +233,6 @@ namespace UnityEngine
             get => _enabled;
             set { if (_enabled == value) return; _enabled = value; if (this is MonoBehaviour m && gameObject && gameObject.activeInHierarchy) Engine.Invoke(m, value ? "OnEnable" : "OnDisable"); }
         }
-        public bool isActiveAndEnabled => _enabled && gameObject && gameObject.activeInHierarchy;
     }
 
     public partial class MonoBehaviour : Behaviour
@@ -264,8 +246,6 @@ namespace UnityEngine
             if (enabled) Engine.Invoke(this, "OnEnable");
         }
         internal override void InitCopy(GameObject g, Component original) { base.InitCopy(g, original); _awoken = false; _started = false; }
-        public void Invoke(string method, float delay) => Engine.Later(delay, () => { if (this) Engine.Invoke(this, method); });
-        public void CancelInvoke() { }
     }
 
     public partial class Transform : Component, IEnumerable
@@ -284,13 +264,10 @@ namespace UnityEngine
         }
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => _children.Count;
         public Transform GetChild(int i) => _children[i];
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
         public Transform Find(string n) => _children.FirstOrDefault(c => c.name == n);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position; Quaternion rot = rotation; Vector3 scale = lossyScale;
@@ -310,7 +287,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -333,22 +309,13 @@ namespace UnityEngine
         }
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public void LookAt(Vector3 target) { var d = target - position; if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d); }
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void Rotate(float x, float y, float z) => _localRotation = _localRotation * Quaternion.Euler(x, y, z);
-        public void Translate(Vector3 d) => position += rotation * d;
     }
 
     public static class Time
     {
-        public static float time, deltaTime = 1f / 30f, unscaledTime, unscaledDeltaTime = 1f / 30f, realtimeSinceStartup, timeScale = 1f, fixedDeltaTime = 0.02f;
+        public static float time, deltaTime = 1f / 30f, unscaledTime, unscaledDeltaTime = 1f / 30f, realtimeSinceStartup, timeScale = 1f;
         public static int frameCount;
     }
 
@@ -356,13 +323,8 @@ namespace UnityEngine
     {
         static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>(), _down = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> _pending = new HashSet<KeyCode>();
-        public static Vector3 mousePosition;
         public static bool GetKey(KeyCode k) => _held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => _down.Contains(k);
-        public static bool GetKeyUp(KeyCode k) => false;
-        public static bool anyKeyDown => _down.Count > 0;
-        public static bool anyKey => _held.Count > 0;
-        public static bool GetMouseButtonDown(int b) => _down.Contains(KeyCode.Mouse0 + b);
         // The host presses keys for the next frame: held and pressed down in it, released after.
         public static void Press(params KeyCode[] keys) { foreach (var k in keys) _pending.Add(k); }
         internal static void BeginFrame() { _held.Clear(); _down.Clear(); foreach (var k in _pending) { _held.Add(k); _down.Add(k); } _pending.Clear(); }
@@ -372,7 +334,6 @@ namespace UnityEngine
     public static class Screen
     {
         public static int width = 1920, height = 1080;
-        public static float dpi = 96f;
     }
 
     public static class Cursor
@@ -384,16 +345,12 @@ namespace UnityEngine
     public static class Application
     {
         public static string persistentDataPath { get; set; } = "";
-        public static string dataPath { get; set; } = "";
-        public static bool isPlaying => true;
-        public static string version = "1.0";
         public static event Action quitting;
         internal static void RaiseQuitting() => quitting?.Invoke();
     }
 
     public static class Debug
     {
-        public static void Log(object o) => Engine.Print("[Info   :Unity] " + o);
         public static void LogWarning(object o) => Engine.Print("[Warning:Unity] " + o);
         public static void LogError(object o) => Engine.Print("[Error  :Unity] " + o);
         public static void LogException(Exception e) => Engine.Print("[Error  :Unity] " + e);
@@ -405,7 +362,6 @@ namespace UnityEngine
     {
         internal static readonly List<Object> Objects = new List<Object>();
         static readonly List<(Object obj, float at)> _destroys = new List<(Object, float)>();
-        static readonly List<(float at, Action act)> _later = new List<(float, Action)>();
         static readonly Dictionary<(Type, string), MethodInfo> _methods = new Dictionary<(Type, string), MethodInfo>();
         public static event Action<string> Printed;
         public static event Action BeforeUpdate;
@@ -431,7 +387,6 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
-        internal static void Later(float delay, Action a) => _later.Add((Time.time + delay, a));
 
         internal static void Destroy(Object o, float t)
         {
@@ -474,11 +429,6 @@ namespace UnityEngine
             foreach (var m in Running()) if (!m._started && !m._destroyed) { m._started = true; Invoke(m, "Start"); }
             foreach (var m in Running()) if (m._started) Invoke(m, "Update");
             foreach (var m in Running()) if (m._started) Invoke(m, "LateUpdate");
-            foreach (var (at, act) in _later.Where(l => l.at <= Time.time).ToList())
-            {
-                _later.Remove((at, act));
-                try { act(); } catch (Exception e) { Debug.LogException(e); }
-            }
             // As in Unity, a frame with input runs OnGUI for the input event and again for the repaint, so
             // what the input changed is drawn in the same frame.
             for (int pass = GUI.HasInput ? 2 : 1; pass > 0; pass--)

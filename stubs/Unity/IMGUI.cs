@@ -19,15 +19,12 @@ namespace UnityEngine
         public static Event current { get; internal set; } = new Event();
         public EventType type { get; set; } = EventType.Repaint;
         public Vector2 mousePosition { get; set; }
-        public void Use() => type = EventType.Used;
     }
 
     public class GUIContent
     {
         public static readonly GUIContent none = new GUIContent();
         public string text { get; set; } = "";
-        public string tooltip { get; set; } = "";
-        public Texture image { get; set; }
         public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
     }
@@ -95,26 +92,6 @@ namespace UnityEngine
             float w = lines.Max(l => l.Length) * CharW + padding.left + padding.right;
             float h = lines.Length * LineH + padding.top + padding.bottom;
             return new Vector2(fixedWidth > 0 ? fixedWidth : w, fixedHeight > 0 ? fixedHeight : h);
-        }
-
-        public float CalcHeight(GUIContent content, float width)
-        {
-            if (fixedHeight > 0) return fixedHeight;
-            int per = Math.Max(1, (int)((width - padding.left - padding.right) / CharW)), n = 0;
-            foreach (var line in Lines(content)) n += wordWrap ? Wrapped(line, per) : 1;
-            return n * LineH + padding.top + padding.bottom;
-        }
-
-        static int Wrapped(string line, int per)
-        {
-            int lines = 1, cur = 0;
-            foreach (var word in line.Split(' '))
-            {
-                if (cur > 0 && cur + 1 + word.Length > per) { lines++; cur = 0; }
-                cur += (cur > 0 ? 1 : 0) + word.Length;
-                while (cur > per) { lines++; cur -= per; }
-            }
-            return lines;
         }
     }
 
@@ -322,12 +299,8 @@ namespace UnityEngine
         // ---- controls
         public static void Label(Rect position, string text) => Add("Label", position, text);
         public static void Label(Rect position, string text, GUIStyle style) => Add("Label", position, text);
-        public static void Label(Rect position, GUIContent content) => Add("Label", position, content?.text);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Add("Label", position, content?.text);
 
-        public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
         public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
-        public static bool Button(Rect position, GUIContent content) => Button(position, content, skin.button);
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
             var c = Add("Button", position, content?.text);
@@ -340,9 +313,6 @@ namespace UnityEngine
             return false;
         }
 
-        public static string TextField(Rect position, string text) => TextField(position, text, -1, skin.textField);
-        public static string TextField(Rect position, string text, int maxLength) => TextField(position, text, maxLength, skin.textField);
-        public static string TextField(Rect position, string text, GUIStyle style) => TextField(position, text, -1, style);
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style)
         {
             text ??= "";
@@ -369,9 +339,7 @@ namespace UnityEngine
             return value;
         }
 
-        public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill, true, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image, scaleMode, true, 0f);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image, scaleMode, alphaBlend, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect)
             => DrawTexture(position, image, scaleMode, alphaBlend, imageAspect, color, 0f, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius)

@@ -14,7 +14,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency == 0 ? 0f : samples / (float)frequency;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
             => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[Math.Max(0, lengthSamples * channels)] };
         public bool SetData(float[] values, int offsetSamples)
@@ -24,13 +23,6 @@ namespace UnityEngine
             if (n > 0) Array.Copy(values, 0, data, start, n);
             return true;
         }
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            if (values == null || offsetSamples < 0) return false;
-            int start = offsetSamples * channels, n = Math.Min(values.Length, data.Length - start);
-            if (n > 0) Array.Copy(data, start, values, 0, n);
-            return true;
-        }
     }
 
     public partial class AudioSource : Behaviour
@@ -38,18 +30,10 @@ namespace UnityEngine
         bool playing; float startedAt;
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public float spatialBlend { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool loop { get; set; }
-        public bool mute { get; set; }
-        // Plays until stopped, or until the clip's length has passed (a looping source plays on).
-        public bool isPlaying => playing && clip != null && (loop || Time.time - startedAt < clip.length);
-        public float time => isPlaying ? Time.time - startedAt : 0f;
         public void Play() { playing = true; startedAt = Time.time; }
         public void Stop() => playing = false;
-        public void Pause() => playing = false;
-        public void PlayOneShot(AudioClip c, float volumeScale = 1f) { }
     }
 
     public partial class AssetBundle : Object
@@ -58,28 +42,20 @@ namespace UnityEngine
         public static AssetBundle LoadFromFile(string path) => null;
         public string[] GetAllAssetNames() => assets.Keys.ToArray();
         public T LoadAsset<T>(string name) where T : Object => name != null && assets.TryGetValue(name, out var o) ? o as T : null;
-        public Object LoadAsset(string name) => LoadAsset<Object>(name);
-        public void Unload(bool unloadAllLoadedObjects) => assets.Clear();
     }
 
     public partial class PhysicsMaterial : Object
     {
         public PhysicsMaterial() { name = ""; }
-        public PhysicsMaterial(string name) { this.name = name; }
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
     }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 
     public partial class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public PhysicsMaterial sharedMaterial { get; set; }
-        public PhysicsMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
 
@@ -112,31 +88,10 @@ namespace UnityEngine
     public partial class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
-        public float linearDamping { get; set; }
-        public float angularDamping { get; set; } = 0.05f;
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-        public Vector3 angularVelocity { get; set; }
         public Vector3 centerOfMass { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 worldCenterOfMass => transform.localToWorldMatrix.MultiplyPoint3x4(centerOfMass);
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion q) => rotation = q;
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            float m = mass > 0f ? mass : 1f;
-            linearVelocity = linearVelocity + mode switch
-            {
-                ForceMode.Force => force * (Time.fixedDeltaTime / m),
-                ForceMode.Acceleration => force * Time.fixedDeltaTime,
-                ForceMode.Impulse => force * (1f / m),
-                _ => force,
-            };
-        }
     }
 
     public struct RaycastHit
@@ -144,23 +99,17 @@ namespace UnityEngine
         public Collider collider { get; set; }
         public float distance { get; set; }
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     // There is no level geometry, so every cast misses.
     public static partial class Physics
     {
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         { hitInfo = default; return false; }
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         { hitInfo = default; return false; }
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new Collider[0];
     }
 
     public partial class Animation : Behaviour { }
@@ -172,9 +121,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
         public Camera worldCamera { get; set; }
-        public int sortingOrder { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public bool isRootCanvas => rootCanvas == this;
         // The topmost Canvas up the hierarchy (this one when none is above it).
         public Canvas rootCanvas
         {
@@ -190,8 +136,6 @@ namespace UnityEngine
     public partial class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
     }
 
     public partial class RectTransform : Transform
@@ -250,7 +194,6 @@ namespace UnityEngine.InputSystem
     {
         public readonly List<InputAction> actionList = new List<InputAction>();
         public void Add(InputAction action) => actionList.Add(action);
-        public InputAction FindAction(string nameOrId) => actionList.FirstOrDefault(a => string.Equals(a.name, nameOrId, StringComparison.OrdinalIgnoreCase));
         public IEnumerator<InputAction> GetEnumerator() => actionList.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -262,15 +205,12 @@ namespace UnityEngine.InputSystem
         { this.name = name; bindings = (bindingPaths ?? new string[0]).Select(p => new InputBinding { path = p }).ToArray(); }
         public string name { get; set; }
         public InputBinding[] bindings { get; set; } = new InputBinding[0];
-        public void AddBinding(string path) => bindings = bindings.Append(new InputBinding { path = path }).ToArray();
     }
 
     public struct InputBinding
     {
-        public string name { get; set; }
         public string path { get; set; }
         public string overridePath { get; set; }
         public string effectivePath => string.IsNullOrEmpty(overridePath) ? path : overridePath;
-        public override string ToString() => effectivePath;
     }
 }

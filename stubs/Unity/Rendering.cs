@@ -86,20 +86,12 @@ namespace UnityEngine
         public bool HasProperty(string p) => Declares(p) || colors.ContainsKey(p) || vectors.ContainsKey(p) || floats.ContainsKey(p) || textures.ContainsKey(p);
         public void SetColor(string p, Color c) { colors[p] = c; vectors.Remove(p); }
         public Color GetColor(string p) => colors.TryGetValue(p, out var c) ? c : vectors.TryGetValue(p, out var v) ? new Color(v.x, v.y, v.z, v.w) : new Color(1f, 1f, 1f, 1f);
-        public void SetVector(string p, Vector4 v) { vectors[p] = v; colors.Remove(p); }
         public Vector4 GetVector(string p) => vectors.TryGetValue(p, out var v) ? v : colors.TryGetValue(p, out var c) ? new Vector4(c.r, c.g, c.b, c.a) : new Vector4(0f, 0f, 0f, 0f);
         public void SetFloat(string p, float f) => floats[p] = f;
         public float GetFloat(string p) => floats.TryGetValue(p, out var f) ? f : 0f;
         public void SetInt(string p, int i) => floats[p] = i;
-        public int GetInt(string p) => (int)GetFloat(p);
-        public void SetInteger(string p, int i) => floats[p] = i;
-        public int GetInteger(string p) => (int)GetFloat(p);
         public void SetTexture(string p, Texture t) => textures[p] = t;
         public Texture GetTexture(string p) => textures.TryGetValue(p, out var t) ? t : null;
-        public void EnableKeyword(string k) => keywords.Add(k);
-        public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
-        public string[] GetTexturePropertyNames() => textures.Keys.ToArray();
         public void CopyPropertiesFromMaterial(Material m)
         {
             _shader = m._shader; renderQueue = m.renderQueue;
@@ -122,7 +114,6 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; }
         public bool isReadable { get; set; } = true;
         public Bounds bounds { get; set; }
-        public int vertexCount => _vertices.Length;
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set { _vertices = Copy(value); RecalculateBounds(); } }
         public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = Copy(value); }
         public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = Copy(value); }
@@ -148,12 +139,6 @@ namespace UnityEngine
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetNormals(List<Vector3> n) => _normals = n.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) _uv = uvs.ToArray(); else if (channel == 1) _uv2 = uvs.ToArray(); }
-        public void SetColors(List<Color32> c) => _colors32 = c.ToArray();
-        public void Clear(bool keepVertexLayout = true)
-        {
-            _vertices = new Vector3[0]; _normals = new Vector3[0]; _uv = new Vector2[0]; _uv2 = new Vector2[0]; _colors32 = new Color32[0];
-            subMeshes = new[] { new int[0] }; bounds = default;
-        }
         public void RecalculateBounds()
         {
             if (_vertices.Length == 0) { bounds = default; return; }
@@ -175,28 +160,11 @@ namespace UnityEngine
             _normals = n;
         }
         public void RecalculateTangents() { }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
-        internal Mesh Duplicate() => new Mesh
-        {
-            name = name, indexFormat = indexFormat, _vertices = Copy(_vertices), _normals = Copy(_normals), _uv = Copy(_uv), _uv2 = Copy(_uv2),
-            _colors32 = Copy(_colors32), subMeshes = subMeshes.Select(Copy).ToArray(), bounds = bounds,
-        };
     }
 
     public partial class MeshFilter : Component
     {
-        bool owned;
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh == null) { sharedMesh = new Mesh(); owned = true; }
-                else if (!owned) { var m = sharedMesh.Duplicate(); m.name = sharedMesh.name + " Instance"; sharedMesh = m; owned = true; }
-                return sharedMesh;
-            }
-            set { sharedMesh = value; owned = true; }
-        }
     }
 
     public partial class Renderer : Component
@@ -229,7 +197,6 @@ namespace UnityEngine
             return mats[i] = copy;
         }
         protected virtual Mesh BoundsMesh => GetComponent<MeshFilter>()?.sharedMesh;
-        public Bounds localBounds => BoundsMesh is Mesh m && m ? m.bounds : new Bounds(Vector3.zero, Vector3.zero);
         public Bounds bounds
         {
             get
@@ -250,8 +217,6 @@ namespace UnityEngine
     public partial class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
         protected override Mesh BoundsMesh => sharedMesh;
     }
 
@@ -261,11 +226,8 @@ namespace UnityEngine
         public Color endColor { get; set; } = new Color(1f, 1f, 1f, 1f);
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public float time { get; set; } = 5f;
-        public float minVertexDistance { get; set; } = 0.1f;
         public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
         public int clearCount { get; private set; }
         public void Clear() => clearCount++;
     }
@@ -284,22 +246,12 @@ namespace UnityEngine
         Renderer[] renderers = new Renderer[0];
         int[] counts = new int[0];
         float[] heights = new float[0];
-        public bool enabled { get; set; } = true;
-        public int lodCount => counts.Length;
         public LOD[] GetLODs()
         {
             var r = new LOD[counts.Length];
             for (int i = 0, at = 0; i < r.Length; at += counts[i], i++) r[i] = new LOD(heights[i], renderers.Skip(at).Take(counts[i]).ToArray());
             return r;
         }
-        public void SetLODs(LOD[] lods)
-        {
-            lods ??= new LOD[0];
-            renderers = lods.SelectMany(l => l.renderers ?? new Renderer[0]).ToArray();
-            counts = lods.Select(l => l.renderers?.Length ?? 0).ToArray();
-            heights = lods.Select(l => l.screenRelativeTransitionHeight).ToArray();
-        }
-        public void RecalculateBounds() { }
     }
 
     public partial class Texture : Object
@@ -310,20 +262,12 @@ namespace UnityEngine
         public int height => h;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
-        public virtual bool isReadable => true;
         internal void Init(int width, int height) { w = Math.Max(0, width); h = Math.Max(0, height); px = new Color[w * h]; }
-        internal Color Sample(int x, int y)
-        {
-            if (wrapMode == TextureWrapMode.Repeat) { x = ((x % w) + w) % w; y = ((y % h) + h) % h; }
-            else { x = Math.Clamp(x, 0, w - 1); y = Math.Clamp(y, 0, h - 1); }
-            return px[y * w + x];
-        }
     }
 
     public partial class Texture2D : Texture
     {
-        static Texture2D _white, _black;
+        static Texture2D _white;
         bool readable = true;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -332,10 +276,8 @@ namespace UnityEngine
 
         public TextureFormat format { get; private set; }
         public int mipmapCount { get; private set; }
-        public override bool isReadable => readable;
         public int applyCount { get; private set; }
         public static Texture2D whiteTexture => _white ? _white : (_white = Filled(new Color(1f, 1f, 1f, 1f), "UnityWhite"));
-        public static Texture2D blackTexture => _black ? _black : (_black = Filled(new Color(0f, 0f, 0f, 1f), "UnityBlack"));
         static Texture2D Filled(Color c, string name)
         {
             var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
@@ -345,35 +287,15 @@ namespace UnityEngine
 
         void CheckReadable() { if (!readable) throw new InvalidOperationException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts."); }
         public void SetPixel(int x, int y, Color c) { CheckReadable(); if (x >= 0 && y >= 0 && x < w && y < h) px[y * w + x] = c; }
-        public Color GetPixel(int x, int y) { CheckReadable(); return w == 0 || h == 0 ? default : Sample(x, y); }
-        public Color GetPixelBilinear(float u, float v) => GetPixel((int)MathF.Floor(u * w), (int)MathF.Floor(v * h));
         public Color[] GetPixels() { CheckReadable(); return (Color[])px.Clone(); }
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckReadable();
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = px[(y + j) * w + x + i];
-            return r;
-        }
         public void SetPixels(Color[] colors)
         {
             CheckReadable();
             if (colors == null || colors.Length < px.Length) throw new ArgumentException($"Texture '{name}': SetPixels needs {px.Length} colours, got {colors?.Length ?? 0}");
             Array.Copy(colors, px, px.Length);
         }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            CheckReadable();
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
-        }
-        public Color32[] GetPixels32() => GetPixels().Select(c => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a))).ToArray();
-        public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f)).ToArray());
-        static byte ToByte(float f) => (byte)Math.Clamp((int)MathF.Round(f * 255f), 0, 255);
         public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { CheckReadable(); applyCount++; if (makeNoLongerReadable) readable = false; }
-        public bool Reinitialize(int width, int height) { Init(width, height); return true; }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { Init(width, height); this.format = format; return true; }
         internal void MarkNonReadable() => readable = false;
         internal void Load(int width, int height, Color[] pixels) { w = width; h = height; px = pixels; format = TextureFormat.RGBA32; readable = true; }
 
@@ -404,8 +326,6 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public RenderTextureReadWrite readWrite { get; private set; }
-        public bool IsCreated() => true;
-        public bool Create() => true;
         public void Release() { }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
@@ -433,7 +353,6 @@ namespace UnityEngine
                     dest.px[y * dest.w + x] = source.px[sy * source.w + sx];
                 }
         }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
     }
 
     public static partial class ImageConversion
@@ -481,7 +400,6 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public float depth { get; set; }
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public RenderTexture targetTexture { get; set; }
@@ -490,7 +408,6 @@ namespace UnityEngine
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
         public float aspect { get => _aspect ?? (pixelHeight == 0 ? 1f : pixelWidth / (float)pixelHeight); set => _aspect = value; }
-        public void ResetAspect() => _aspect = null;
 
         // Perspective (or orthographic) projection: x, y in pixels from the bottom left, z the distance in front (negative behind).
         public Vector3 WorldToScreenPoint(Vector3 position)
@@ -518,20 +435,14 @@ namespace UnityEngine
         public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; } = LightShadows.None;
         public int cullingMask { get; set; } = -1;
     }
 
     public partial class ParticleSystem : Component
     {
-        bool emissionEnabled = true, playing;
-        public bool isPlaying => playing;
-        public bool isEmitting => playing && emissionEnabled;
+        bool emissionEnabled = true;
         public EmissionModule emission => new EmissionModule(this);
-        public void Play(bool withChildren = true) { playing = true; if (withChildren) foreach (var c in GetComponentsInChildren<ParticleSystem>(true)) c.playing = true; }
-        public void Stop(bool withChildren = true) { playing = false; if (withChildren) foreach (var c in GetComponentsInChildren<ParticleSystem>(true)) c.playing = false; }
-        public void Clear(bool withChildren = true) { }
 
         public struct EmissionModule
         {
