@@ -207,7 +207,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { foreach (var c in gameObject._components) if (c is T t && !c._destroyed) return t; return default; }
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Collect<T>(transform, includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
