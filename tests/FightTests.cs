@@ -180,6 +180,9 @@ public class FightTests
         }
         TestWorld.Key(KeyCode.E);
         Assert.True(fish.Holder);
+        TestWorld.Key(KeyCode.Escape);
+        Assert.True(PauseManager.IsPaused);
+        TestWorld.Key(KeyCode.Escape);
     }
 
     // ---- the rules ----

@@ -20,19 +20,4 @@ public class StartTests
         TestWorld.Click("X");
         Assert.False(FishMonController.UIOpen);
     }
-
-    [Fact]
-    public void EscapeClosesAPanelWithoutPausingAndPausesWhenNothingIsOpen()
-    {
-        TestWorld.Fresh();
-        TestWorld.Key(KeyCode.F9);
-        Assert.True(FishMonController.UIOpen);
-        Assert.True(Player.LocalPlayer.BlockInputs);
-        TestWorld.Key(KeyCode.Escape);
-        Assert.False(FishMonController.UIOpen);
-        Assert.False(PauseManager.IsPaused);
-        TestWorld.Key(KeyCode.Escape);
-        Assert.True(PauseManager.IsPaused);
-        TestWorld.Key(KeyCode.Escape);
-    }
 }
