@@ -70,11 +70,16 @@ public class CatchingTests
             var c = World.Hook("Mackerel"); Engine.Frame();
             Assert.Contains("Catch chance about " + Catching.Estimate(c, false).ToString("P0") + ".", TestWorld.Screen);
             World.Pickup(); Engine.Frame();
-            for (int i = 0; i < 4; i++) Catch("Mackerel");   // 5 % each: at least one breaks free
-            int broke = TestWorld.Log.Count(l => l.Contains("Mackerel broke free"));
+            int broke = 0;
+            for (int i = 0; i < 5; i++)   // 5 % each: at least one breaks free
+            {
+                if (i > 0) Catch("Mackerel");
+                if (FishMonStorage.Party.Count + broke > i) continue;
+                broke++;
+                Assert.Contains("Oh no! The Mackerel broke free!", TestWorld.Screen);
+            }
+            Assert.Equal(broke, TestWorld.Log.Count(l => l.Contains("Mackerel broke free")));
             Assert.InRange(broke, 1, 5);
-            Assert.Equal(5 - broke, FishMonStorage.Party.Count);
-            Assert.Contains("Oh no! The Mackerel broke free!", TestWorld.Screen);
         });
     }
 
