@@ -102,11 +102,12 @@ namespace HowToFishMon
             var player = Player.LocalPlayer;
             if (!boss || boss.IsDead || !player) return;
 
+            int hpBefore = boss.Hp;
             // Only non-boss creatures are knocked back.
             CallLocalHit(boss, point, dir, player, amount, b.IsBoss ? Vector3.zero : dir * 4f);
             // The damage number is only display, so a failure here is swallowed after the hit has
             // landed.
-            try { PlayerUI.AddDamageNumber(point, amount, boss.Hp - amount <= 0); }
+            try { PlayerUI.AddDamageNumber(point, amount, hpBefore - amount <= 0); }
             catch { }
         }
 

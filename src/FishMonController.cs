@@ -1401,8 +1401,8 @@ namespace HowToFishMon {
         }
 
         private void TeachMove(FishMon m, Move mv) {
-            m.BeginCustomMoves();
-            List<string> known = m.KnownMoves;
+            // The moveset turns custom only once a move is taught.
+            List<string> known = m.KnownMoves ?? m.GetMoves().Select(x => x.Name).ToList();
             // A chosen filled slot is replaced. Without one, the move fills a free slot. With all
             // 4 slots full, nothing changes until a slot is picked.
             if (_moveSlot >= 0 && _moveSlot < known.Count) {
@@ -1416,6 +1416,7 @@ namespace HowToFishMon {
                 ShowToast("All 4 move slots are full. Click the slot you want to replace first.");
                 return;
             }
+            m.KnownMoves = known;
             _moveSlot = -1;
             MovesChanged(m);
         }

@@ -227,8 +227,9 @@ namespace HowToFishMon
             int fixedUp = 0;
             foreach (var m in Party.Concat(Box))
             {
-                // Custom species keep the types their .def declares, nothing to re-read here.
-                if (Api.FishMonAPI.Get(m.SpeciesKey) != null) continue;
+                // Custom species keep the types their .def declares, nothing to re-read here. One whose
+                // mod is gone keeps its own: its old item id may now belong to another species.
+                if (!string.IsNullOrEmpty(m.SpeciesKey)) continue;
 
                 Creature c = null;
                 try { c = GameInfo.IDToItem(m.SpeciesId)?.GetComponent<Creature>(); } catch { }

@@ -87,15 +87,18 @@ namespace HowToFishMon
         {
             if (!FromHost) { Plugin.Instance.Config.Save(); return; }
             var host = Current();
-            Set(_own);
+            Set(_own, true);
             try { Plugin.Instance.Config.Save(); }
-            finally { Set(host); }
+            finally { Set(host, true); }
         }
 
-        /// <summary>Sets the synced entries found in values. QuietSettings keeps the HP rule from rescaling on each swap.</summary>
-        private static void Set(Dictionary<string, string> values)
+        /// <summary>
+        /// Sets the synced entries found in values. A change of the HP rule rescales current HP once,
+        /// unless quiet (QuietSettings) for a brief swap that is put back at once.
+        /// </summary>
+        private static void Set(Dictionary<string, string> values, bool quiet = false)
         {
-            Plugin.QuietSettings = true;
+            Plugin.QuietSettings = quiet;
             try
             {
                 foreach (var e in Presets.SyncedEntries)

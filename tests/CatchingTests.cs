@@ -120,10 +120,10 @@ public class CatchingTests
             With(Plugin.CatchDifficulty, 2f, () => Assert.Equal(1f - (1f - atHi) * 2f, Catching.Chance(cod, hi, false), 3));
             With(Plugin.CatchDifficulty, 100f, () => Assert.Equal(0.05f, Catching.Chance(cod, hi, false), 3));
         });
-        // Under a preset, island 1 gives Lv. 3 to 8; Custom uses MinCatchLevel..MaxCatchLevel.
+        // Under a preset, island 1 gives Lv. 3 to 8; Custom uses MinCatchLevel..MaxCatchLevel. A 10 kg Halibut weighs 8 to 12 kg.
         With(Plugin.SettingsPreset, Preset.Normal, () =>
         {
-            for (int i = 0; i < 4; i++) Assert.InRange(CatchSure("Mackerel").Level, 3, 8);
+            for (int i = 0; i < 4; i++) { var m = CatchSure("Halibut"); Assert.InRange(m.Level, 3, 8); Assert.InRange(m.Weight, 8f, 12f); }
         });
         With(Plugin.SettingsPreset, Preset.Custom, () => With(Plugin.MinCatchLevel, 12, () => With(Plugin.MaxCatchLevel, 12, () =>
             Assert.Equal(12, CatchSure("Mackerel").Level))));

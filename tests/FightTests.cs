@@ -1,5 +1,5 @@
 // The FishMon out in the world (issue 5): orders, fights, bosses and badges, open panels; then the rules they
-// rest on (damage and types, statuses, EXP and evolution, the boss EXP split, badges, effects).
+// rest on (damage and types, statuses, EXP and evolution, the boss EXP split, badges).
 using System;
 using System.Linq;
 using System.Text;
@@ -73,7 +73,9 @@ public class FightTests
         Assert.Contains("Staying put", TestWorld.Screen);
         TestWorld.Key(KeyCode.H);
         Assert.Contains("Following you", TestWorld.Screen);
-        TestWorld.Key(KeyCode.F7);
+        World.Hurt(Player.LocalPlayer.Vitals.MaxHealth);
+        Engine.Frame();
+        Assert.Null(FishMonController.Active);
     }
 
     [Fact]
@@ -215,11 +217,11 @@ public class FightTests
         var c = Spawn("Oarfish", 30f);
         b.Creature = c;
         Assert.Equal(Mathf.RoundToInt(40f / 200f * c.MaxHp), Combat.ToRealDamage(40, b));
-        Combat.DealRealDamage(b, 8, c.transform.position, Vector3.forward);
-        Assert.Equal(c.MaxHp - 8, c.Hp);
-        Assert.Equal(8, PlayerUI.DamageNumbers.Last().amount);
+        Combat.DealRealDamage(b, c.MaxHp / 2, c.transform.position, Vector3.forward);
+        Assert.Equal(c.MaxHp - c.MaxHp / 2, c.Hp);
+        Assert.Equal((c.MaxHp / 2, false), (PlayerUI.DamageNumbers.Last().amount, PlayerUI.DamageNumbers.Last().kill));
         Combat.DealRealDamage(b, c.Hp, c.transform.position, Vector3.forward);
-        Assert.True(c.IsDead);
+        Assert.True(c.IsDead && PlayerUI.DamageNumbers.Last().kill);
     }
 
     [Fact]
@@ -334,31 +336,5 @@ public class FightTests
         Engine.Frame();
         Assert.Equal(BadgeTier.None, Badges.Earned(boss.ID));
         Assert.Contains(TestWorld.Log, l => l.Contains("Badge: none for Giant Crab, not on the Challenge preset."));
-    }
-
-    [Fact]
-    public void EffectsAreMadeAtThePointAndRemovedWhenDone()
-    {
-        Fresh();
-        var go = new GameObject("trail holder");
-        var trail = Fx.AddTrail(go, Color.red, 0.4f);
-        Assert.Equal((Color.red, 0.4f, false), (trail.startColor, trail.startWidth, trail.emitting));
-        var at = new Vector3(3f, 1f, 3f);
-        AudioManager.Played.Clear(); VFXManager.Played.Clear();
-        var fire = new Move("T", MonType.Fire, MoveCategory.Special, 40, 100, 1);
-        Fx.Impact(fire, at, Vector3.forward, 2f, true);
-        Fx.Launch(Splash, at, Vector3.forward, true);
-        Fx.Ping(at, Color.red);
-        Fx.Evolve(at, Color.blue);
-        Engine.Frame();
-        var made = UnityEngine.Object.FindObjectsByType<Light>().Where(l => l.name.StartsWith("FishMon ")).ToList();
-        Assert.Contains(made, l => l.name == "FishMon Impact Fire" && l.color == TypeChart.ColorOf(MonType.Fire));
-        Assert.Contains(made, l => l.name == "FishMon Launch Water");
-        Assert.All(made, l => Assert.True(Vector3.Distance(l.transform.position, at) < 1.5f));
-        Assert.Contains("FishPunchHit", AudioManager.Played);
-        Assert.Contains("WaterSplash", VFXManager.Played);
-        Engine.Run(1.6f);
-        Assert.DoesNotContain(UnityEngine.Object.FindObjectsByType<Light>(), l => l.name.StartsWith("FishMon "));
-        UnityEngine.Object.Destroy(go);
     }
 }

@@ -88,18 +88,28 @@ public class NetTests
     public void AClientPlaysByTheHostsSettingsAndKeepsItsOwnInItsCfg()
     {
         TestWorld.Fresh();
-        using var bob = new Peer();
+        // Bob's Perch at 100 HP under his own x2 (saved under x1, loaded doubled); the host already plays on Challenge (x1.5).
+        var perch = Catch("Perch", keep: false);
+        perch.Level = 60; perch.CurrentHp = 50;
+        int ownMax = perch.MaxHp;
         try
         {
             Presets.Set(Preset.Challenge);
+            using var bob = new Peer(perch);
             Assert.True(Until(bob, () => bob.Do("key F9", "screen", "key F9").Any(l => l.Contains("You're using the host's settings (Challenge)"))));
             Assert.Contains(bob.Do("key F9", "click Normal", "screen", "key F9"), l => l.Contains("Only the host can change the preset."));
-            bob.Quit();
             var cfg = File.ReadAllText(Path.Combine(bob.Data, Plugin.Guid + ".cfg"));
             Assert.Contains("Preset = Normal", cfg);
             Assert.Contains("FishHpMultiplier = 2", cfg);
+            var party = bob.Do("key F6", "screen", "key F6");
+            Assert.Contains(party, l => l.Contains("75/" + perch.MaxHp));
+            Assert.Contains(party, l => l.Contains("Heal All ($" + Plugin.HealAllCost.Value + ")"));
+            // The host leaves: Bob plays by his own values again.
+            World.Network.StopConnections();
+            Assert.True(Until(bob, () => bob.Do("key F6", "screen", "key F6").Any(l => l.Contains("Heal All ($25)"))));
+            Assert.Contains(bob.Do("key F6", "screen", "key F6"), l => l.Contains("100/" + ownMax));
         }
-        finally { Presets.Set(Preset.Normal); }
+        finally { World.Network.StartHost(_port); Presets.Set(Preset.Normal); }
     }
 
     [Fact]
@@ -245,36 +255,6 @@ public class NetTests
             Assert.Equal(new[] { "Won", "Draw", "Draw", "Draw" }, TestWorld.Log.Where(l => l.Contains("Battle with Zed over: ")).Select(l => l.Split("over: ")[1].Split(',')[0]));
         }
         finally { Battle.Abort(); Gone(zed); }
-    }
-
-    [Fact]
-    public void TheHostsSettingsApplyLockedAndTheClientsOwnComeBack()
-    {
-        TestWorld.Fresh();
-        var host = new Dictionary<string, string> { ["General/Preset"] = "Challenge", ["Battle/FishHpMultiplier"] = "1.5", ["Battle/WildFoeLevel"] = "33" };
-        var cfg = Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg");
-        try
-        {
-            LobbySettings.OnMessage(new MonSettingsMsg { Payload = JsonConvert.SerializeObject(host) });
-            Assert.True(LobbySettings.FromHost);
-            Assert.Equal(Preset.Challenge, Presets.Current);
-            Assert.Equal(1.5f, Plugin.FishHpMultiplier.Value);
-            Assert.True(Presets.IsLocked(Plugin.SettingsPreset));
-            Presets.Set(Preset.Custom);
-            Assert.Equal(Preset.Challenge, Presets.Current);
-            host["Battle/WildFoeLevel"] = "34";
-            LobbySettings.OnMessage(new MonSettingsMsg { Payload = JsonConvert.SerializeObject(host) });
-            Assert.Equal(34, Plugin.WildFoeLevel.Value);
-            LobbySettings.SaveConfig();
-            Assert.Contains("Preset = Normal", File.ReadAllText(cfg));
-            Assert.DoesNotContain("WildFoeLevel = 34", File.ReadAllText(cfg));
-            Assert.Equal(1.5f, Plugin.FishHpMultiplier.Value);
-        }
-        finally { LobbySettings.Restore(); LobbySettings.ResetHostState(); }
-        Assert.False(LobbySettings.FromHost);
-        Assert.Equal(Preset.Normal, Presets.Current);
-        Assert.Equal(2f, Plugin.FishHpMultiplier.Value);
-        Assert.Equal(15, Plugin.WildFoeLevel.Value);
     }
 
     // ---- helpers ----

@@ -141,6 +141,9 @@ public class PartyTests
         Click("Moves");
         var auto = cod.GetMoves();
         var teach = Moves.PoolFor(cod.Type1, cod.Type2).First(m => m.LearnLevel <= cod.Level && !auto.Contains(m));
+        ClickOn(teach.Name);
+        Assert.Contains("All 4 move slots are full", TestWorld.Screen);
+        Assert.Null(cod.KnownMoves);
         ClickOn(auto[0].Name);
         ClickOn(teach.Name);
         Assert.Equal(new[] { teach.Name }.Concat(auto.Skip(1).Select(m => m.Name)), cod.KnownMoves);

@@ -140,10 +140,12 @@ public class SpeciesTests
         TestWorld.Fresh();
         var def = FishMonAPI.Get(SparkfinKey);
         FishMonStorage.Party.Add(new FishMon { SpeciesKey = def.Key, SpeciesId = 5, SpeciesName = "Glimmerjel", BaseSpecies = "Glimmerjel" });
-        FishMonStorage.Party.Add(new FishMon { SpeciesKey = "gone.oldfin", SpeciesId = 200, SpeciesName = "Oldfin", BaseSpecies = "Oldfin" });
+        // A species whose mod is gone keeps its types, though its old id is now the Cod's.
+        FishMonStorage.Party.Add(new FishMon { SpeciesKey = "gone.oldfin", SpeciesId = World.Prefab("Cod").ID, SpeciesName = "Oldfin", BaseSpecies = "Oldfin", Type1 = MonType.Ghost, Type2 = MonType.Rock });
         FishMonStorage.Save();
         FishMonStorage.Load();
-        Assert.Equal(new[] { (def.RuntimeItemId, "Sparkfin"), ((byte)200, "Oldfin") }, FishMonStorage.Party.Select(m => (m.SpeciesId, m.SpeciesName)));
+        Assert.Equal(new[] { (def.RuntimeItemId, "Sparkfin"), (World.Prefab("Cod").ID, "Oldfin") }, FishMonStorage.Party.Select(m => (m.SpeciesId, m.SpeciesName)));
+        Assert.Equal((MonType.Ghost, MonType.Rock), (FishMonStorage.Party[1].Type1, FishMonStorage.Party[1].Type2));
         Assert.Contains("[Info   :FishMon] 1 FishMon of custom species had a new item id this session, fixed.", TestWorld.Log);
     }
 

@@ -36,10 +36,9 @@ namespace BepInEx.Bootstrap
                     Dependencies = t.GetCustomAttributes<BepInDependency>(true).ToList() });
             }
             var loaded = new List<BaseUnityPlugin>();
-            foreach (var info in Order(found))
+            foreach (var info in found)
             {
                 var guid = info.Metadata.GUID;
-                if (PluginInfos.TryGetValue(guid, out var have) && have.Instance) { Log.LogWarning($"Skipping [{info}] because a plugin with GUID {guid} is already loaded."); continue; }
                 var missing = info.Dependencies.FirstOrDefault(d => (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0 && !PluginInfos.ContainsKey(d.DependencyGUID));
                 if (missing != null) { Log.LogError($"Could not load [{info}] because it has a missing dependency: {missing.DependencyGUID}"); continue; }
                 Log.LogInfo($"Loading [{info}]");
@@ -58,22 +57,6 @@ namespace BepInEx.Bootstrap
                 }
             }
             return loaded;
-        }
-
-        // Plug-ins that depend on another plug-in in the same set come after it.
-        static IEnumerable<PluginInfo> Order(List<PluginInfo> found)
-        {
-            var byGuid = found.GroupBy(p => p.Metadata.GUID).ToDictionary(g => g.Key, g => g.First());
-            var done = new HashSet<string>();
-            var result = new List<PluginInfo>();
-            void Visit(PluginInfo p, int depth)
-            {
-                if (depth > found.Count || !done.Add(p.Metadata.GUID)) return;
-                foreach (var d in p.Dependencies) if (byGuid.TryGetValue(d.DependencyGUID, out var dep)) Visit(dep, depth + 1);
-                result.Add(p);
-            }
-            foreach (var p in found.OrderBy(p => p.Metadata.GUID, StringComparer.Ordinal)) Visit(p, 0);
-            return result.Concat(found.Where(p => !result.Contains(p)));
         }
 
         static IEnumerable<Type> SafeTypes(Assembly a)

@@ -205,7 +205,7 @@ namespace FishNet.Managing.Server
         }
 
         public void RegisterBroadcast<T>(Action<NetworkConnection, T, Channel> handler, bool requireAuthentication = true) where T : struct, IBroadcast =>
-            BroadcastHandlers.For<T>(_handlers).List.Add((handler, (c, o, ch) => handler(c, (T)o, ch)));
+            BroadcastHandlers.For<T>(_handlers).List.Add((c, o, ch) => handler(c, (T)o, ch));
 
         public void Broadcast<T>(NetworkConnection connection, T message, bool requireAuthenticated = true, Channel channel = Channel.Reliable) where T : struct, IBroadcast =>
             SendTo(new[] { connection }, Frames.OfBroadcast(message, channel));
@@ -415,7 +415,7 @@ namespace FishNet.Managing.Client
         internal void Forget(NetworkObject nob) { if (Objects.Spawned.TryGetValue(nob.ObjectId, out var n) && ReferenceEquals(n, nob)) Objects.Spawned.Remove(nob.ObjectId); }
 
         public void RegisterBroadcast<T>(Action<T, Channel> handler) where T : struct, IBroadcast =>
-            BroadcastHandlers.For<T>(_handlers).List.Add((handler, (c, o, ch) => handler((T)o, ch)));
+            BroadcastHandlers.For<T>(_handlers).List.Add((c, o, ch) => handler((T)o, ch));
 
         public void Broadcast<T>(T message, Channel channel = Channel.Reliable) where T : struct, IBroadcast => Send(Frames.OfBroadcast(message, channel));
         // The game world's own replication: a named message with bytes, to the server.

@@ -35,7 +35,7 @@ namespace FishNet.Managing
     internal sealed class BroadcastHandlers
     {
         public Func<Reader, object> Read;
-        public readonly List<(Delegate key, Action<NetworkConnection, object, Channel> run)> List = new List<(Delegate, Action<NetworkConnection, object, Channel>)>();
+        public readonly List<Action<NetworkConnection, object, Channel>> List = new List<Action<NetworkConnection, object, Channel>>();
         public static BroadcastHandlers For<T>(Dictionary<string, BroadcastHandlers> table)
         {
             var name = typeof(T).FullName;
@@ -45,7 +45,7 @@ namespace FishNet.Managing
         public void Dispatch(NetworkConnection from, Reader r, Channel ch)
         {
             var msg = Read(r);
-            foreach (var (_, run) in List.ToArray())
+            foreach (var run in List.ToArray())
                 try { run(from, msg, ch); }
                 catch (Exception e) { UnityEngine.Debug.LogException(e); }
         }

@@ -22,7 +22,7 @@ public partial class Creature
         if (d > HostileRange) return;
         if (d > BiteRange * 0.8f) transform.position += to.normalized * Mathf.Min(d - BiteRange * 0.8f, (this is Crab ? 1.5f : 3f) * Time.deltaTime);
         if (d > BiteRange || Time.time < _nextBite) return;
-        _nextBite = Time.time + (this is AttackingFish f ? f.Traverse<float>("_timeBetweenDamage") : 1.5f);
+        _nextBite = Time.time + (this is AttackingFish f ? f.Get<float>("_timeBetweenDamage") : 1.5f);
         p.Vitals.Damage(BiteDamage);
     }
 

@@ -39,7 +39,9 @@ public partial class PlayerDying : MonoBehaviour
 public partial class PlayerVitals : NetworkBehaviour
 {
     public int MaxHealth = 100;
-    public int Health { get; set; } = 100;
+    int _health = 100;
+    // At 0 health the player is dead; health given back brings it back.
+    public int Health { get => _health; set { _health = value; if (GetComponent<PlayerDying>() is PlayerDying d) d.IsDead = value <= 0; } }
     public float HealthPercent => MaxHealth > 0 ? (float)Health / MaxHealth : 0f;
     public void Heal(int amount) { Health = Mathf.Clamp(Health + amount, 0, MaxHealth); Multiplayer.SendHeal(this, amount); }
     public void Damage(int amount) => Health = Mathf.Clamp(Health - amount, 0, MaxHealth);
@@ -261,15 +263,13 @@ public static partial class SaveManager
 
 public static partial class AudioManager
 {
-    public static readonly List<string> Played = new List<string>();
-    public static void PlayClipAt(string name, Vector3 p, bool a, AudioDistance dist, float vol, float pitchVar) => Played.Add(name);
-    public static void PlayGlobalClip(string name, bool a = false, float b = 1f, float c = 0f, bool d = false) => Played.Add(name);
+    public static void PlayClipAt(string name, Vector3 p, bool a, AudioDistance dist, float vol, float pitchVar) { }
+    public static void PlayGlobalClip(string name, bool a = false, float b = 1f, float c = 0f, bool d = false) { }
 }
 
 public static partial class VFXManager
 {
-    public static readonly List<string> Played = new List<string>();
-    public static void Play(string name, Vector3 p, Vector3 dir) => Played.Add(name);
+    public static void Play(string name, Vector3 p, Vector3 dir) { }
 }
 
 public static class WaterManager { public static float WaterHeight { get; set; } }

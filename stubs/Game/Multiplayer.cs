@@ -29,7 +29,6 @@ public static partial class World
         cm.ObjectDespawned += nob => { foreach (var it in nob.GetComponentsInChildren<Item>(true)) ItemManager.Remove(it); };
         cm.Connected += () => { if (Player.LocalPlayer) Player.LocalPlayer.Owner = cm.Connection; };
         cm.Disconnected += Multiplayer.OnHostGone;
-        Managers.AddComponent<PeerTicker>();
         for (var until = DateTime.UtcNow.AddSeconds(10); Options.Join > 0 && !cm.Started && DateTime.UtcNow < until; Thread.Sleep(10)) Network.Poll();
     }
 

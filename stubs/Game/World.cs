@@ -63,10 +63,14 @@ public static partial class World
         BuildManagers();
         MoneyManager.Money = o.Money;
         Player.LocalPlayer = MakePlayer(o.Name, o.SteamId);
-        StartNetwork();
         // The game's own behaviours were there first, so each frame they run before the plug-in's.
+        Network = Managers.AddComponent<NetworkManager>();
+        Managers.AddComponent<PeerTicker>();
+        // BepInEx loads the plug-ins at boot, so they are ready before the player hosts or joins a game.
         Chainloader.LoadPlugin(o.PluginPath);
         LoadOtherPlugins();
+        Engine.Frame();
+        StartNetwork();
         Engine.Frame();
         Player.LocalPlayer.Inventory.Load(InventoryFile);
     }
@@ -76,7 +80,6 @@ public static partial class World
     // A lone player is a host, as in the game; --host listens for others, --join joins a host on this machine.
     static void StartNetwork()
     {
-        Network = Managers.AddComponent<NetworkManager>();
         if (Options.Join > 0) Network.StartClient(Options.Join);
         else Network.StartHost(Options.Host);
         Network.Poll();
@@ -213,7 +216,7 @@ public static partial class World
         var c = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity, Server.Instance.DynamicObjectsHolder);
         c.name = prefab.name;
         c.InitHp();
-        c.RandomizedWeight = c.Traverse<float>("_weight") * UnityEngine.Random.Range(0.8f, 1.2f);
+        c.RandomizedWeight = UnityEngine.Random.Range(0.8f, 1.2f);
         ItemManager.Add(c);
         Server.Instance.Spawn(c.gameObject);
         if (c.BossType != BossType.None) { BossManager.Boss = c; BossManager.IsImmortal = false; BossManager.RaiseSpawn(); }
@@ -323,7 +326,6 @@ public static partial class World
     // private fields the game keeps, set and read by name
     internal static void Set(this object o, string field, object value) => Field(o.GetType(), field).SetValue(o, value);
     internal static T Get<T>(this object o, string field) => (T)Field(o.GetType(), field).GetValue(o);
-    internal static T Traverse<T>(this object o, string field) => o.Get<T>(field);
     static System.Reflection.FieldInfo Field(Type t, string name)
     {
         for (; t != null; t = t.BaseType)

@@ -362,10 +362,8 @@ namespace UnityEngine
         internal static readonly List<Object> Objects = new List<Object>();
         static readonly List<(Object obj, float at)> _destroys = new List<(Object, float)>();
         static readonly Dictionary<(Type, string), MethodInfo> _methods = new Dictionary<(Type, string), MethodInfo>();
-        public static event Action<string> Printed;
-        public static event Action BeforeUpdate;
 
-        public static void Print(string line) { Console.WriteLine(line); Printed?.Invoke(line); }
+        public static void Print(string line) => Console.WriteLine(line);
 
         public static IEnumerable<T> Live<T>() where T : Object =>
             Objects.OfType<T>().Where(o => !o._destroyed && (!(o is Component c) || c.gameObject.activeInHierarchy)).ToList();
@@ -424,7 +422,6 @@ namespace UnityEngine
             Time.deltaTime = dt * Time.timeScale; Time.unscaledDeltaTime = dt;
             Time.time += Time.deltaTime; Time.unscaledTime += dt; Time.realtimeSinceStartup += dt; Time.frameCount++;
             Input.BeginFrame();
-            BeforeUpdate?.Invoke();
             foreach (var m in Running()) if (!m._started && !m._destroyed) { m._started = true; Invoke(m, "Start"); }
             foreach (var m in Running()) if (m._started) Invoke(m, "Update");
             foreach (var m in Running()) if (m._started) Invoke(m, "LateUpdate");

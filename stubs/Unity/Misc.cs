@@ -27,13 +27,12 @@ namespace UnityEngine
 
     public partial class AudioSource : Behaviour
     {
-        bool playing; float startedAt;
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float spatialBlend { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public void Play() { playing = true; startedAt = Time.time; }
-        public void Stop() => playing = false;
+        public void Play() { }
+        public void Stop() { }
     }
 
     public partial class AssetBundle : Object

@@ -28,16 +28,10 @@ namespace UnityEngine
     public partial class Shader : Object
     {
         static readonly Dictionary<string, Shader> known = new Dictionary<string, Shader>();
-        // Properties of the few built-in shaders a material is likely to be made with.
+        // Properties of the built-in shaders materials are made with.
         static readonly Dictionary<string, string> builtIn = new Dictionary<string, string>
         {
             ["Standard"] = "_Color:Color,_MainTex:Texture,_Cutoff:Range,_Glossiness:Range,_Metallic:Range,_BumpMap:Texture,_EmissionColor:Color",
-            ["Universal Render Pipeline/Lit"] = "_BaseMap:Texture,_BaseColor:Color,_Cutoff:Range,_Smoothness:Range,_Metallic:Range,_BumpMap:Texture,_EmissionColor:Color",
-            ["Universal Render Pipeline/Unlit"] = "_BaseMap:Texture,_BaseColor:Color,_Cutoff:Range",
-            ["Unlit/Color"] = "_Color:Color",
-            ["Unlit/Texture"] = "_MainTex:Texture",
-            ["Sprites/Default"] = "_MainTex:Texture,_Color:Color",
-            ["Hidden/Internal-Colored"] = "_Color:Color",
             // The game's fish shader: a palette texture (_Colors) its UVs pick colours from, skins and emission.
             ["Fish"] = "_Colors:Texture,_BaseColor:Color,_Color_Offset:Vector,_Color_Offset_2:Vector,_Use_Skin:Float,_Rainbow_Skin:Float,_Emission:Float",
         };
@@ -228,8 +222,7 @@ namespace UnityEngine
         public float endWidth { get; set; } = 1f;
         public float time { get; set; } = 5f;
         public bool emitting { get; set; } = true;
-        public int clearCount { get; private set; }
-        public void Clear() => clearCount++;
+        public void Clear() { }
     }
 
     public struct LOD
@@ -272,11 +265,9 @@ namespace UnityEngine
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
-        { Init(width, height); format = textureFormat; mipmapCount = mipChain ? 1 + (int)Math.Log2(Math.Max(1, Math.Max(width, height))) : 1; name = ""; }
+        { Init(width, height); format = textureFormat; name = ""; }
 
         public TextureFormat format { get; private set; }
-        public int mipmapCount { get; private set; }
-        public int applyCount { get; private set; }
         public static Texture2D whiteTexture => _white ? _white : (_white = Filled(new Color(1f, 1f, 1f, 1f), "UnityWhite"));
         static Texture2D Filled(Color c, string name)
         {
@@ -295,7 +286,7 @@ namespace UnityEngine
             Array.Copy(colors, px, px.Length);
         }
         public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { CheckReadable(); applyCount++; if (makeNoLongerReadable) readable = false; }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { CheckReadable(); if (makeNoLongerReadable) readable = false; }
         internal void MarkNonReadable() => readable = false;
         internal void Load(int width, int height, Color[] pixels) { w = width; h = height; px = pixels; format = TextureFormat.RGBA32; readable = true; }
 
@@ -380,28 +371,16 @@ namespace UnityEngine
 
     public partial class Camera : Behaviour
     {
-        // The game world's main camera (Unity: the camera tagged "MainCamera"); cameras can also be flagged with isMainCamera.
-        public static Camera mainCamera;
-        public bool isMainCamera;
+        // The game world's main camera (Unity: the camera tagged "MainCamera").
+        static Camera _main;
         float? _aspect;
 
-        static bool Usable(Camera c) => c != null && c.enabled && c.gameObject.activeInHierarchy;
-        public static Camera main
-        {
-            get
-            {
-                if (Usable(mainCamera)) return mainCamera;
-                return FindObjectsByType<Camera>().FirstOrDefault(c => c.isMainCamera && Usable(c));
-            }
-            set => mainCamera = value;
-        }
+        public static Camera main { get => _main != null && _main.enabled && _main.gameObject.activeInHierarchy ? _main : null; set => _main = value; }
 
         public int cullingMask { get; set; } = -1;
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
         public RenderTexture targetTexture { get; set; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
@@ -409,7 +388,7 @@ namespace UnityEngine
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
         public float aspect { get => _aspect ?? (pixelHeight == 0 ? 1f : pixelWidth / (float)pixelHeight); set => _aspect = value; }
 
-        // Perspective (or orthographic) projection: x, y in pixels from the bottom left, z the distance in front (negative behind).
+        // Perspective projection: x, y in pixels from the bottom left, z the distance in front (negative behind).
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
             var v = WorldToViewportPoint(position);
@@ -418,13 +397,8 @@ namespace UnityEngine
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             var p = transform.worldToLocalMatrix.MultiplyPoint3x4(position);
-            float nx, ny;
-            if (orthographic) { nx = p.x / (orthographicSize * aspect); ny = p.y / orthographicSize; }
-            else
-            {
-                float f = 1f / MathF.Tan(fieldOfView * MathF.PI / 360f), z = MathF.Abs(p.z) < 1e-6f ? (p.z < 0 ? -1e-6f : 1e-6f) : p.z;
-                nx = p.x * f / aspect / z; ny = p.y * f / z;
-            }
+            float f = 1f / MathF.Tan(fieldOfView * MathF.PI / 360f), z = MathF.Abs(p.z) < 1e-6f ? (p.z < 0 ? -1e-6f : 1e-6f) : p.z;
+            float nx = p.x * f / aspect / z, ny = p.y * f / z;
             return new Vector3((nx + 1f) * 0.5f, (ny + 1f) * 0.5f, p.z);
         }
     }
