@@ -15,7 +15,7 @@ namespace HowToFishMon
         /// own uses BepInEx/config/FishMon_worlds/&lt;world&gt;.json instead. null = the shared save.
         /// </summary>
         static string WorldsDir => Path.Combine(Paths.ConfigPath, "FishMon_worlds");
-        static string ChoicesPath => Path.Combine(WorldsDir, "choices.json");
+        static string ChoicesPath => Path.Combine(Paths.ConfigPath, "FishMon_world_choices.json");
         public static string CurrentWorld { get; private set; }
         static string FilePath => CurrentWorld == null
             ? Path.Combine(Paths.ConfigPath, "FishMon_save.json")

@@ -303,8 +303,8 @@ namespace HowToFishMon
             float nv = GUI.HorizontalSlider(new Rect(290, row.y + 9, row.width - 470, 16), e.Value, min, max);
             int iv = Mathf.RoundToInt(nv);
             // Only the wide money sliders have a max of 500 or more, and these snap to multiples
-            // of 5. A raw 347.6 becomes 350.
-            if (max >= 500) iv = Mathf.RoundToInt(nv / 5f) * 5; // money/costs in steps of 5
+            // of 5 once the slider is moved. A raw 347.6 becomes 350.
+            if (max >= 500 && iv != e.Value) iv = Mathf.RoundToInt(nv / 5f) * 5; // money/costs in steps of 5
             if (iv != e.Value) e.Value = iv;
             GUI.Label(new Rect(row.xMax - 170, row.y + 2, 120, 24), Fmt(e.Value, unit), Styles.SmallRight);
             if (ResetButton(row, e.Value == (int)e.DefaultValue)) e.Value = (int)e.DefaultValue;

@@ -129,8 +129,8 @@ namespace HowToFishMon
             // The payload is "myUid>theirUid". The receiver checks it against its own view
             // reversed, so a confirm only counts when both sides agree on the same two FishMon.
             Net.SendTrade(Partner, Confirm, _session, MyOffer.Uid + ">" + TheirOffer.Uid);
-            // This completes the trade only if their confirm has already arrived.
-            TryFinish();
+            // The trade completes only when they answer this confirm, so a partner who cancelled or
+            // changed their offer meanwhile never leaves one side swapped alone.
         }
 
         public static void CancelNow()
@@ -194,6 +194,8 @@ namespace HowToFishMon
                     // Confirming is only meaningful for the exact two FishMon being traded.
                     if (m.Payload != TheirOffer.Uid + ">" + MyOffer.Uid) return;
                     TheyConfirmed = true;
+                    // Answering with our own confirm lets the partner finish as well.
+                    if (IConfirmed) Net.SendTrade(Partner, Confirm, _session, MyOffer.Uid + ">" + TheirOffer.Uid);
                     TryFinish();
                     break;
 

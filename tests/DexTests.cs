@@ -131,11 +131,17 @@ public class DexTests
             Assert.Null(FishMonController.WorldPrompt);
             Assert.Null(FishMonStorage.CurrentWorld);
             Assert.Single(FishMonStorage.Party);
-            Assert.Contains($"\"{world}\": false", File.ReadAllText(Path.Combine(TestWorld.Data, "FishMon_worlds", "choices.json")));
+            var choices = Path.Combine(TestWorld.Data, "FishMon_world_choices.json");
+            Assert.Contains($"\"{world}\": false", File.ReadAllText(choices));
             Host(null);
             Host(world);
             Assert.Null(FishMonController.WorldPrompt);
             Assert.Single(FishMonStorage.Party);
+            // A world named "choices" saves beside the answers, not over them.
+            Host("choices");
+            Click("Start fresh");
+            Catch("Mackerel");
+            Assert.Contains($"\"{world}\": false", File.ReadAllText(choices));
         }
         finally { Host(null); }
     }

@@ -205,6 +205,12 @@ public class NetTests
             Assert.True(Trade.IConfirmed);
             Trade.OnMessage(new MonTradeMsg { Owner = 99, Kind = Trade.Offer, Session = 5, Payload = JsonConvert.SerializeObject(theirs) });
             Assert.False(Trade.IConfirmed);
+            // They confirm first, then their FishMon faints before my confirm reaches them: nothing is swapped.
+            Trade.OnMessage(new MonTradeMsg { Owner = 99, Kind = Trade.Confirm, Session = 5, Payload = theirs.Uid + ">" + mine.Uid });
+            Trade.ConfirmNow();
+            Assert.Equal(Trade.Phase.Trading, Trade.State);
+            Trade.OnMessage(new MonTradeMsg { Owner = 99, Kind = Trade.Offer, Session = 5, Payload = "" });
+            Trade.OnMessage(new MonTradeMsg { Owner = 99, Kind = Trade.Offer, Session = 5, Payload = JsonConvert.SerializeObject(theirs) });
             Trade.ConfirmNow();
             Trade.OnMessage(new MonTradeMsg { Owner = 99, Kind = Trade.Confirm, Session = 5, Payload = theirs.Uid + ">" + mine.Uid });
             Assert.Equal(Trade.Phase.Idle, Trade.State);

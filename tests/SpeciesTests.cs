@@ -160,7 +160,8 @@ public class SpeciesTests
         Assert.Contains("[Error  :FishMon] Species 'test.nomesh': prefab 'Empty' has no MeshFilter, ignoring it.", log);
         Assert.Contains("[Warning:FishMon] Species 'TEST.QUIETFIN' is already registered, ignoring the duplicate.", log);
         Assert.Contains("[Warning:FishMon] Species 'test.quietfin': BaseStats needs 6 numbers (HP, Atk, Def, SpA, SpD, Spe), ignoring them.", log);
-        Assert.Matches(@"Added 16 custom species: .*test\.cubefin=\d+ on Cod, test\.quietfin=\d+ on Perch", log);
+        Assert.Matches(@"Added 17 custom species: .*test\.bigfin=\d+ on Cod, test\.cubefin=\d+ on Cod, test\.quietfin=\d+ on Perch", log);
+        Assert.Contains("Bigfin's model has 70000 vertices", log);
         // The mod's own model, fitted to the fish: a drip copy beside the template's, colliders sized to it.
         Assert.Contains("[Info   :FishMon] Species 'test.cubefin': drip model added under 'Drip model'.", log);
         Assert.Contains("[Info   :FishMon] Species 'test.cubefin': fitted 1 collider(s) to its model (2.00 x 2.00 x 2.00 m).", log);
@@ -266,6 +267,12 @@ public class SpeciesTestMod : BaseUnityPlugin
         var cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
         cube.GetComponent<Renderer>().sharedMaterial.mainTexture = Texture2D.whiteTexture;
         FishMonAPI.Register(new SpeciesDef { Key = "test.cubefin", Name = "Cubefin", Prefab = cube, MeshScale = 2f });
+        // A readable mesh past 16-bit indices, swapped onto the Cod.
+        var big = new Mesh { indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
+        big.vertices = Enumerable.Range(0, 70000).Select(i => new Vector3(i % 7, i % 3, i / 7000f)).ToArray();
+        big.triangles = new[] { 0, 1, 69999 };
+        FishMonAPI.Register(new SpeciesDef { Key = "test.bigfin", Name = "Bigfin", Mesh = big });
+        FishMonAPI.OnBuilt += () => Logger.LogInfo("Bigfin's model has " + GameInfo.IDToItem(FishMonAPI.Get("test.bigfin").RuntimeItemId).GetComponentInChildren<MeshFilter>(true).sharedMesh.vertices.Length + " vertices");
         FishMonAPI.OnBuilt += () => throw new Exception("the first listener fails");
         FishMonAPI.OnBuilt += () => Logger.LogInfo("the second listener ran, Quietfin is live: " + FishMonAPI.Get("test.quietfin").Live);
         var bad = Path.Combine(Paths.ConfigPath, "not.bundle");

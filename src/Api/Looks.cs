@@ -1093,7 +1093,9 @@ internal static class Looks
         }
 
         // Vertices go in before the triangles, as Unity rejects triangle indices beyond the
-        // current vertex count.
+        // current vertex count. The source's index format comes first, so a mesh past 65535
+        // vertices keeps its 32-bit indices.
+        m.indexFormat = source.indexFormat;
         m.vertices = vertices;
 
         var normals = source.normals;

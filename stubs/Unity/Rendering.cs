@@ -108,7 +108,12 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; }
         public bool isReadable { get; set; } = true;
         public Bounds bounds { get; set; }
-        public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set { _vertices = Copy(value); RecalculateBounds(); } }
+        // A mesh with 16-bit indices holds 65535 vertices at most: a longer array is refused, as Unity does.
+        public Vector3[] vertices
+        {
+            get => (Vector3[])_vertices.Clone();
+            set { if (indexFormat == IndexFormat.UInt16 && value?.Length > 65535) { Debug.LogError("Mesh.vertices is too large for 16-bit indices: " + value.Length); return; } _vertices = Copy(value); RecalculateBounds(); }
+        }
         public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = Copy(value); }
         public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = Copy(value); }
         public Vector2[] uv2 { get => (Vector2[])_uv2.Clone(); set => _uv2 = Copy(value); }
