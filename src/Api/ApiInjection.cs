@@ -225,7 +225,7 @@ internal static class BaitTables
 
         // The bait list is a static field, so it is read with a null target. If it is empty,
         // nothing is injected.
-        if (!(allBaits.GetValue(null) is IList bl) || bl.Count == 0)
+        if (!(allBaits.GetValue(null) is IList baits) || baits.Count == 0)
         { Plugin.Log.LogWarning("No baits loaded yet, so custom species weren't added to any catch table."); return; }
 
         int count = 0;
@@ -234,11 +234,11 @@ internal static class BaitTables
         // Quest tables are rebuilt from scratch before any entries are added. That lets a normal
         // bait sharing a quest table be detected in the loop below.
         QuestTables.Clear();
-        foreach (var b in bl)
+        foreach (var b in baits)
             if (b is BaitInfo bi && IsQuestBait(bi))
-                if (weightsF.GetValue(bi) is IList qt) QuestTables.Add(qt);
+                if (weightsF.GetValue(bi) is IList questTable) QuestTables.Add(questTable);
 
-        foreach (var b in bl)
+        foreach (var b in baits)
         {
             if (!(b is BaitInfo bait)) continue;
             names.Add(bait.name);

@@ -244,8 +244,7 @@ namespace HowToFishMon.Api
             var assigned = IdMap.Assign(defs, items);
             if (assigned.Count == 0) return false;
 
-            var manager = InstanceFinder.NetworkManager;
-            var collection = manager.GetPrefabObjects<SinglePrefabObjects>(CollectionId, true);
+            var collection = InstanceFinder.NetworkManager.GetPrefabObjects<SinglePrefabObjects>(CollectionId, true);
             if (collection == null)
             {
                 Plugin.Log.LogError("FishNet has no prefab collection for us, so custom species can't be spawned.");

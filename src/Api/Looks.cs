@@ -200,10 +200,10 @@ internal static class Looks
         Color.RGBToHSV(c, out var h, out var s, out var v);
 
         // A touch more saturation, for a clearer purple where the colour has any to spare.
-        var out_ = Color.HSVToRGB((h + DripHue) % 1f, Mathf.Min(1f, s * 1.15f), v);
+        var shifted = Color.HSVToRGB((h + DripHue) % 1f, Mathf.Min(1f, s * 1.15f), v);
         // HSVToRGB gives alpha 1, so the source alpha is put back.
-        out_.a = c.a;
-        return out_;
+        shifted.a = c.a;
+        return shifted;
     }
 
     private static Texture2D DripTexture(Texture src)
@@ -697,7 +697,7 @@ internal static class Looks
     }
 
     /// <summary>A scale divisor that can't be zero.</summary>
-    private static float Nz(float f) => Mathf.Abs(f) < 1e-5f ? 1f : f;
+    private static float NonZero(float f) => Mathf.Abs(f) < 1e-5f ? 1f : f;
 
     // The template's shiny and non-shiny roots; true only when it has both.
     private static bool ShinyToggles(GameObject clone,
@@ -732,13 +732,13 @@ internal static class Looks
         go.transform.position = position;
         go.transform.rotation = root.rotation * Quaternion.Euler(d.MeshRotation);
 
-        var rs = root.lossyScale;
-        var asc = anchor.lossyScale;
+        var rootScale = root.lossyScale;
+        var anchorScale = anchor.lossyScale;
         // Dividing the root's world scale by the anchor's gives the copy the root's world scale. A
         // root of 2 under an anchor of 4 gets local 0.5, which is world 2, and then MeshScale
-        // multiplies in. Nz keeps a flat anchor axis from dividing by zero.
+        // multiplies in. NonZero keeps a flat anchor axis from dividing by zero.
         go.transform.localScale = new Vector3(
-            rs.x / Nz(asc.x), rs.y / Nz(asc.y), rs.z / Nz(asc.z)) * d.MeshScale;
+            rootScale.x / NonZero(anchorScale.x), rootScale.y / NonZero(anchorScale.y), rootScale.z / NonZero(anchorScale.z)) * d.MeshScale;
 
         return go;
     }
@@ -751,15 +751,15 @@ internal static class Looks
         var skinned = clone.GetComponentsInChildren<SkinnedMeshRenderer>(true);
 
         // Where the template's own meshes sit, collected before they're hidden.
-        var templateRenderers = new List<Transform>();
+        var templateMeshTransforms = new List<Transform>();
         foreach (var mf in meshes)
         {
-            templateRenderers.Add(mf.transform);
+            templateMeshTransforms.Add(mf.transform);
         }
 
         foreach (var sm in skinned)
         {
-            templateRenderers.Add(sm.transform);
+            templateMeshTransforms.Add(sm.transform);
         }
 
         foreach (var mf in meshes)
@@ -786,7 +786,7 @@ internal static class Looks
         Transform normalAnchor = null;
         Transform plainAnchor = null;
         Transform dripAnchor = null;
-        foreach (var t in templateRenderers)
+        foreach (var t in templateMeshTransforms)
         {
             // Meshes in the in-hand holder are never taken as an anchor.
             if (Under(t, inHand))
@@ -918,21 +918,21 @@ internal static class Looks
         }
 
         // With AutoFit, the mesh is sized to the template and turned to lie along its longest axis.
-        var template = CombinedBounds(clone);
+        var templateBounds = CombinedBounds(clone);
         var scale = 1f;
         var align = Vector3.zero;
         // A template with no measurable size keeps scale 1 and no alignment.
-        if (d.AutoFit && template.size.magnitude > 0.0001f)
+        if (d.AutoFit && templateBounds.size.magnitude > 0.0001f)
         {
             // Sizes compare bounding-box diagonals. A template diagonal of 2 and a mesh diagonal
             // of 0.5 give a scale of 4, before MeshScale multiplies in.
             var meshSize = d.Mesh.bounds.size.magnitude;
             if (meshSize > 0.0001f)
             {
-                scale = template.size.magnitude / meshSize;
+                scale = templateBounds.size.magnitude / meshSize;
             }
 
-            align = AlignAxes(d.Mesh.bounds, template);
+            align = AlignAxes(d.Mesh.bounds, templateBounds);
         }
 
         // If Bake couldn't read the mesh, fitted is the bundle's own mesh, and the fields below
