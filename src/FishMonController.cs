@@ -87,7 +87,7 @@ namespace HowToFishMon {
             // Scholar and a Lucky Egg together give 1.25 × 1.5 = 1.875, which is then multiplied
             // by the badge bonus. 100 Exp becomes 187.5 before CarryExp turns it back into a whole
             // amount.
-            float mult = (mon.Has(Ability.Scholar) ? 1.25f : 1f) * (mon.Holds(HeldItem.LuckyEgg) ? 1.5f : 1f) * Badges.ExpBonus;
+            float mult = (mon.Has(Ability.Scholar) ? Abilities.ScholarExp : 1f) * (mon.Holds(HeldItem.LuckyEgg) ? Items.LuckyEggExp : 1f) * Badges.ExpBonus;
             // Exp is only rescaled when there is a real multiplier and positive Exp. Zero or
             // negative Exp passes through untouched.
             if (mult != 1f && exp > 0) exp = mon.CarryExp(exp * mult);
@@ -102,7 +102,7 @@ namespace HowToFishMon {
                 if (Active != null && Active.Mon == m) continue;
                 // Each other conscious member gets 30% of the boosted amount. For example, 187 Exp
                 // gives 56.1 each before CarryExp. The FishMon that's out never gets this share.
-                GrantExp(m, m.CarryExp(exp * 0.3f), null);
+                GrantExp(m, m.CarryExp(exp * Abilities.MentorShare), null);
             }
         }
         private static void GrantExp(FishMon mon, int exp, int[] evYield) {
@@ -269,7 +269,7 @@ namespace HowToFishMon {
             Active = Companion.Spawn(mon, pos);
             ShowToast("Go! " + mon.DisplayName + "!", new Color(0.6f, 0.85f, 1f), 3f);
             if (evolved) {
-                foreach (string ev in lines) ShowToast(ev, new Color(1f, 0.9f, 0.5f), 5f);
+                foreach (string line in lines) ShowToast(line, new Color(1f, 0.9f, 0.5f), 5f);
                 Fx.Evolve(Active.transform.position, TypeChart.ColorOf(mon.Type1));
                 FishMonStorage.Save();
             }
@@ -279,8 +279,7 @@ namespace HowToFishMon {
         private static void RebuildActiveAfterEvolution() {
             Companion old = Active; FishMon mon = old.Mon;
             mon.JustEvolved = false;
-            Vector3 at = old.transform.position;
-            Companion fresh = Companion.Spawn(mon, at);
+            Companion fresh = Companion.Spawn(mon, old.transform.position);
             // Orders are copied while the old companion still exists, and only then is it
             // despawned.
             fresh.CopyOrdersFrom(old);
@@ -370,16 +369,16 @@ namespace HowToFishMon {
             try {
                 UnityEngine.InputSystem.PlayerInput input = GameInfo.Input;
                 if (input != null && input.actions != null) {
-                    foreach (UnityEngine.InputSystem.InputAction a in input.actions)
-                        foreach (UnityEngine.InputSystem.InputBinding b in a.bindings) {
-                            string path = b.effectivePath;
+                    foreach (UnityEngine.InputSystem.InputAction action in input.actions)
+                        foreach (UnityEngine.InputSystem.InputBinding binding in action.bindings) {
+                            string path = binding.effectivePath;
                             if (string.IsNullOrEmpty(path)) continue;
                             const string prefix = "<Keyboard>/";
                             // Combinations like shift+p don't start with it, so they never match.
                             if (!path.StartsWith(prefix)) continue;
                             string key = path.Substring(prefix.Length).ToLowerInvariant();
                             // When several actions share a key, the first one listed wins.
-                            if (!map.ContainsKey(key)) map[key] = a.name;
+                            if (!map.ContainsKey(key)) map[key] = action.name;
                         }
                 }
                 // The cache is only set once the bindings were read without error, so a failed
@@ -442,7 +441,7 @@ namespace HowToFishMon {
                 string why = FishMonStorage.Party.Count == 0
                     ? "You don't have any FishMon! Hook a fish with your rod, then pick it up (E) to catch it."
                     : "All your FishMon have fainted! Revive them in the party menu (" + Plugin.KeyName(Plugin.PartyKey) + ").";
-                ShowToast(why, new Color(1f, 0.6f, 0.6f), 4f);
+                ShowToast(why, Bad, 4f);
                 return;
             }
             SendOut(lead);
@@ -907,10 +906,10 @@ namespace HowToFishMon {
                 float w = Mathf.Min(Styles.Toast.CalcSize(new GUIContent(t.Text)).x + 40f, VW - 40f);
                 Rect r = new Rect((VW - w) / 2f, y, w, 40f);
                 Styles.Fill(r, new Color(0f, 0f, 0f, 0.75f));
-                Color cap = GUI.color;
+                Color was = GUI.color;
                 GUI.color = t.Color;
                 GUI.Label(r, t.Text, Styles.Toast);
-                GUI.color = cap;
+                GUI.color = was;
                 // Toasts stack downward, 46 px apart.
                 y += 46f;
             }
@@ -962,28 +961,27 @@ namespace HowToFishMon {
                            : canvas.worldCamera != null ? canvas.worldCamera : Camera.main;
 
                 bool any = false;
-                float left = 0f, right = 0f, bottom = 0f, top = 0f;
-                Vector3[] c = new Vector3[4];
+                float xMin = 0f, xMax = 0f, yMin = 0f, yMax = 0f;
+                Vector3[] corners = new Vector3[4];
                 foreach (RectTransform rt in new[] { _bossBar, _bossTimer }) {
                     if (rt == null || !rt.gameObject.activeInHierarchy) continue;
-                    rt.GetWorldCorners(c);
-                    foreach (Vector3 w in c) {
-                        Vector3 sp = cam != null ? cam.WorldToScreenPoint(w) : w;
+                    rt.GetWorldCorners(corners);
+                    foreach (Vector3 corner in corners) {
+                        Vector3 sp = cam != null ? cam.WorldToScreenPoint(corner) : corner;
                         // Each corner is converted to GUI space: divided by the scale, with y
                         // flipped.
                         float x = sp.x / _scale, y = (Screen.height - sp.y) / _scale;
-                        if (!any) { left = right = x; bottom = top = y; any = true; }
+                        if (!any) { xMin = xMax = x; yMin = yMax = y; any = true; }
                         else {
-                            left = Mathf.Min(left, x); right = Mathf.Max(right, x);
-                            bottom = Mathf.Min(bottom, y); top = Mathf.Max(top, y);
+                            xMin = Mathf.Min(xMin, x); xMax = Mathf.Max(xMax, x);
+                            yMin = Mathf.Min(yMin, y); yMax = Mathf.Max(yMax, y);
                         }
                     }
                 }
-                // After the y flip, "bottom" holds the smaller GUI y, which is the bar's upper
-                // edge on screen, and "top" the larger. So MinMaxRect gets yMin then yMax. A bar
-                // entirely above or below the visible area counts as not found.
-                if (!any || top <= 0f || bottom >= VH) return false;
-                rect = Rect.MinMaxRect(left, bottom, right, top);
+                // After the y flip, yMin is the bar's upper edge on screen. A bar entirely above
+                // or below the visible area counts as not found.
+                if (!any || yMax <= 0f || yMin >= VH) return false;
+                rect = Rect.MinMaxRect(xMin, yMin, xMax, yMax);
                 return true;
             } catch { return false; }
         }
@@ -1218,7 +1216,7 @@ namespace HowToFishMon {
                 else if (nature.Item3 == s) name = "<color=#8ab8ff>" + name + " ▼</color>";
                 GUI.Label(new Rect(colStat, y, 110f, 22f), name, Styles.Small);
                 // Slot 0 is HP and shows MaxHp; the other stats come from CalcStat.
-                GUI.Label(new Rect(colValue, y, 60f, 22f), (s == 0 ? m.MaxHp : m.CalcStat(s)).ToString(), Styles.SmallBold);
+                GUI.Label(new Rect(colValue, y, 60f, 22f), (s == Stat.HP ? m.MaxHp : m.CalcStat(s)).ToString(), Styles.SmallBold);
                 // A base stat of 160 fills the bar.
                 Styles.Bar(new Rect(colBase, y + 7f, 95f, 8f), m.BaseStats[s] / 160f, new Color(0.9f, 0.75f, 0.35f));
                 int iv = m.IVs[s];
@@ -1576,21 +1574,21 @@ namespace HowToFishMon {
             GUI.EndScrollView();
         }
 
-        private void DrawDexEntry(Rect area, Creature c, int num) {
+        private void DrawDexEntry(Rect area, Creature c, int dexNumber) {
             float x = area.x + 20f, y = area.y + 14f, w = area.width - 40f;
             DexEntry e = Fishdex.Get(c.ID);
             bool seen = e != null && e.Seen;
             bool caught = e != null && e.Caught > 0;
             bool boss = c.BossType != BossType.None;
             if (!seen) {
-                GUI.Label(new Rect(x, y, w, 36f), "#" + num.ToString("000") + "  ???", Styles.Title);
+                GUI.Label(new Rect(x, y, w, 36f), "#" + dexNumber.ToString("000") + "  ???", Styles.Title);
                 GUI.Label(new Rect(x, y + 50f, w, 200f),
                           "You haven't seen this creature yet.\n\nA creature goes in the Fishdex when you get close to one, hook one, or fight one. Anything you've already killed in the game's own journal counts as seen.",
                           Styles.BodyWrap);
                 return;
             }
             Species.Info info = Fishdex.InfoFor(c);
-            GUI.Label(new Rect(x, y, w - 160f, 36f), "#" + num.ToString("000") + "  " + info.Name, Styles.Title);
+            GUI.Label(new Rect(x, y, w - 160f, 36f), "#" + dexNumber.ToString("000") + "  " + info.Name, Styles.Title);
 
             Rect preview = new Rect(area.xMax - 250f, area.y + 56f, 230f, 230f);
             Styles.Fill(preview, new Color(1f, 1f, 1f, 0.04f));
