@@ -46,7 +46,7 @@ namespace HowToFishMon
         private float _bossRadius = 2f;
         private float _attackCooldown = 1f;
         private float _bossAttackTimer = 3f;
-        private float _leftoversTimer = 5f;
+        private float _leftoversTimer = Items.LeftoversEvery;
 
         /// <summary>
         /// StateByte sends this enum as a number, and LungeState and RecoverState hard-code 2 and
@@ -139,8 +139,7 @@ namespace HowToFishMon
             _moves = mon.GetMoves();
 
             // Visual pivot: body leans/bobs here, hop arc on the root
-            var bodyGo = new GameObject("Body");
-            _body = bodyGo.transform;
+            _body = new GameObject("Body").transform;
             _body.SetParent(transform, false);
 
             BuildModel(mon, _body, out float half, out int parts, out int prefabLayer);
@@ -166,12 +165,12 @@ namespace HowToFishMon
                 var auraGo = new GameObject("Aura");
                 auraGo.transform.SetParent(transform, false);
                 auraGo.transform.localPosition = Vector3.up * HalfHeight;
-                var l = auraGo.AddComponent<Light>();
-                l.type = LightType.Point;
-                l.color = TypeChart.ColorOf(mon.Type1);
-                l.range = 2.5f + HalfHeight * 3f;
-                l.intensity = 1.5f;
-                l.shadows = LightShadows.None;
+                var auraLight = auraGo.AddComponent<Light>();
+                auraLight.type = LightType.Point;
+                auraLight.color = TypeChart.ColorOf(mon.Type1);
+                auraLight.range = 2.5f + HalfHeight * 3f;
+                auraLight.intensity = 1.5f;
+                auraLight.shadows = LightShadows.None;
             }
             Plugin.Log.LogInfo(
                 $"Sent out {mon.DisplayName} ({mon.SpeciesName}, id {mon.SpeciesId}): " +
@@ -341,8 +340,8 @@ namespace HowToFishMon
 
             // A null holder excludes nothing. Otherwise the holder and everything under it are
             // excluded.
-            bool Excluded(Transform t, Transform parentT)
-                => parentT && (t == parentT || t.IsChildOf(parentT));
+            bool Excluded(Transform t, Transform excludedRoot)
+                => excludedRoot && (t == excludedRoot || t.IsChildOf(excludedRoot));
             // Active only when every ancestor (up to the root) is active-in-prefab, except the
             // shiny holders (they're left inactive in the prefab and activated at runtime)
             bool ActiveInPrefab(Transform t)
@@ -661,9 +660,9 @@ namespace HowToFishMon
         }
 
         private float SpeedMult =>
-            (Mon.Has(Ability.Speedster) ? 1.25f : 1f) * (Statuses.Is(Mon.Status, StatusCond.Paralysis) ? 0.6f : 1f);
+            (Mon.Has(Ability.Speedster) ? Abilities.SpeedsterSpeed : 1f) * (Statuses.Is(Mon.Status, StatusCond.Paralysis) ? Statuses.ParaSpeed : 1f);
 
-        private float MoveSpeed => (4f + Mon.CalcStat(5) / 25f) * SpeedMult;
+        private float MoveSpeed => (4f + Mon.CalcStat(Stat.Spe) / 25f) * SpeedMult;
 
         private void DoFollow(Player player, float dt)
         {
@@ -711,7 +710,7 @@ namespace HowToFishMon
             var playerPos = PlayerPos(player);
             float radius = Mathf.Max(2.5f, Plugin.RoamRadius.Value);
             // Guard keeps the roam circle at most 3.5 wide, so it stays close to the player.
-            if (Mon.Has(Ability.Guard)) radius = Mathf.Min(radius, 3.5f);
+            if (Mon.Has(Ability.Guard)) radius = Mathf.Min(radius, Abilities.GuardRoamRadius);
 
             var fromPlayer = transform.position - playerPos;
             fromPlayer.y = 0f;
@@ -766,7 +765,7 @@ namespace HowToFishMon
             return to.magnitude <= 0.6f;
         }
 
-        private Vector3 PickRoamSpot(Vector3 me, Vector3 fwd, float radius)
+        private Vector3 PickRoamSpot(Vector3 playerPos, Vector3 fwd, float radius)
         {
             float ahead = Quaternion.LookRotation(fwd).eulerAngles.y;
             // 80% of spots fall within ±55° of the player's heading, the rest anywhere around.
@@ -775,7 +774,7 @@ namespace HowToFishMon
                 : UnityEngine.Random.Range(0f, 360f);
             // Example: radius 2.5 gives 1.25–2.5; radius 8 gives 2–8.
             float dist = UnityEngine.Random.Range(Mathf.Min(2f, radius * 0.5f), radius);
-            return me + Quaternion.Euler(0f, yaw, 0f) * Vector3.forward * dist;
+            return playerPos + Quaternion.Euler(0f, yaw, 0f) * Vector3.forward * dist;
         }
 
         private void DoEngage(float dt)
@@ -808,7 +807,7 @@ namespace HowToFishMon
             if (_attackCooldown <= 0f && gap < 9f)
             {
                 // Paralysis wastes a quarter of attack chances and waits 1.5 s.
-                if (Statuses.Is(Mon.Status, StatusCond.Paralysis) && Combat.Random01() < 0.25f)
+                if (Statuses.Is(Mon.Status, StatusCond.Paralysis) && Combat.Random01() < Statuses.ParaSkip)
                 {
                     _attackCooldown = 1.5f;
                     FishMonController.AddFloat(transform.position + Vector3.up * (HalfHeight + 0.6f),
@@ -955,7 +954,7 @@ namespace HowToFishMon
             // After the hop back, PvP always re-engages. Otherwise it returns to Follow only when
             // the target is gone or dead.
             _state = !_pvp && (_boss == null || _boss.Dead) ? State.Follow : State.Engage;
-            float speed = Mon.CalcStat(5);
+            float speed = Mon.CalcStat(Stat.Spe);
             // Example: stat 5 of 100 gives 3.2 − 1.5 = 1.7 s. Jitter makes that 1.445–1.955 s at
             // multiplier 1. Speedster divides by 1.25 and a Quick Claw by 1.2. The stat term
             // floors at 0.8 s from 160 up. The Max(0.1) keeps a zero or negative setting from
@@ -964,7 +963,7 @@ namespace HowToFishMon
                 / Mathf.Max(0.1f, Plugin.AttackSpeedMultiplier.Value)
                 * (0.85f + Combat.Random01() * 0.3f)
                 / SpeedMult
-                / (Mon.Holds(HeldItem.QuickClaw) ? 1.2f : 1f);
+                / (Mon.Holds(HeldItem.QuickClaw) ? Items.QuickClawRate : 1f);
             if (_inWater) Effects(transform.position, "FishCaught_Splash", true);
         }
 
@@ -1030,7 +1029,7 @@ namespace HowToFishMon
 
             // Leech adds 15% on top of the move's own drain. The heal is based on battle damage,
             // not real damage. Example: 40 damage with 0.5 drain heals 20.
-            float drain = _pendingMove.DrainPercent + (Mon.Has(Ability.Leech) ? 0.15f : 0f);
+            float drain = _pendingMove.DrainPercent + (Mon.Has(Ability.Leech) ? Abilities.LeechHeal : 0f);
             if (drain > 0f)
             {
                 int heal = Mathf.Max(1, Mathf.RoundToInt(hit.Damage * drain));
@@ -1089,7 +1088,7 @@ namespace HowToFishMon
                 // Only survivors get a status inflicted.
                 if (!kills) InflictOnFoe(foe, move);
                 if (Mon.Has(Ability.Leech))
-                    Mon.CurrentHp = Mathf.Min(Mon.MaxHp, Mon.CurrentHp + Mathf.Max(1, Mathf.RoundToInt(hit.Damage * 0.15f)));
+                    Mon.CurrentHp = Mathf.Min(Mon.MaxHp, Mon.CurrentHp + Mathf.Max(1, Mathf.RoundToInt(hit.Damage * Abilities.LeechHeal)));
                 _expCarry += foe.FullExp * 0.5f * real / foe.RealMaxHp;
                 if (kills)
                 {
@@ -1131,7 +1130,7 @@ namespace HowToFishMon
                     Statuses.ColorOf(foeStatus.Cond), 1.6f);
                 return;
             }
-            if (Statuses.Is(foeStatus, StatusCond.Paralysis) && Combat.Random01() < 0.25f)
+            if (Statuses.Is(foeStatus, StatusCond.Paralysis) && Combat.Random01() < Statuses.ParaSkip)
             {
                 FishMonController.AddFloat(above, _boss.Name + " is paralyzed! It can't move!",
                     Statuses.ColorOf(StatusCond.Paralysis), 1.6f);
@@ -1206,11 +1205,11 @@ namespace HowToFishMon
                 case HeldItem.Leftovers:
                     _leftoversTimer -= dt;
                     if (_leftoversTimer > 0f) return;
-                    _leftoversTimer = 5f;
+                    _leftoversTimer = Items.LeftoversEvery;
                     if (Mon.CurrentHp < Mon.MaxHp)
                     {
                         // 1/16 of max HP every 5 s. MaxHp 80 heals 5, at least 1.
-                        int heal = Mathf.Max(1, Mathf.RoundToInt(Mon.MaxHp * 0.0625f));
+                        int heal = Mathf.Max(1, Mathf.RoundToInt(Mon.MaxHp * Items.LeftoversHeal));
                         Mon.CurrentHp = Mathf.Min(Mon.MaxHp, Mon.CurrentHp + heal);
                         FishMonController.AddFloat(transform.position + Vector3.up * (HalfHeight + 0.8f),
                             $"Leftovers +{heal}", new Color(0.5f, 1f, 0.6f), 1.2f);
@@ -1218,9 +1217,9 @@ namespace HowToFishMon
                     break;
                 case HeldItem.SitrusBerry:
                     // Below half HP it eats the berry for a quarter of max HP. MaxHp 80 heals 20.
-                    if (Mon.CurrentHp < Mon.MaxHp * 0.5f)
+                    if (Mon.CurrentHp < Mon.MaxHp * Items.SitrusBelow)
                     {
-                        int heal = Mathf.Max(1, Mathf.RoundToInt(Mon.MaxHp * 0.25f));
+                        int heal = Mathf.Max(1, Mathf.RoundToInt(Mon.MaxHp * Items.SitrusHeal));
                         Mon.CurrentHp = Mathf.Min(Mon.MaxHp, Mon.CurrentHp + heal);
                         UseUpItem($"ate its Sitrus Berry! +{heal} HP");
                     }

@@ -14,7 +14,7 @@ namespace HowToFishMon
         private int _lastPlayerHp = -1;
         private int _medicMisses;  // checks in a row where the asked host did not heal us
         private bool _medicWarned;
-        private float _medicTimer = 4f;
+        private float _medicTimer = Medic.Interval;
         private int _medicHpAtAsk = -1;
 
         private const float MerchantRange = 14f;
@@ -91,7 +91,7 @@ namespace HowToFishMon
             if (!Mon.Has(Ability.Medic)) return;
             _medicTimer -= dt;
             if (_medicTimer > 0f) return;
-            _medicTimer = 4f;
+            _medicTimer = Medic.Interval;
 
             int hp = Medic.Health(player);
             // The previous ask counts as answered if the player's HP rose. Four misses in a row,
@@ -197,8 +197,7 @@ namespace HowToFishMon
                 // A fish tried in the last 5 s is skipped.
                 if (_sellTriedAt.TryGetValue(item, out float tried) && now - tried < 5f) continue;
 
-                var toItem = Merchant.ItemPos(item) - pos;
-                float dist = toItem.magnitude;
+                float dist = (Merchant.ItemPos(item) - pos).magnitude;
                 // Range is measured from the player, not the companion.
                 if (dist > MerchantRange || dist >= bestDist) continue;
                 bestDist = dist;
@@ -347,7 +346,7 @@ namespace HowToFishMon
                 var fromArena = spot - arena;
                 fromArena.y = 0f;
                 // Keeps the spot within 9 of the arena centre. A spot 12 out is pulled back to 9.
-                if (fromArena.magnitude > 9f) spot = arena + fromArena.normalized * 9f;
+                if (fromArena.magnitude > Battle.ArenaRadius) spot = arena + fromArena.normalized * Battle.ArenaRadius;
                 look = foePos;
             }
 
@@ -374,7 +373,7 @@ namespace HowToFishMon
             // Reach is measured to the foe's position, not its edge.
             if (_attackCooldown > 0f || toLook.magnitude > PvpReach) return;
 
-            if (Statuses.Is(Mon.Status, StatusCond.Paralysis) && Combat.Random01() < 0.25f)
+            if (Statuses.Is(Mon.Status, StatusCond.Paralysis) && Combat.Random01() < Statuses.ParaSkip)
             {
                 _attackCooldown = 1.5f;
                 FishMonController.AddFloat(transform.position + Vector3.up * (HalfHeight + 0.6f),
@@ -432,7 +431,7 @@ namespace HowToFishMon
                 FishMonController.AddFloat(pos + Vector3.up * 0.7f, note,
                     hit.Eff >= 2f ? new Color(0.7f, 1f, 0.5f) : new Color(1f, 0.85f, 0.5f), 1.6f);
 
-            float drain = move.DrainPercent + (Mon.Has(Ability.Leech) ? 0.15f : 0f);
+            float drain = move.DrainPercent + (Mon.Has(Ability.Leech) ? Abilities.LeechHeal : 0f);
             if (drain > 0f)
             {
                 int heal = Mathf.Max(1, Mathf.RoundToInt(hit.Damage * drain));
