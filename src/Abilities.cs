@@ -61,7 +61,7 @@ namespace HowToFishMon
         }
 
         // Rarities are tiered: a Lucky Charm is a surprise, a Merchant practically a rule.
-        // `not` keeps one ability out of the roll.
+        // `excluded` keeps one ability out of the roll.
         // After 20 tries with nothing left to pick, falls back to Merchant.
         static Rarity RollRarity(System.Random rng, bool shiny)
         {
@@ -71,14 +71,14 @@ namespace HowToFishMon
             if (shiny) r = Math.Min(99, r + 25);          // shinies favour the rare end
             return r < 55 ? Rarity.Common : r < 85 ? Rarity.Uncommon : r < 97 ? Rarity.Rare : Rarity.Legendary;
         }
-        public static Ability Roll(System.Random rng, bool shiny, Ability not = Ability.None)
+        public static Ability Roll(System.Random rng, bool shiny, Ability excluded = Ability.None)
         {
-            // Retries only matter when `not` empties a pool, e.g. excluding Lucky Charm, the only
+            // Retries only matter when `excluded` empties a pool, e.g. excluding Lucky Charm, the only
             // Legendary.
             for (int tries = 0; tries < 20; tries++)
             {
                 var rarity = RollRarity(rng, shiny);
-                var pool = All.Where(i => i.Rarity == rarity && i.Id != not).ToArray();
+                var pool = All.Where(i => i.Rarity == rarity && i.Id != excluded).ToArray();
                 if (pool.Length > 0) return pool[rng.Next(pool.Length)].Id;
             }
             return Ability.Merchant;

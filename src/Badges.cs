@@ -31,7 +31,7 @@ namespace HowToFishMon
         static readonly Color Gold = new Color(1f, 0.85f, 0.4f);
 
         // Tier tints.
-        public static string Color(BadgeTier t)
+        public static string TierColor(BadgeTier t)
         {
             switch (t) { case BadgeTier.Gold: return "#ffd84a"; case BadgeTier.Silver: return "#d6dde8"; case BadgeTier.Bronze: return "#e0a36b"; default: return "#6f7890"; }
         }
@@ -187,14 +187,14 @@ namespace HowToFishMon
             // Badges only ever upgrade. An equal or lower tier keeps the stored one.
             if (tier <= existing)
             {
-                FishMonController.ShowToast($"You already have the <color={Color(existing)}>{existing} badge</color> for {name}.", new Color(0.8f, 0.85f, 0.95f), 4f);
+                FishMonController.ShowToast($"You already have the <color={TierColor(existing)}>{existing} badge</color> for {name}.", new Color(0.8f, 0.85f, 0.95f), 4f);
                 return;
             }
             // This snapshot is taken before SetBadge so that Except can list only the perks this
             // badge unlocks.
             List<Perk> before = Perks.Where(Has).ToList();
             FishMonStorage.SetBadge(f.BossId, (int)tier);
-            FishMonController.ShowToast($"<color={Color(tier)}>{tier} badge</color> earned for beating {name} with a Lv. {f.TeamLevel} team!", Gold, 6f);
+            FishMonController.ShowToast($"<color={TierColor(tier)}>{tier} badge</color> earned for beating {name} with a Lv. {f.TeamLevel} team!", Gold, 6f);
             // Announce newly unlocked perks.
             foreach (Perk p in Perks.Where(Has).Except(before))
                 FishMonController.ShowToast($"Perk unlocked: {p.Name} ({p.Desc})!", Gold, 6f);
@@ -226,8 +226,8 @@ namespace HowToFishMon
                 // If no tier is reachable, every cell is grey. Otherwise tiers below the projected
                 // one are grey, higher ones are tinted, and the projected one is bold.
                 if (tier == BadgeTier.None || t < tier) return $"<color=#5c6478>{text}</color>";
-                if (t != tier) return $"<color={Color(t)}>{text}</color>";
-                return $"<b><color={Color(t)}>{text}</color></b>";
+                if (t != tier) return $"<color={TierColor(t)}>{text}</color>";
+                return $"<b><color={TierColor(t)}>{text}</color></b>";
             }
             caps = Cell(BadgeTier.Gold) + "     " + Cell(BadgeTier.Silver) + "     " + Cell(BadgeTier.Bronze);
             if (judged == null)
@@ -238,8 +238,8 @@ namespace HowToFishMon
                     : $"<color=#ff9a9a>{judged.DisplayName} (Lv. {judgedLevel}) fought, over Lv. {Cap(f.Level, BadgeTier.Bronze)}: no badge this fight</color>";
             else
                 status = notYet
-                    ? $"<color=#c8d2e6>{judged.DisplayName} (Lv. {judgedLevel}) would get <b><color={Color(tier)}>{tier}</color></b></color>"
-                    : $"<color=#c8d2e6>On track for <b><color={Color(tier)}>{tier}</color></b>  (strongest that fought: {judged.DisplayName}, Lv. {judgedLevel})</color>";
+                    ? $"<color=#c8d2e6>{judged.DisplayName} (Lv. {judgedLevel}) would get <b><color={TierColor(tier)}>{tier}</color></b></color>"
+                    : $"<color=#c8d2e6>On track for <b><color={TierColor(tier)}>{tier}</color></b>  (strongest that fought: {judged.DisplayName}, Lv. {judgedLevel})</color>";
             return true;
         }
     }

@@ -36,10 +36,10 @@ namespace HowToFishMon
                 // Integer maths truncates. At level 50 the main boss's HP base of 150 gives (300 +
                 // 31) * 50 / 100 = 165, plus 50 + 10 for 225 HP.
                 int s = (2 * baseStats[i] + 31) * b.Level / 100;
-                b.Stats[i] = i == 0 ? s + b.Level + 10 : s + 5;
+                b.Stats[i] = i == Stat.HP ? s + b.Level + 10 : s + 5;
             }
             // This is the battle HP that ToRealDamage scales by.
-            b.VirtualMaxHp = b.Stats[0];
+            b.VirtualMaxHp = b.Stats[Stat.HP];
 
             b.Moves = HowToFishMon.Moves.MovesetFor(b.Type1, b.Type2, b.Level, true);
             return b;

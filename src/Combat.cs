@@ -21,13 +21,13 @@ namespace HowToFishMon
         /// Returns a miss, an immune result with no damage, or at least 1 damage. critOdds 16 means
         /// a 1-in-16 crit.
         /// </summary>
-        public static HitResult Calc(int level, int atk, int def, Move m, MonType a1, MonType a2, MonType d1, MonType d2, float mult, int critOdds = 16, float superMult = 1f)
+        public static HitResult Calc(int level, int atk, int def, Move m, MonType atkType1, MonType atkType2, MonType defType1, MonType defType2, float mult, int critOdds = 16, float superMult = 1f)
         {
             // Gen-1 accuracy: hit chance = move accuracy. Misses are decided BEFORE the
             // type effectiveness — a miss deals no damage.
             if (Rng.Next(100) >= m.Accuracy) return new HitResult { Missed = true };
 
-            float eff = TypeChart.Effectiveness(m.Type, d1, d2);
+            float eff = TypeChart.Effectiveness(m.Type, defType1, defType2);
             if (eff <= 0) return new HitResult { Eff = eff };  // immune
             // Expert Belt's superMult applies only to super-effective hits, where eff is 2 or
             // more.
@@ -38,7 +38,7 @@ namespace HowToFishMon
 
             // Gen 1: ((2*level/5+2) * power * atk/def)/50 + 2
             float baseDmg = (2f * level / 5f + 2f) * m.Power * atk / Math.Max(1, def) / 50f + 2f;
-            float stab = (m.Type == a1 || m.Type == a2) ? 1.5f : 1f;     // STAB
+            float stab = (m.Type == atkType1 || m.Type == atkType2) ? 1.5f : 1f;     // STAB
             float roll = 0.85f + (float)Rng.NextDouble() * 0.15f;
 
             // At level 50, power 80 and atk = def = 100, the base is 22 * 80 / 50 + 2 = 37.2. With
@@ -52,11 +52,9 @@ namespace HowToFishMon
         public static HitResult FishHitsBoss(FishMon f, BossMon b, Move m, float mult = 1f)
         {
             bool phys = m.Category == MoveCategory.Physical;
-            // Stat slots are 1 attack, 3 special attack, 2 defence and 4 special defence. Slot 0
-            // is HP.
-            int atk = f.CalcStat(phys ? 1 : 3), def = b.Stats[phys ? 2 : 4];
+            int atk = f.CalcStat(phys ? Stat.Atk : Stat.SpA), def = b.Stats[phys ? Stat.Def : Stat.SpD];
             return Calc(f.Level, atk, def, m, f.Type1, f.Type2, b.Type1, b.Type2, mult * AttackerMult(f, phys) * Badges.DamageBonus,
-                critOdds: f.Holds(HeldItem.ScopeLens) ? 8 : 16, superMult: f.Holds(HeldItem.ExpertBelt) ? 1.2f : 1f);
+                critOdds: f.Holds(HeldItem.ScopeLens) ? Items.ScopeLensCritOdds : 16, superMult: f.Holds(HeldItem.ExpertBelt) ? Items.ExpertBeltBoost : 1f);
         }
 
         // Fish duel (arena).
@@ -65,19 +63,19 @@ namespace HowToFishMon
             bool phys = m.Category == MoveCategory.Physical;
             // ThickScales reduces damage TAKEN; the attacker's own multipliers raise damage DEALT.
             float mult = AttackerMult(a, phys) * (d.Has(Ability.ThickScales) ? Abilities.ThickScalesTaken : 1f);
-            return Calc(a.Level, a.CalcStat(phys ? 1 : 3), d.CalcStat(phys ? 2 : 4), m, a.Type1, a.Type2, d.Type1, d.Type2, mult,
-                critOdds: a.Holds(HeldItem.ScopeLens) ? 8 : 16, superMult: a.Holds(HeldItem.ExpertBelt) ? 1.2f : 1f);
+            return Calc(a.Level, a.CalcStat(phys ? Stat.Atk : Stat.SpA), d.CalcStat(phys ? Stat.Def : Stat.SpD), m, a.Type1, a.Type2, d.Type1, d.Type2, mult,
+                critOdds: a.Holds(HeldItem.ScopeLens) ? Items.ScopeLensCritOdds : 16, superMult: a.Holds(HeldItem.ExpertBelt) ? Items.ExpertBeltBoost : 1f);
         }
 
         // Berserker + burn + the attacker's held items.
         static float AttackerMult(FishMon f, bool phys)
         {
-            float m = 1f;
+            float mult = 1f;
             // The bonus scales linearly with missing HP: x1 at full, x1.25 at half, x1.5 at zero.
-            if (f.Has(Ability.Berserker)) m *= 1f + Abilities.BerserkerMax * (1f - Mathf.Clamp01((float)f.CurrentHp / Mathf.Max(1, f.MaxHp)));
-            if (phys && Statuses.Is(f.Status, StatusCond.Burn)) m *= 0.5f;
-            if (f.Holds(phys ? HeldItem.ChoiceBand : HeldItem.ChoiceSpecs)) m *= Items.ChoiceBoost;
-            return m;
+            if (f.Has(Ability.Berserker)) mult *= 1f + Abilities.BerserkerMax * (1f - Mathf.Clamp01((float)f.CurrentHp / Mathf.Max(1, f.MaxHp)));
+            if (phys && Statuses.Is(f.Status, StatusCond.Burn)) mult *= Statuses.BurnAttack;
+            if (f.Holds(phys ? HeldItem.ChoiceBand : HeldItem.ChoiceSpecs)) mult *= Items.ChoiceBoost;
+            return mult;
         }
 
         // Real boss hits a fish.
@@ -87,8 +85,8 @@ namespace HowToFishMon
             // Bosses get no crit-odds or Expert Belt changes. A burn on the creature halves their
             // physical hits.
             float dealt = Plugin.BossDamageToFishMultiplier.Value * (f.Has(Ability.ThickScales) ? Abilities.ThickScalesTaken : 1f);
-            if (phys && Statuses.Is(Statuses.FoePeek(b.Creature), StatusCond.Burn)) dealt *= 0.5f;
-            return Calc(b.Level, b.Stats[phys ? 1 : 3], f.CalcStat(phys ? 2 : 4), m, b.Type1, b.Type2, f.Type1, f.Type2, dealt);
+            if (phys && Statuses.Is(Statuses.FoePeek(b.Creature), StatusCond.Burn)) dealt *= Statuses.BurnAttack;
+            return Calc(b.Level, b.Stats[phys ? Stat.Atk : Stat.SpA], f.CalcStat(phys ? Stat.Def : Stat.SpD), m, b.Type1, b.Type2, f.Type1, f.Type2, dealt);
         }
 
         // battle damage -> real boss HP

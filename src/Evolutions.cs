@@ -75,9 +75,9 @@ namespace HowToFishMon
         };
         public static EvoStage Next(FishMon m)
         {
-            var ch = ChainFor(m);
+            var chain = ChainFor(m);
             // Stage 0 returns the first evolution; at or past the chain length there is none left.
-            return m.Stage < ch.Length ? ch[m.Stage] : null;
+            return m.Stage < chain.Length ? chain[m.Stage] : null;
         }
     }
 }

@@ -75,19 +75,18 @@ namespace HowToFishMon
 
         [JsonIgnore] public bool Fainted => CurrentHp <= 0;
         /// <summary>Max HP, scaled by the config's HP multiplier.</summary>
-        [JsonIgnore] public int MaxHp => Math.Max(1, Mathf.RoundToInt(CalcStat(0) * Mathf.Max(0.05f, Plugin.FishHpMultiplier.Value)));
+        [JsonIgnore] public int MaxHp => Math.Max(1, Mathf.RoundToInt(CalcStat(Stat.HP) * Mathf.Max(0.05f, Plugin.FishHpMultiplier.Value)));
         [JsonIgnore] public int IVTotal => IVs.Sum();
         [JsonIgnore] public float IVPercent => IVTotal / (31f * 6f);
         /// <summary>True when Attack is at least Special Attack, for move choice.</summary>
-        [JsonIgnore] public bool PhysicalLeaning => Stat_(1) >= Stat_(3);
+        [JsonIgnore] public bool PhysicalLeaning => CalcStat(Stat.Atk) >= CalcStat(Stat.SpA);
 
-        public int Stat_(int s) => CalcStat(s);
         /// <summary>Gen-III stat formula, EVs included.</summary>
         public int CalcStat(int s)
         {
             int b = BaseStats[s], iv = IVs[s], ev = EVs[s] / 4;
             int basePart = ((2 * b + iv + ev) * Level) / 100;
-            if (s == 0) return basePart + Level + 10;
+            if (s == Stat.HP) return basePart + Level + 10;
             return Mathf.FloorToInt((basePart + 5) * Natures.Modifier(Nature, s));
         }
 

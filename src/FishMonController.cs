@@ -1555,7 +1555,7 @@ namespace HowToFishMon {
                     // lower one.
                     bool has = earned >= tier;
                     GUI.Label(new Rect(row.xMax - 270f + (t - 1) * 88, row.y, 84f, 34f),
-                              has ? "<color=" + Badges.Color(tier) + ">● " + tier + "</color>" : "<color=#4f5870>○ " + tier + "</color>", Styles.Small);
+                              has ? "<color=" + Badges.TierColor(tier) + ">● " + tier + "</color>" : "<color=#4f5870>○ " + tier + "</color>", Styles.Small);
                 }
                 ry += 38f;
             }
@@ -1610,7 +1610,7 @@ namespace HowToFishMon {
                 y += 32f;
                 BadgeTier badge = Badges.Earned(c.ID);
                 GUI.Label(new Rect(x, y, tw, 24f), badge != BadgeTier.None
-                    ? "Badge: <b><color=" + Badges.Color(badge) + ">" + badge + "</color></b>"
+                    ? "Badge: <b><color=" + Badges.TierColor(badge) + ">" + badge + "</color></b>"
                     : "Badge: <color=#9aa6bd>none yet (earn one on the Challenge preset)</color>", Styles.Body);
                 return;
             }

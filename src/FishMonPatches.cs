@@ -34,7 +34,7 @@ namespace HowToFishMon
                 if (!_paid.Add(item)) return; // one bonus per item
                 // Mathf.RoundToInt rounds halves to even. Worth 10 gives 2.5, which rounds to 2.
                 // Worth 1 gives 0.25, which rounds to 0 and is skipped below.
-                int bonus = Mathf.RoundToInt(item.TotalWorth * 0.25f);
+                int bonus = Mathf.RoundToInt(item.TotalWorth * Abilities.HagglerBonus);
                 if (bonus <= 0) return;
                 // Paid in the item's own currency.
                 MoneyManager.AddMoney(bonus, owner, item.Currency);

@@ -227,7 +227,7 @@ namespace HowToFishMon
             int fixedUp = 0;
             foreach (var m in Party.Concat(Box))
             {
-                // Custom species keep the types their .def declares, nothing to re-read here. One whose
+                // Custom species keep the types their SpeciesDef declares, nothing to re-read here. One whose
                 // mod is gone keeps its own: its old item id may now belong to another species.
                 if (!string.IsNullOrEmpty(m.SpeciesKey)) continue;
 
@@ -296,13 +296,13 @@ namespace HowToFishMon
             {
                 // Records the multiplier in use so the next Load can scale HP by the change.
                 _data.HpMult = Plugin.FishHpMultiplier.Value;
-                string tmp = FilePath + ".tmp";
+                string tempPath = FilePath + ".tmp";
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-                File.WriteAllText(tmp, JsonConvert.SerializeObject(_data, Formatting.Indented));
+                File.WriteAllText(tempPath, JsonConvert.SerializeObject(_data, Formatting.Indented));
                 // The old file is deleted first because File.Move fails on .NET Framework when the
                 // destination already exists.
                 if (File.Exists(FilePath)) File.Delete(FilePath);
-                File.Move(tmp, FilePath);
+                File.Move(tempPath, FilePath);
             }
             catch (Exception e)
             {

@@ -36,10 +36,6 @@ namespace HowToFishMon
         /// </summary>
         public const float ChoiceBoost = 1.3f;                             // Band (phys) / Specs (spec), ×1.3
         public const float QuickClawRate = 1.2f;                           // ×1.2 frequency
-        /// <summary>
-        /// Combat passes 8 and 1.2f directly rather than these two constants, so both places must
-        /// agree.
-        /// </summary>
         public const int ScopeLensCritOdds = 8;                            // 1/8 instead of 1/16
         public const float ExpertBeltBoost = 1.2f;                         // ×1.2 if super effective
 

@@ -49,7 +49,7 @@ namespace HowToFishMon
             var mon = new FishMon { SpeciesId = speciesId, Shiny = drip, Level = 1 };
             Companion.BuildModel(mon, _pivot, out _, out _, out _);
             Transform model = _pivot.GetChild(0);
-            float size = Companion.LocalBounds(model).size.magnitude * model.localScale.x;
+            float modelSize = Companion.LocalBounds(model).size.magnitude * model.localScale.x;
             foreach (var t in _rig.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = Layer;
 
             _tex = new RenderTexture(Size, Size, 16) { name = "FishMon model preview" };
@@ -57,7 +57,7 @@ namespace HowToFishMon
             cam.transform.SetParent(_rig.transform, false);
             cam.fieldOfView = 30f;
             // Far enough back that the whole model fits the view, a little from above.
-            float dist = size * 0.6f / Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float dist = modelSize * 0.6f / Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad);
             cam.transform.localPosition = new Vector3(0f, dist * 0.25f, -dist);
             cam.transform.LookAt(RigPos);
             cam.clearFlags = CameraClearFlags.SolidColor;

@@ -83,11 +83,10 @@ namespace HowToFishMon
                 case KeyCode.Backslash: return "\\";
             }
             int i = (int)k;
-            if (i >= (int)KeyCode.Alpha0 && i <= (int)KeyCode.Alpha9) return ((int)k - (int)KeyCode.Alpha0).ToString();
-            if (i >= (int)KeyCode.Keypad0 && i <= (int)KeyCode.Keypad9) return "Numpad " + ((int)k - (int)KeyCode.Keypad0);
-            if (i >= (int)KeyCode.Mouse0 && i <= (int)KeyCode.Mouse6) return "Mouse " + ((int)k - (int)KeyCode.Mouse0 + 1);
-            string s = k.ToString();
-            return System.Text.RegularExpressions.Regex.Replace(s, "(?<=[a-z])(?=[A-Z])", " ");
+            if (i >= (int)KeyCode.Alpha0 && i <= (int)KeyCode.Alpha9) return (i - (int)KeyCode.Alpha0).ToString();
+            if (i >= (int)KeyCode.Keypad0 && i <= (int)KeyCode.Keypad9) return "Numpad " + (i - (int)KeyCode.Keypad0);
+            if (i >= (int)KeyCode.Mouse0 && i <= (int)KeyCode.Mouse6) return "Mouse " + (i - (int)KeyCode.Mouse0 + 1);
+            return System.Text.RegularExpressions.Regex.Replace(k.ToString(), "(?<=[a-z])(?=[A-Z])", " ");
         }
         public static string KeyName(ConfigEntry<KeyCode> e) => KeyName(e.Value);
 

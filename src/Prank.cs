@@ -83,9 +83,9 @@ namespace HowToFishMon
             if (t > Duration || !_tex) return;
             GUI.depth = -1000; // drawn over chat, the HUD and menus
             // pop in with an overshoot, then fade out at the end
-            float spin = t < 0.25f ? Mathf.Sin(t / 0.25f * Mathf.PI * 0.75f) / Mathf.Sin(Mathf.PI * 0.75f) * 1.1f : 1f;
+            float pop = t < 0.25f ? Mathf.Sin(t / 0.25f * Mathf.PI * 0.75f) / Mathf.Sin(Mathf.PI * 0.75f) * 1.1f : 1f;
             float fade = Mathf.Clamp01((Duration - t) / 0.3f);
-            float size = Mathf.Min(Screen.width, Screen.height) * 0.85f * spin * fade;
+            float size = Mathf.Min(Screen.width, Screen.height) * 0.85f * pop * fade;
             float aspect = (float)_tex.width / Mathf.Max(1, _tex.height);
             float w = size * aspect, h = size;
             // a little shake that dies down over the first two seconds
@@ -121,21 +121,21 @@ namespace HowToFishMon
         /// <summary>Reads a plain 16-bit PCM WAV from the embedded resources into an AudioClip.</summary>
         private static AudioClip LoadWav()
         {
-            var b = Resource("HowToFishMon.prank.wav");
-            if (b == null || b.Length < 44) return null;
+            var wav = Resource("HowToFishMon.prank.wav");
+            if (wav == null || wav.Length < 44) return null;
             int channels = 1, rate = 22050;
             int p = 12, len;
-            while (p + 8 <= b.Length)
+            while (p + 8 <= wav.Length)
             {
-                var id = Encoding.ASCII.GetString(b, p, 4);
-                len = BitConverter.ToInt32(b, p + 4);
+                var id = Encoding.ASCII.GetString(wav, p, 4);
+                len = BitConverter.ToInt32(wav, p + 4);
                 p += 8;
-                if (id == "fmt ") { channels = BitConverter.ToInt16(b, p + 2); rate = BitConverter.ToInt32(b, p + 4); }
+                if (id == "fmt ") { channels = BitConverter.ToInt16(wav, p + 2); rate = BitConverter.ToInt32(wav, p + 4); }
                 else if (id == "data")
                 {
-                    int n = Mathf.Min(len, b.Length - p) / 2;
+                    int n = Mathf.Min(len, wav.Length - p) / 2;
                     var samples = new float[n];
-                    for (int i = 0; i < n; i++) samples[i] = BitConverter.ToInt16(b, p + i * 2) / 32768f;
+                    for (int i = 0; i < n; i++) samples[i] = BitConverter.ToInt16(wav, p + i * 2) / 32768f;
                     var clip = AudioClip.Create("prank", n / Mathf.Max(1, channels), Mathf.Max(1, channels), rate, false);
                     typeof(AudioClip).GetMethod("SetData", new[] { typeof(float[]), typeof(int) })?.Invoke(clip, new object[] { samples, 0 });
                     return clip;

@@ -18,7 +18,7 @@ namespace HowToFishMon
         }
 
         // Keyword → typing. The first keyword found in the name decides.
-        private static readonly (string key, MonType a, MonType b)[] Keywords =
+        private static readonly (string key, MonType type1, MonType type2)[] Keywords =
         {
             ("goblin shark", MonType.Water, MonType.Ghost),
             ("mutated",      MonType.Water, MonType.Poison),
@@ -105,12 +105,12 @@ namespace HowToFishMon
             // The first match wins, so a longer key must stay above any shorter key it contains.
             // "goblin shark" has to come before "shark".
             foreach (var k in Keywords)
-                if (n.Contains(k.key)) return (k.a, k.b);
+                if (n.Contains(k.key)) return (k.type1, k.type2);
             // Seeded, so a species always gets the same second type. Three of the twelve entries
             // are None, so about a quarter stay pure water.
             var rng = new System.Random(seed);
             var second = RandomSecondaries[rng.Next(RandomSecondaries.Length)];
-            return (MonType.Water, second == MonType.None ? MonType.None : second);
+            return (MonType.Water, second);
         }
 
         /// <summary>
@@ -151,11 +151,11 @@ namespace HowToFishMon
             // Each weighting starts in 0.6..1.4.
             for (int i = 0; i < 6; i++) bias[i] = 0.6f + (float)rng.NextDouble() * 0.8f;
             // big is 0 at weight 0, 1 at weight 9, and capped at 2 from weight 99. Heavy fish gain
-            // on stats 0 and 2, and fish under weight 9 gain on stat 5.
+            // on HP and Defense, and fish under weight 9 gain on Speed.
             float big = Mathf.Clamp(Mathf.Log10(weight + 1f), 0f, 2f);
-            bias[0] += 0.25f * big;
-            bias[2] += 0.2f * big;
-            bias[5] += 0.3f * (1f - Mathf.Clamp01(big));
+            bias[Stat.HP] += 0.25f * big;
+            bias[Stat.Def] += 0.2f * big;
+            bias[Stat.Spe] += 0.3f * (1f - Mathf.Clamp01(big));
             float sum = bias.Sum();
 
             var info = new Info { Name = name, Weight = weight, Worth = c.DefaultWorth };
@@ -210,8 +210,7 @@ namespace HowToFishMon
                 foreach (int i in Enumerable.Range(0, 6).OrderBy(_ => rng.Next()).Take(3))
                     mon.IVs[i] = 31;
 
-            int lvl, hi;
-            Presets.CatchRange(out lvl, out hi);
+            Presets.CatchRange(out int minL, out int maxL);
             float pick = (float)rng.NextDouble();
             if (lucky) pick = Mathf.Max(pick, (float)rng.NextDouble()); // rod perk: better odds, still random
             // Squaring pulls catches toward the low end: a pick of 0.5 becomes 0.25. A fish of
@@ -219,7 +218,7 @@ namespace HowToFishMon
             pick = Mathf.Clamp01(pick * pick + (c.RandomizedWeight - 1f) * 0.8f); // biggest fish lean high
             // Example: with a catch range of 5..20 and pick 0.25, Lerp gives 8.75, which rounds to
             // level 9.
-            mon.Level = Mathf.Clamp(Mathf.RoundToInt(Mathf.Lerp(lvl, hi, pick)), 1, 100);
+            mon.Level = Mathf.Clamp(Mathf.RoundToInt(Mathf.Lerp(minL, maxL, pick)), 1, 100);
             // Exp is set to exactly the threshold of that level, so the fish starts at the bottom
             // of it.
             mon.Exp = FishMon.ExpForLevel(mon.Level);

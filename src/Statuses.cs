@@ -121,13 +121,13 @@ namespace HowToFishMon
         /// </summary>
         public static bool Immune(StatusCond c, MonType t1, MonType t2)
         {
-            bool Is_(MonType t) => t1 == t || t2 == t;
+            bool HasType(MonType t) => t1 == t || t2 == t;
             switch (c)
             {
-                case StatusCond.Burn: return Is_(MonType.Fire);
-                case StatusCond.Poison: return Is_(MonType.Poison) || Is_(MonType.Steel);
-                case StatusCond.Paralysis: return Is_(MonType.Electric);
-                case StatusCond.Freeze: return Is_(MonType.Ice);
+                case StatusCond.Burn: return HasType(MonType.Fire);
+                case StatusCond.Poison: return HasType(MonType.Poison) || HasType(MonType.Steel);
+                case StatusCond.Paralysis: return HasType(MonType.Electric);
+                case StatusCond.Freeze: return HasType(MonType.Ice);
                 default: return false;
             }
         }
@@ -193,8 +193,7 @@ namespace HowToFishMon
             // one per call and the schedule stays fixed.
             s.NextTick += Tick;
 
-            float d = (s.Cond == StatusCond.Burn ? BurnDamage : PoisonDamage) * (boss ? BossDotScale : 1f);
-            return d;
+            return (s.Cond == StatusCond.Burn ? BurnDamage : PoisonDamage) * (boss ? BossDotScale : 1f);
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace HowToFishMon
         private static readonly Dictionary<Color, Texture2D> RoundTex = new Dictionary<Color, Texture2D>();
         private static bool _ready;
 
-        public static Texture2D T(Color c)
+        public static Texture2D Solid(Color c)
         {
             // The "&& t" test uses Unity's object truth check, so a texture that was destroyed
             // counts as missing and gets rebuilt.
@@ -123,7 +123,7 @@ namespace HowToFishMon
             MoveButton = Btn(new Color(0f, 0f, 0f, 0.15f), new Color(1f, 1f, 1f, 0.2f), 17);
             TabOn = Btn(Shade(Accent, 0.8f), Accent);
             TabOff = Btn(new Color(1f, 1f, 1f, 0.08f), new Color(1f, 1f, 1f, 0.18f));
-            Field = new GUIStyle(GUI.skin.textField) { fontSize = 15, normal = { textColor = Color.white, background = T(new Color(1f, 1f, 1f, 0.12f)) }, focused = { textColor = Color.white, background = T(new Color(1f, 1f, 1f, 0.12f)) }, hover = { textColor = Color.white, background = T(new Color(1f, 1f, 1f, 0.12f)) } };
+            Field = new GUIStyle(GUI.skin.textField) { fontSize = 15, normal = { textColor = Color.white, background = Solid(new Color(1f, 1f, 1f, 0.12f)) }, focused = { textColor = Color.white, background = Solid(new Color(1f, 1f, 1f, 0.12f)) }, hover = { textColor = Color.white, background = Solid(new Color(1f, 1f, 1f, 0.12f)) } };
         }
 
         // GUI.DrawTexture supports real rounded corners; plain box fills don't.
@@ -140,7 +140,7 @@ namespace HowToFishMon
         }
 
         public static void Fill(Rect r, Color c) => Draw(r, c, 0f, Radius);
-        public static void Border(Rect r, Color c, float t) => Draw(r, c, t, Radius);
+        public static void Border(Rect r, Color c, float width) => Draw(r, c, width, Radius);
 
         // The looks of the menu window itself: a dimmed screen and a soft shadow behind it,
         // a rounded panel with a rounded header, and an accent line under the header.

@@ -25,11 +25,11 @@ internal static class OceanMons
         string key = name.Replace(" ", "").ToLowerInvariant();
         // A bundle asset wins over the built-in model of the same key. Found records which source
         // supplied each key for the summary log.
-        GameObject b = _bundle != null ? _bundle.LoadAsset<GameObject>(key) : null;
-        if (b != null) { Found.Add(key + " (bundle)"); return b; }
-        b = Models.Get(key);
-        if (b != null) Found.Add(key);
-        return b;
+        GameObject model = _bundle != null ? _bundle.LoadAsset<GameObject>(key) : null;
+        if (model != null) { Found.Add(key + " (bundle)"); return model; }
+        model = Models.Get(key);
+        if (model != null) Found.Add(key);
+        return model;
     }
 
     private static void LoadBundle()
