@@ -159,7 +159,7 @@ namespace HowToFishMon
         /// <summary>
         /// The distance ignores height, so standing above or below doesn't count.
         /// </summary>
-        private static float Flat(Vector3 v) { v.y = 0f; return v.magnitude; }
+        private static float FlatDistance(Vector3 v) { v.y = 0f; return v.magnitude; }
 
         // One fight at a time: no battling over a boss, and your FishMon has to be one of
         // the kind that fights.
@@ -180,7 +180,7 @@ namespace HowToFishMon
         {
             if (State != Phase.Idle || !p || p.Owner == null) return;
             Player me = Player.LocalPlayer;
-            if (me && Flat(Companion.PlayerPos(me) - Companion.PlayerPos(p)) > MaxStartDistance)
+            if (me && FlatDistance(Companion.PlayerPos(me) - Companion.PlayerPos(p)) > MaxStartDistance)
             {
                 FishMonController.ShowToast(string.Format("Get closer to {0} to battle (within {1:0} m).",
                     NameOf(p.Owner.ClientId), MaxStartDistance), Bad, 4f);
@@ -332,21 +332,21 @@ namespace HowToFishMon
 
                 case Hit:
                     if (!mine || State != Phase.Fighting || !Fighter) return;
-                    string[] p = (m.Payload ?? "").Split('|');
-                    int n = p.Length;
+                    string[] fields = (m.Payload ?? "").Split('|');
+                    int n = fields.Length;
                     if (n < 4) return;
                     // Everything but the last three fields is joined back into the move name, so a
                     // name that itself contains '|' still matches. "Ember|12|1.5|0" gives "Ember",
                     // 12, 1.5 and no crit.
-                    Move move = Moves.Find(string.Join("|", p, 0, n - 3));
+                    Move move = Moves.Find(string.Join("|", fields, 0, n - 3));
                     int damage;
-                    if (move == null || !int.TryParse(p[n - 3], NumberStyles.Integer, CI, out damage)) return;
+                    if (move == null || !int.TryParse(fields[n - 3], NumberStyles.Integer, CI, out damage)) return;
                     float eff;
                     // If the effectiveness field doesn't parse, eff stays 0 and the hit is still
                     // played back.
-                    float.TryParse(p[n - 2], NumberStyles.Float, CI, out eff);
+                    float.TryParse(fields[n - 2], NumberStyles.Float, CI, out eff);
                     // Negative damage is played back as 0.
-                    Fighter.TakePvpHit(move, Mathf.Max(0, damage), eff, p[n - 1] == "1");
+                    Fighter.TakePvpHit(move, Mathf.Max(0, damage), eff, fields[n - 1] == "1");
                     break;
 
                 case Result:
@@ -491,7 +491,7 @@ namespace HowToFishMon
                 mine.Status.Until = _savedUntil;
                 // This uses scaled Time.time, not the unscaled clock the battle runs on. The
                 // restored status next ticks 3 s from now.
-                mine.Status.NextTick = Time.time + 3f;
+                mine.Status.NextTick = Time.time + Statuses.Tick;
 
                 // The item is kept as its enum name and parsed back here. It goes back into the
                 // held slot if that is empty, and into the bag otherwise.
@@ -518,15 +518,15 @@ namespace HowToFishMon
             if (how != Outcome.None && his != null)
             {
                 // Exp scales with the opponent's level: a win pays in full, a draw half, a loss a third.
-                int day = Mathf.Max(1, Mathf.RoundToInt(10f * his.Level * Plugin.ExpMultiplier.Value));
+                int fullPay = Mathf.Max(1, Mathf.RoundToInt(10f * his.Level * Plugin.ExpMultiplier.Value));
 
                 int floor = 1;
                 int pay;
                 switch (how)
                 {
-                    case Outcome.Won:  pay = day;     break;
-                    case Outcome.Draw: pay = day / 2; break;
-                    default:           pay = day / 3; break;
+                    case Outcome.Won:  pay = fullPay;     break;
+                    case Outcome.Draw: pay = fullPay / 2; break;
+                    default:           pay = fullPay / 3; break;
                 }
                 pay = Mathf.Max(floor, pay);
                 FishMonController.GiveExp(mine, pay, null);
@@ -601,7 +601,7 @@ namespace HowToFishMon
             Player me = Player.LocalPlayer;
             // Distance is measured on the ground from the ring's middle, not from the other
             // player.
-            if (me && Flat(Companion.PlayerPos(me) - Arena) > Leash)
+            if (me && FlatDistance(Companion.PlayerPos(me) - Arena) > Leash)
             {
                 Forfeit("You went too far from the battle, so you forfeited.");
                 return;

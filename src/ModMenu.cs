@@ -262,11 +262,11 @@ namespace HowToFishMon
             // here so a locked row never offers a reset.
             bool lockedOut = !GUI.enabled;
             GUI.enabled = !isDefault && !lockedOut;
-            bool b = GUI.Button(new Rect(row.xMax - 40, row.y + 4, 34, 24), "↺", Styles.Button);
+            bool clicked = GUI.Button(new Rect(row.xMax - 40, row.y + 4, 34, 24), "↺", Styles.Button);
             // Re-enables the GUI unconditionally so the next row starts enabled, whatever this
             // row's state was.
             GUI.enabled = true;
-            return b;
+            return clicked;
         }
 
         static string Fmt(float v, string unit) => unit switch
@@ -347,10 +347,10 @@ namespace HowToFishMon
                 if (k == KeyCode.Mouse0 || k == KeyCode.Mouse1) continue; // would shadow normal gameplay
                 // Skips every joystick code, which in Unity's KeyCode enum all sit at or above
                 // JoystickButton0.
-                if ((int)k >= (int)KeyCode.JoystickButton0) continue;    // no joystick buttons
+                if (k >= KeyCode.JoystickButton0) continue;    // no joystick buttons
                 // Clears the wait before assigning so no further key is taken. Returns after the
                 // first match, so one press binds exactly one key.
-                if (Input.GetKeyDown(k)) { var r = _listening; _listening = null; SetKey(r, k); return; }
+                if (Input.GetKeyDown(k)) { var entry = _listening; _listening = null; SetKey(entry, k); return; }
             }
         }
 

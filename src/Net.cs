@@ -27,7 +27,7 @@ namespace HowToFishMon
         static float _infoTimer;
         static Companion _lastActive;
         static string _lastInfoKey = "";
-        const float PosRate = 1f / 15f;          // pose/attack stream at 15 Hz
+        const float PosInterval = 1f / 15f;          // pose/attack stream at 15 Hz
         const float InfoHeartbeat = 3f;          // re-announce occasionally
         const float RemoteTimeout = 10f;         // ghosts fade if a peer goes silent
 
@@ -84,7 +84,7 @@ namespace HowToFishMon
             if (_serializersSet) return;
             _serializersSet = true;
 
-            SetSellSerializer();
+            SetMoreSerializers();
             GenericWriter<MonInfoMsg>.SetWrite((w, m) =>
             {
                 w.WriteInt32(m.Owner); w.WriteBoolean(m.Out);
@@ -126,7 +126,7 @@ namespace HowToFishMon
             });
         }
 
-        static void SetSellSerializer()
+        static void SetMoreSerializers()
         {
             GenericWriter<MonSettingsMsg>.SetWrite((w, m) => w.WriteString(m.Payload ?? ""));
             GenericReader<MonSettingsMsg>.SetRead(r => new MonSettingsMsg { Payload = r.ReadStringAllocated() });
@@ -206,11 +206,11 @@ namespace HowToFishMon
                 return;
             }
             // The foe we share with that peer — look it up on the CLIENT manager.
-            var registry = _registeredOn;
-            if (!registry || !registry.ClientManager.Objects.Spawned
-                .TryGetValue(m.ObjectId, out var no) || !no) return;
-            Creature foe = no.GetComponent<Creature>();
-            if (!foe) foe = no.GetComponentInChildren<Creature>();
+            var nm = _registeredOn;
+            if (!nm || !nm.ClientManager.Objects.Spawned
+                .TryGetValue(m.ObjectId, out var netObj) || !netObj) return;
+            Creature foe = netObj.GetComponent<Creature>();
+            if (!foe) foe = netObj.GetComponentInChildren<Creature>();
             if (foe) Statuses.ShowRemoteFoe(foe, cond, m.Seconds);
         }
 
@@ -246,9 +246,9 @@ namespace HowToFishMon
                 return;
             }
             if (!p) return;
-            var a2 = RemoteAbility(from.ClientId);
-            if (m.Kind == 1 && a2 == Ability.Medic) Medic.HealOnServer(p);
-            else if (m.Kind == 2 && a2 == Ability.TreasureHunter)
+            var senderAbility = RemoteAbility(from.ClientId);
+            if (m.Kind == 1 && senderAbility == Ability.Medic) Medic.HealOnServer(p);
+            else if (m.Kind == 2 && senderAbility == Ability.TreasureHunter)
                 TreasureHunter.DigOnServer(p, m.Pos);
         }
 
@@ -368,7 +368,7 @@ namespace HowToFishMon
                 _posTimer -= Time.unscaledDeltaTime;
                 if (_posTimer <= 0f)
                 {
-                    _posTimer = PosRate;
+                    _posTimer = PosInterval;
                     var m = active.Mon;
                     Send(new MonPosMsg
                     {
@@ -452,16 +452,16 @@ namespace HowToFishMon
             // game Player), not at yourself. No burst FX on an evolution — the
             // evolve effect plays instead.
             Vector3? keepPos = existing ? existing.transform.position : (Vector3?)null;
-            bool keypress = existing && existing.Info.SpeciesId == m.SpeciesId &&
+            bool evolved = existing && existing.Info.SpeciesId == m.SpeciesId &&
                             m.Stage > existing.Info.Stage;
-            if (existing) existing.Despawn(!keypress);
+            if (existing) existing.Despawn(!evolved);
             var anchor = PlayerFor(m.Owner);
             Vector3 at = keepPos ?? (anchor
                 ? Companion.PlayerPos(anchor) + Companion.PlayerForward(anchor) * 2f
                 : Vector3.zero);
             if (!keepPos.HasValue && !anchor) { Remotes.Remove(m.Owner); return; }
-            Remotes[m.Owner] = RemoteCompanion.Spawn(m, at, !keypress);
-            if (keypress) Fx.Evolve(at, TypeChart.ColorOf((MonType)m.Type1));
+            Remotes[m.Owner] = RemoteCompanion.Spawn(m, at, !evolved);
+            if (evolved) Fx.Evolve(at, TypeChart.ColorOf((MonType)m.Type1));
         }
 
         static void OnPos(MonPosMsg m)

@@ -10,13 +10,11 @@ namespace HowToFishMon
     public class RemoteCompanion : MonoBehaviour
     {
         /// <summary>
-        /// These state and kind codes must match what the owning client sends.
+        /// These kind codes must match what the owning client sends.
         /// </summary>
-        private const byte StActing = 2;
-        private const byte StRunning = 3;
         private const int ALaunch = 0;
         private const int ADamage = 1;
-        private const int ADrain = 3;
+        private const int ASpread = 3;
 
         public MonInfoMsg Info { get; private set; }
         public int OwnerId => Info.Owner;
@@ -132,7 +130,7 @@ namespace HowToFishMon
             _targetYaw = m.Yaw;
             // The lunge restarts only on entering the acting state, not on every position received
             // while acting.
-            if (m.State == StActing && _state != StActing) _lungeStart = Time.time;
+            if (m.State == Companion.LungeState && _state != Companion.LungeState) _lungeStart = Time.time;
             _state = m.State;
             _inWater = m.InWater;
             HpFrac = m.HpFrac;
@@ -209,7 +207,7 @@ namespace HowToFishMon
                             m.Eff >= 2 ? new Color(0.7f, 1f, 0.5f) : new Color(1f, 0.85f, 0.5f), 1.6f);
                     break;
 
-                case ADrain:
+                case ASpread:
                     if (Plugin.AttackEffects.Value) Fx.Burst(m.Pos, TypeChart.ColorOf(move.Type), 6, 0.8f, 0.35f);
                     break;
 
@@ -239,7 +237,7 @@ namespace HowToFishMon
             // Nothing moves while the frame time is zero.
             if (dt <= 0f) return;
 
-            float smooth = (_state == StActing || _state == StRunning) ? 0.05f : 0.09f;
+            float smooth = (_state == Companion.LungeState || _state == Companion.RecoverState) ? 0.05f : 0.09f;
             transform.position = Vector3.SmoothDamp(transform.position, _target, ref _vel, smooth);
             // The 1 - exp(-dt*12) factor keeps turning independent of frame rate. At 60 fps it
             // closes about 18% of the gap each frame.
@@ -248,7 +246,7 @@ namespace HowToFishMon
 
             // The trail stops once the fish is not acting and 1.2 s have passed since the last
             // lunge.
-            if (_trail && _trail.emitting && _state != StActing && Time.time - _lungeStart > 1.2f)
+            if (_trail && _trail.emitting && _state != Companion.LungeState && Time.time - _lungeStart > 1.2f)
                 _trail.emitting = false;
 
             if (Statuses.Is(Status, StatusCond.Sleep) && Time.time >= _zzzAt)
@@ -266,7 +264,7 @@ namespace HowToFishMon
             float t = Time.time;
             Quaternion want;
 
-            if (_state == StActing)
+            if (_state == Companion.LungeState)
             {
                 // Over 0.6 s the lunge pitches from -30 to 35 degrees with one full roll, then
                 // holds the end pose while still acting.
