@@ -520,7 +520,6 @@ namespace HowToFishMon
                 // Exp scales with the opponent's level: a win pays in full, a draw half, a loss a third.
                 int fullPay = Mathf.Max(1, Mathf.RoundToInt(10f * his.Level * Plugin.ExpMultiplier.Value));
 
-                int floor = 1;
                 int pay;
                 switch (how)
                 {
@@ -528,7 +527,7 @@ namespace HowToFishMon
                     case Outcome.Draw: pay = fullPay / 2; break;
                     default:           pay = fullPay / 3; break;
                 }
-                pay = Mathf.Max(floor, pay);
+                pay = Mathf.Max(1, pay);
                 FishMonController.GiveExp(mine, pay, null);
 
                 FishMonController.ShowToast(string.Format("{0} gained {1} Exp. Points!",

@@ -117,7 +117,7 @@ namespace HowToFishMon {
             string shiny = mon.Shiny ? "<color=#ffd84a>★ DRIP ★</color> " : "";
             ShowToast("Gotcha! " + shiny + mon.SpeciesName + " was caught!  Lv. " + mon.Level +
                       "  |  IVs " + mon.IVTotal + "/186 (" + mon.IVPercent.ToString("P0") + ")  |  " +
-                      Natures.All[mon.Nature].Item1,
+                      Natures.All[mon.Nature].Name,
                       mon.Shiny ? new Color(1f, 0.85f, 0.3f) : new Color(0.6f, 1f, 0.7f), 6f);
             DexEntry info = Fishdex.Get(mon.SpeciesId);
             // A Caught count of exactly 1 is treated as the first catch of this species.
@@ -1167,7 +1167,7 @@ namespace HowToFishMon {
             GUI.Label(new Rect(x + w - 190f, y + 4f, 190f, 30f), "Lv. " + m.Level, Styles.TitleRight);
             y += 38f;
             string origin = string.IsNullOrEmpty(m.TradedFrom) ? "caught " + m.CaughtOn : "traded from " + m.TradedFrom;
-            GUI.Label(new Rect(x, y, w, 24f), string.Format("{0}  ·  {1} nature  ·  {2:0.##} kg  ·  {3}", m.SpeciesName, Natures.All[m.Nature].Item1, m.Weight, origin), Styles.Dim);
+            GUI.Label(new Rect(x, y, w, 24f), string.Format("{0}  ·  {1} nature  ·  {2:0.##} kg  ·  {3}", m.SpeciesName, Natures.All[m.Nature].Name, m.Weight, origin), Styles.Dim);
             y += 28f;
             Styles.TypeChip(new Rect(x, y, 90f, 24f), m.Type1);
             if (m.Type2 != MonType.None) Styles.TypeChip(new Rect(x + 96f, y, 90f, 24f), m.Type2);
@@ -1188,7 +1188,7 @@ namespace HowToFishMon {
             GUI.Label(new Rect(x + w - 110f, y, 110f, 22f), m.Level >= 100 ? "MAX" : m.ExpToNext + " to next", Styles.SmallRight);
             y += 32f;
 
-            (string, int, int) nature = Natures.All[m.Nature];
+            var nature = Natures.All[m.Nature];
             float colStat = x, colValue = x + 110f, colBase = x + 175f, colIv = x + 280f, colJudge = x + 350f;
             GUI.Label(new Rect(colStat, y, 100f, 22f), "Stat", Styles.SmallBold);
             GUI.Label(new Rect(colValue, y, 60f, 22f), "Value", Styles.SmallBold);
@@ -1210,10 +1210,10 @@ namespace HowToFishMon {
 
             for (int s = 0; s < 6; s++) {
                 string name = Stat.Long[s];
-                // Item2 is the raised stat and Item3 the lowered one. If both name the same stat,
+                // Up is the raised stat and Down the lowered one. If both name the same stat,
                 // only the raised mark shows.
-                if (nature.Item2 == s) name = "<color=#ff8a8a>" + name + " ▲</color>";
-                else if (nature.Item3 == s) name = "<color=#8ab8ff>" + name + " ▼</color>";
+                if (nature.Up == s) name = "<color=#ff8a8a>" + name + " ▲</color>";
+                else if (nature.Down == s) name = "<color=#8ab8ff>" + name + " ▼</color>";
                 GUI.Label(new Rect(colStat, y, 110f, 22f), name, Styles.Small);
                 // Slot 0 is HP and shows MaxHp; the other stats come from CalcStat.
                 GUI.Label(new Rect(colValue, y, 60f, 22f), (s == Stat.HP ? m.MaxHp : m.CalcStat(s)).ToString(), Styles.SmallBold);
@@ -1997,7 +1997,7 @@ namespace HowToFishMon {
             Styles.TypeChip(new Rect(x, y, 78f, 22f), m.Type1);
             if (m.Type2 != MonType.None && m.Type2 != m.Type1) Styles.TypeChip(new Rect(x + 84f, y, 78f, 22f), m.Type2);
             y += 32f;
-            GUI.Label(new Rect(x, y, w, 22f), Natures.All[m.Nature].Item1 + " nature", Styles.Small);
+            GUI.Label(new Rect(x, y, w, 22f), Natures.All[m.Nature].Name + " nature", Styles.Small);
             y += 24f;
             AbilityInfo ability = m.AbilityInfo;
             if (ability != null) {

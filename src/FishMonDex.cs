@@ -207,7 +207,7 @@ namespace HowToFishMon
             MoneyFor(Mathf.RoundToInt(25f + 125f * Catching.Rarity(c)));
 
         public static string ItemsText(Milestone m) => string.Join(", ",
-            m.Items.Select(i => ((i.Item2 > 1 ? i.Item2 + "× " : "") + (Items.Get(i.Item1)?.Name ?? i.Item1.ToString()))));
+            m.Items.Select(i => ((i.Amount > 1 ? i.Amount + "× " : "") + (Items.Get(i.Id)?.Name ?? i.Id.ToString()))));
 
         /// <summary>Called on a first-ever catch: pays the bonus and prompts a claim if
         /// it completed any milestone.</summary>

@@ -236,11 +236,11 @@ namespace HowToFishMon
                 // Unity's bool check treats a destroyed component like null.
                 if (!c) continue;
 
-                var groundTruthTypes = Fishdex.InfoFor(c); // the species' base types
+                var baseInfo = Fishdex.InfoFor(c); // the species' base types
                 // each stage reached may change the types; a stage that does not name a type
                 // keeps the one established before it.
-                var t1 = groundTruthTypes.Type1;
-                var t2 = groundTruthTypes.Type2;
+                var t1 = baseInfo.Type1;
+                var t2 = baseInfo.Type2;
                 var chain = Evolutions.ChainFor(m);
                 for (int s = 0; s < m.Stage && s < chain.Length; s++)
                 {

@@ -301,11 +301,11 @@ namespace HowToFishMon
         {
             var row = RowStart(label, desc, e);
             float nv = GUI.HorizontalSlider(new Rect(290, row.y + 9, row.width - 470, 16), e.Value, min, max);
-            int iv = Mathf.RoundToInt(nv);
+            int picked = Mathf.RoundToInt(nv);
             // Only the wide money sliders have a max of 500 or more, and these snap to multiples
             // of 5 once the slider is moved. A raw 347.6 becomes 350.
-            if (max >= 500 && iv != e.Value) iv = Mathf.RoundToInt(nv / 5f) * 5; // money/costs in steps of 5
-            if (iv != e.Value) e.Value = iv;
+            if (max >= 500 && picked != e.Value) picked = Mathf.RoundToInt(nv / 5f) * 5; // money/costs in steps of 5
+            if (picked != e.Value) e.Value = picked;
             GUI.Label(new Rect(row.xMax - 170, row.y + 2, 120, 24), Fmt(e.Value, unit), Styles.SmallRight);
             if (ResetButton(row, e.Value == (int)e.DefaultValue)) e.Value = (int)e.DefaultValue;
         }

@@ -48,7 +48,7 @@ public class PartyTests
         ClickOn("Perch");
         Click("Summary");
         var s = Plain(TestWorld.Screen);
-        Assert.Contains(Natures.All[perch.Nature].Item1 + " nature", s);
+        Assert.Contains(Natures.All[perch.Nature].Name + " nature", s);
         Assert.Contains("IV total " + perch.IVTotal + "/186 — " + perch.IVJudge(), s);
         Assert.Contains("\"" + FishMon.StatJudge(perch.IVs[5]) + "\"", s);
         Assert.Contains("Ability: " + perch.AbilityInfo.Name, s);

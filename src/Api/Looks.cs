@@ -268,7 +268,7 @@ internal static class Looks
                     m.name = $"{src.name}_Drip";
 
                     // Recoloured or it shows the normal colours rather than the purple.
-                    var drip = false;
+                    var recoloured = false;
                     foreach (var slot in DripTextureSlots)
                     {
                         if (!m.HasProperty(slot) || m.GetTexture(slot) is not Texture tex)
@@ -276,13 +276,13 @@ internal static class Looks
                             continue;
                         }
 
-                        // A failure on one slot is logged and the next slot is still tried. drip
-                        // stays false only if no slot worked, and then the colour slots are
+                        // A failure on one slot is logged and the next slot is still tried.
+                        // recoloured stays false only if no slot worked, and then the colour slots are
                         // shifted instead.
                         try
                         {
                             m.SetTexture(slot, DripTexture(tex));
-                            drip = true;
+                            recoloured = true;
                         }
                         catch (System.Exception e)
                         {
@@ -292,7 +292,7 @@ internal static class Looks
                     }
 
                     // No texture to carry the hue, so shift the colour slots instead.
-                    if (!drip)
+                    if (!recoloured)
                     {
                         foreach (var slot in ColorSlots)
                         {
@@ -813,7 +813,7 @@ internal static class Looks
         normalAnchor ??= plainAnchor != null ? plainAnchor : gotShiny ? offShiny : clone.transform;
 
         // A drip copy is only needed when the model hangs under the non-shiny root.
-        var inForm = gotShiny && Under(normalAnchor, offShiny);
+        var needsDripCopy = gotShiny && Under(normalAnchor, offShiny);
 
         // Without a shiny mesh, the drip copy goes straight under the shiny root.
         if (dripAnchor == null)
@@ -828,7 +828,7 @@ internal static class Looks
         // Only when the body hangs under the non-shiny root. Otherwise it stays on in both forms,
         // as the log below says. The copy is placed at the body's own position so the two forms
         // line up.
-        if (inForm)
+        if (needsDripCopy)
         {
             // A copy of the model for the shiny form, without colliders, on the model's layer and in the drip colours.
             drip = Place(body, dripAnchor, normalAnchor.position, clone.transform, d, "FishMon_Visual_Drip");
@@ -850,7 +850,7 @@ internal static class Looks
         }
 
         Plugin.Log.LogInfo(
-            $"Species '{d.Key}': drip model {(inForm ? $"added under '{dripAnchor.name}'" : gotShiny ? "not needed, the normal one stays on" : "not needed, the template has no drip switch")}.");
+            $"Species '{d.Key}': drip model {(needsDripCopy ? $"added under '{dripAnchor.name}'" : gotShiny ? "not needed, the normal one stays on" : "not needed, the template has no drip switch")}.");
 
         if (d.FitColliders)
         {
